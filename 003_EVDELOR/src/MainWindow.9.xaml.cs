@@ -1,0 +1,444 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Threading;
+using NAudio.Wave;
+using NAudio.Midi;
+using OwnVST3Host;
+using System.Threading.Tasks;
+
+namespace EVDELOR
+{
+    public partial class MainWindow : Window
+    {
+        private string ShowInputDialog(string title, string initialValue)
+        {
+            var dialog = new Window
+            {
+                Width = 350,
+                Height = 160,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                Owner = this,
+                ResizeMode = ResizeMode.NoResize,
+                WindowStyle = WindowStyle.None,
+                AllowsTransparency = true,
+                Background = Brushes.Transparent
+            };
+
+            var outerBorder = new Border { Background = (Brush)Application.Current.Resources["PanelBackground"], BorderBrush = (Brush)Application.Current.Resources["BorderColor"], BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8) };
+            var grid = new Grid();
+            grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(35) });
+            grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+
+            var titleBar = new Border { Background = (Brush)Application.Current.Resources["WindowBackground"], CornerRadius = new CornerRadius(8, 8, 0, 0), Padding = new Thickness(10, 0, 10, 0) };
+            // WindowStyle.None removes the system title bar, so dragging has to be wired up by
+            // hand.
+            titleBar.MouseLeftButtonDown += (s, e) => dialog.DragMove();
+
+            var titleGrid = new Grid();
+            titleGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            titleGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+
+            var txtTitle = new TextBlock { Text = title, Foreground = (Brush)Application.Current.Resources["TextPrimary"], FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center };
+            Grid.SetColumn(txtTitle, 0);
+
+            // Not focusable, so clicking it doesn't pull focus away from the text box.
+            var closeBtn = new Button { Content = "✕", Background = Brushes.Transparent, Foreground = (Brush)Application.Current.Resources["TextSecondary"], BorderThickness = new Thickness(0), Cursor = Cursors.Hand, Width = 24, Height = 24, Focusable = false };
+            closeBtn.Click += (s, e) => { dialog.DialogResult = false; };
+            closeBtn.MouseEnter += (s, e) => closeBtn.Foreground = Brushes.Red;
+            closeBtn.MouseLeave += (s, e) => closeBtn.Foreground = (Brush)Application.Current.Resources["TextSecondary"];
+            Grid.SetColumn(closeBtn, 1);
+
+            titleGrid.Children.Add(txtTitle);
+            titleGrid.Children.Add(closeBtn);
+            titleBar.Child = titleGrid;
+            Grid.SetRow(titleBar, 0);
+
+            var contentGrid = new Grid { Margin = new Thickness(15) };
+            contentGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            contentGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+
+            var input = new TextBox { Text = initialValue, Background = (Brush)Application.Current.Resources["WindowBackground"], Foreground = (Brush)Application.Current.Resources["TextPrimary"], Padding = new Thickness(5), Margin = new Thickness(0, 0, 0, 15), BorderBrush = (Brush)Application.Current.Resources["BorderColor"], BorderThickness = new Thickness(1), CaretBrush = (Brush)Application.Current.Resources["TextPrimary"] };
+            Grid.SetRow(input, 0);
+            contentGrid.Children.Add(input);
+
+            var btnPanel = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+            var okBtn = new Button { Content = "OK", Width = 70, Height = 30, Margin = new Thickness(0, 0, 10, 0), Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#7B48FF")), Foreground = Brushes.White, BorderThickness = new Thickness(0), Cursor = Cursors.Hand, Focusable = false };
+            var cancelBtn = new Button { Content = "Cancel", Width = 70, Height = 30, Background = (Brush)Application.Current.Resources["ControlBackground"], Foreground = (Brush)Application.Current.Resources["TextPrimary"], BorderThickness = new Thickness(0), Cursor = Cursors.Hand, Focusable = false };
+
+            // result starts as initialValue and is only overwritten by OK or Enter.
+            string result = initialValue;
+            okBtn.Click += (s, e) => { result = input.Text; dialog.DialogResult = true; };
+            cancelBtn.Click += (s, e) => dialog.DialogResult = false;
+            // Enter confirms from the text box. The buttons are not focusable, so the text box
+            // keeps keyboard focus throughout.
+            input.KeyDown += (s, ev) => { if (ev.Key == Key.Enter) { result = input.Text; dialog.DialogResult = true; ev.Handled = true; } };
+
+            btnPanel.Children.Add(okBtn);
+            btnPanel.Children.Add(cancelBtn);
+            Grid.SetRow(btnPanel, 1);
+            contentGrid.Children.Add(btnPanel);
+            Grid.SetRow(contentGrid, 1);
+
+            grid.Children.Add(titleBar);
+            grid.Children.Add(contentGrid);
+            outerBorder.Child = grid;
+            dialog.Content = outerBorder;
+
+            // Focus and selection are set before ShowDialog because ShowDialog blocks until the
+            // dialog closes.
+            input.Focus();
+            input.SelectAll();
+            bool? ok = dialog.ShowDialog();
+            // Returns focus to the main window so its keyboard shortcuts work again.
+            this.Focus();
+            // Cancel, the close button and Escape all return initialValue, so callers can't tell a
+            // cancel from an unchanged OK.
+            return ok == true ? result : initialValue;
+        }
+
+        private void CreateDefaultProject()
+        {
+            project = new PlaylistProject
+            {
+                Name = "New Project",
+                TempoBpm = 128.0,
+                MasterVolume = 1f,
+                MasterPlugins = new List<PluginState>(),
+                Tracks = new List<PlaylistTrack>
+                {
+                    new PlaylistTrack { Name = "Drums", Color = "#7C3AED" },
+                    new PlaylistTrack { Name = "Bass", Color = "#2563EB" },
+                    new PlaylistTrack { Name = "Piano (MIDI)", Color = "#DB2777", IsMidi = true },
+                    new PlaylistTrack { Name = "Vocals", Color = "#059669" }
+                },
+                LibraryFolders = new List<LibraryFolder>(),
+                Favorites = new List<string>()
+            };
+        }
+
+    private async void ConsolidateSelectedClips()
+    {
+        if (selectedClipIds.Count == 0) return;
+
+        var clipsToMerge = project.Clips.Where(c => selectedClipIds.Contains(c.Id)).ToList();
+        if (clipsToMerge.Count == 0) return;
+
+        bool wasPlaying = audioEngine.IsPlaying;
+        if (wasPlaying) audioEngine.Pause();
+
+        // Six characters of a GUID keep file names short while making collisions in the render
+        // folder unlikely.
+        string newFileName = $"Consolidated_{Guid.NewGuid().ToString().Substring(0, 6)}.wav";
+        string newFilePath = Path.Combine(RenderedFolder, newFileName);
+
+        try
+        {
+            // Rendering runs on the thread pool so the UI stays responsive. Everything after the
+            // await touches the project and the UI, so it runs back on the dispatcher thread.
+            await Task.Run(() => audioEngine.ExportConsolidatedAudio(project, clipsToMerge, newFilePath));
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, "Consolidate", MessageBoxButton.OK, MessageBoxImage.Warning);
+            // Playback was paused above, so a failed export must resume it before bailing out.
+            if (wasPlaying) audioEngine.Resume();
+            return;
+        }
+
+        // Undo is pushed only after a successful export, so a failed render leaves no undo entry
+        // and no project change. It must come before the removal below so undo restores the
+        // original clips.
+        PushUndo();
+
+        double minBar = clipsToMerge.Min(c => c.StartBar);
+        // 240 is four beats of 60 seconds each, so at 128 BPM one bar lasts 240 / 128 = 1.875 s.
+        // Max(1.0, ...) keeps a zero or negative tempo from dividing by zero.
+        double secPerBar = 240.0 / Math.Max(1.0, project.TempoBpm);
+        double lengthBars = clipsToMerge.Max(c => c.StartBar + c.LengthBars) - minBar;
+
+        try
+        {
+            using var reader = new AudioFileReader(newFilePath);
+            // The rendered file's real duration overrides the span of the source clips. For
+            // example, 3.75 s at 128 BPM gives 2 bars. The 0.05-bar floor keeps an empty render
+            // from making a zero-length clip. If the file can't be read, the span computed above
+            // is kept.
+            lengthBars = Math.Max(0.05, reader.TotalTime.TotalSeconds / secPerBar);
+        }
+        catch { }
+
+        // The merged clip goes on the track of the first selected clip in project order, even if
+        // the selection spans several tracks.
+        string targetTrackId = clipsToMerge[0].TrackId;
+        project.Clips.RemoveAll(c => selectedClipIds.Contains(c.Id));
+
+        var newClip = new PlaylistClip
+        {
+            TrackId = targetTrackId,
+            Name = "Consolidated Audio",
+            SourcePath = newFilePath,
+            StartBar = minBar,
+            LengthBars = lengthBars,
+            IsMidi = false,
+            SourceOffsetSeconds = 0,
+            OriginalBpm = project.TempoBpm,
+            Warp = false
+        };
+
+        project.Clips.Add(newClip);
+
+        selectedClipIds.Clear();
+        selectedClipIds.Add(newClip.Id);
+        activeClipId = newClip.Id;
+        selectedMidiClipId = null;
+
+        UpdateBottomPanel();
+        DrawTimeline();
+
+        // Playback restarts through StartPlayback rather than Resume so the new clip is part of
+        // what plays.
+        if (wasPlaying) StartPlayback();
+    }
+
+        private void MainSnapCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            // The handler can fire while TimelineGrid is still null, before the window's content
+            // is built.
+            if (TimelineGrid == null) return;
+            // Index 0 snaps at MinZoom. The others are fractions of a bar (1/8, 1/16, 1/32), and
+            // any other index falls back to 0.01 bar.
+            if (MainSnapCombo.SelectedIndex == 0) SnapStep = MinZoom;
+            else if (MainSnapCombo.SelectedIndex == 1) SnapStep = 0.125;
+            else if (MainSnapCombo.SelectedIndex == 2) SnapStep = 0.0625;
+            else if (MainSnapCombo.SelectedIndex == 3) SnapStep = 0.03125;
+            else SnapStep = 0.01;
+            DrawTimeline();
+        }
+
+        private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            // The piano roll counts as active only when it is visible and also holds keyboard
+            // focus.
+            bool pianoRollActive = PianoRollView.Visibility == Visibility.Visible && PianoRollView.IsKeyboardFocusWithin;
+
+            // Virtual keyboard routes before the generic handling so its keys aren't
+            // swallowed by the clip shortcuts
+            if ((_typingKeyboard || _midiRecordingClip != null) &&
+                !(Keyboard.FocusedElement is TextBox) &&
+                HandleTypingKey(e))
+                return;
+
+            bool typingOnly = _typingKeyboard && Keyboard.Modifiers == ModifierKeys.None;
+
+            if (pianoRollActive && (e.Key == Key.C || e.Key == Key.V))
+            {
+                // Unless only the typing keyboard is in play, C and V return unhandled here so the
+                // piano roll gets them for its own copy and paste.
+                if (!typingOnly) return;
+            }
+
+            // Ctrl+R is tested before plain R (reverse), and every shortcut in this chain is
+            // skipped while a TextBox has focus so typing still works.
+            if (e.Key == Key.R && Keyboard.Modifiers == ModifierKeys.Control && !(Keyboard.FocusedElement is TextBox))
+            {
+                try { ToggleRecordingAsync(); }
+                catch (Exception ex) { MessageBox.Show(ex.Message, "Recording", MessageBoxButton.OK, MessageBoxImage.Warning); }
+                e.Handled = true; return;
+            }
+            else if (e.Key == Key.C && Keyboard.Modifiers == ModifierKeys.Control && !(Keyboard.FocusedElement is TextBox))
+            {
+                CopySelectedClips(); e.Handled = true; return;
+            }
+            else if (e.Key == Key.V && Keyboard.Modifiers == ModifierKeys.Control && !(Keyboard.FocusedElement is TextBox))
+            {
+                PasteClips(); e.Handled = true; return;
+            }
+            else if (e.Key == Key.D && Keyboard.Modifiers == ModifierKeys.Control && !(Keyboard.FocusedElement is TextBox))
+            {
+                DuplicateSelectedClips(); e.Handled = true; return;
+            }
+            else if (e.Key == Key.R && Keyboard.Modifiers == ModifierKeys.None && !(Keyboard.FocusedElement is TextBox))
+            {
+                ReverseSelectedAudioClips(); e.Handled = true; return;
+            }
+            else if (e.Key == Key.X && Keyboard.Modifiers == ModifierKeys.Control && !(Keyboard.FocusedElement is TextBox))
+            {
+                CopySelectedClips();
+                if (selectedClipIds.Count > 0)
+                {
+                    PushUndo();
+                    // This must be read before the clips are removed and the selection cleared.
+                    bool wasMidiRollClip = selectedMidiClipId != null && selectedClipIds.Contains(selectedMidiClipId);
+                    project.Clips.RemoveAll(c => selectedClipIds.Contains(c.Id));
+                    if (activeClipId != null && selectedClipIds.Contains(activeClipId)) activeClipId = null;
+                    selectedClipIds.Clear();
+                    if (wasMidiRollClip) { selectedMidiClipId = null; UpdateBottomPanel(); }
+                    DrawTimeline();
+                    // While playing, the audio graph is rebuilt so the removed clips stop
+                    // sounding.
+                    if (audioEngine.IsPlaying) RebuildAudioGraph();
+                }
+                e.Handled = true; return;
+            }
+            else if (e.Key == Key.S && Keyboard.Modifiers == ModifierKeys.Control && !(Keyboard.FocusedElement is TextBox))
+            {
+                SaveProject(false); e.Handled = true; return;
+            }
+            else if (e.Key == Key.E && Keyboard.Modifiers == ModifierKeys.Control && !(Keyboard.FocusedElement is TextBox))
+            {
+                SplitSelectedClipsAtPlayhead(); e.Handled = true; return;
+            }
+            else if ((Keyboard.Modifiers & ModifierKeys.Control) != 0 && !(Keyboard.FocusedElement is TextBox))
+            {
+                if (e.Key == Key.Z && (Keyboard.Modifiers & ModifierKeys.Shift) != 0) { Redo(); e.Handled = true; return; }
+                else if (e.Key == Key.Z) { Undo(); e.Handled = true; return; }
+                else if (e.Key == Key.Y) { Redo(); e.Handled = true; return; }
+                else if (e.Key == Key.J) { ConsolidateSelectedClips(); e.Handled = true; return; }
+                else if (e.Key == Key.W)
+                {
+                    // A single undo entry covers the warp toggle for the whole selection. MIDI
+                    // clips are skipped.
+                    PushUndo();
+                    foreach (string cid in selectedClipIds.ToList())
+                    {
+                        var sc = project.Clips.FirstOrDefault(c => c.Id == cid);
+                        if (sc != null && !sc.IsMidi)
+                        {
+                            sc.Warp = !sc.Warp;
+                            // Warping needs a source tempo. A clip without one is assumed to have
+                            // been recorded at the current project tempo.
+                            if (sc.Warp && sc.OriginalBpm <= 0.0) sc.OriginalBpm = project.TempoBpm;
+                        }
+                    }
+                    DrawTimeline();
+                    if (audioEngine.IsPlaying) RebuildAudioGraph();
+                    e.Handled = true; return;
+                }
+            }
+
+            if (e.Key == Key.Escape && PluginEditorView.Visibility == Visibility.Visible)
+            {
+                ClosePluginEditor_Click(this, new RoutedEventArgs()); e.Handled = true; return;
+            }
+            else if (e.Key == Key.Escape && PianoRollView.Visibility == Visibility.Visible)
+            {
+                ClosePianoRoll_Click(this, EventArgs.Empty); e.Handled = true; return;
+            }
+            else if (e.Key == Key.Space)
+            {
+                // Space first takes focus out of any text box so it acts as transport control
+                // instead of typing a space.
+                if (Keyboard.FocusedElement is TextBox) { Keyboard.ClearFocus(); this.Focus(); }
+                if (audioEngine.IsRecording || audioEngine.IsCountIn)
+                {
+                    try { StopRecordingAndReturnAsync(); }
+                    catch (Exception ex) { MessageBox.Show(ex.Message, "Recording", MessageBoxButton.OK, MessageBoxImage.Warning); }
+                }
+                else if (audioEngine.IsPlaying || audioEngine.IsPaused)
+                {
+                    // Stopping with Space keeps the playhead where it was instead of rewinding.
+                    double returnPos = audioEngine.PositionSeconds;
+                    audioEngine.Stop();
+                    audioEngine.Seek(returnPos);
+                    UpdatePlayheadPosition(returnPos);
+                }
+                else
+                {
+                    StartPlayback();
+                }
+                e.Handled = true; return;
+            }
+            else if (e.Key == Key.T && Keyboard.Modifiers == ModifierKeys.Control)
+            {
+                AddNewTrack(isMidi: false); e.Handled = true; return;
+            }
+            else if (e.Key == Key.M && Keyboard.Modifiers == ModifierKeys.Control)
+            {
+                AddNewTrack(isMidi: true); e.Handled = true; return;
+            }
+            else if (e.Key == Key.M && Keyboard.Modifiers == (ModifierKeys.Control | ModifierKeys.Shift))
+            {
+                CreateMidiClipAtPlayhead(); e.Handled = true; return;
+            }
+            else if (e.Key == Key.Delete || e.Key == Key.Back)
+            {
+                if (!(Keyboard.FocusedElement is TextBox))
+                {
+                    // Selected notes take priority, so Delete falls through to the piano roll.
+                    // Backspace never deletes clips here.
+                    if (pianoRollActive && PianoRollPanel.HasSelectedNotes) return;
+                    if (e.Key == Key.Delete)
+                    {
+                        DeleteSelectedClips();
+                        e.Handled = true; return;
+                    }
+                }
+            }
+        }
+
+        private void Window_PreviewKeyUp(object sender, KeyEventArgs e)
+        {
+            // Key-up is mirrored from the pressed-key set and the typing keyboard so notes don't
+            // hang.
+            _pressedKeys.Remove(e.Key);
+            ReleaseTypingKey(e.Key);
+        }
+
+        protected override void OnClosed(EventArgs e)
+        {
+            try
+            {
+                // The render hook is detached first so no frame callback runs against objects
+                // being disposed below.
+                CompositionTarget.Rendering -= OnCompositionRendering;
+                // The loop iterates over a copy of the keys, so DestroyVstInstance can change the
+                // dictionary without breaking the loop.
+                foreach (var s in _vstWrappers.Keys.ToList()) 
+                {
+                    DestroyVstInstance(s);
+                }
+                _autosaveTimer?.Stop();
+                _midiIn.Dispose();
+                audioEngine.Dispose();
+            }
+            catch {}
+            base.OnClosed(e);
+            // Ends the process outright, including any background threads left running.
+            Environment.Exit(0);
+        }
+
+        /// <summary>
+        /// Static frozen brushes are shared by every meter and can be used from any thread.
+        /// </summary>
+        private static readonly SolidColorBrush MeterClipOff = Frozen(Color.FromRgb(0x46, 0x23, 0x28));
+        private static readonly SolidColorBrush MeterClipOn = Frozen(Color.FromRgb(0xFF, 0x3C, 0x3C));
+        private sealed class ChannelMeter
+        {
+            public ChannelMeter(Border peak, Border rms, System.Windows.Shapes.Ellipse clip, double max)
+            {
+                Peak = peak; Rms = rms; Clip = clip; Max = max;
+            }
+            public Border Peak { get; }
+            public Border Rms { get; }
+            public System.Windows.Shapes.Ellipse Clip { get; }
+            public double Max { get; }
+            /// <summary>
+            /// ClipLit is mutable state holding whether the clip indicator is currently lit.
+            /// </summary>
+            public bool ClipLit;
+        }
+        /// <summary>
+        /// Matches by comparing the border's Tag text with the recording clip's Id.
+        /// </summary>
+        private bool IsRecordingClipBorder(Border b) => b.Tag?.ToString() == _recordingClip.Id;
+
+        private readonly record struct LaneSpan(float Min, float Max);
+        }
+    }
