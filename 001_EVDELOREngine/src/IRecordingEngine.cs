@@ -1,20 +1,5 @@
 namespace EVDELOR.Engine;
 
-public enum RecordRoute
-{
-    Audio,
-    Midi
-}
-
-/// <summary>One recorded MIDI note, positioned and sized in bars.</summary>
-public struct TakenNote
-{
-    public int Pitch;
-    public int Velocity;
-    public double StartBar;
-    public double LengthBars;
-}
-
 /// <summary>Synth settings used to voice a MIDI clip.</summary>
 public struct SynthProgram
 {

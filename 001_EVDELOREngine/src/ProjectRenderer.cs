@@ -92,7 +92,7 @@ public sealed class ProjectRenderer
         if (produced == 0) return 0;
         // Master with a 5 ms output ramp: no step.
         float target = snap.MasterVolume;
-        float m = Dsp.SmoothAlpha(snap.SampleRate);
+        float m = Dsp.SmoothAlpha(snap.SampleRate, 0.005f);
         // The first render ramps the master up from silence; SnapToTargets sets _master directly
         // and skips this.
         if (!_masterPrimed) { _master = 0f; _masterPrimed = true; }
@@ -178,7 +178,7 @@ public sealed class ProjectRenderer
             var sg = track.Gain;
             // An unprimed track gain starts at zero, so a newly added track fades in.
             if (!sg.Primed) { sg.CurL = 0f; sg.CurR = 0f; sg.Primed = true; }
-            float alpha = Dsp.SmoothAlpha(snap.SampleRate);
+            float alpha = Dsp.SmoothAlpha(snap.SampleRate, 0.005f);
             // Pan automation re-evaluates the equal-power law per frame while the
             // lane exists (control rate = sample rate, gain already smoothed). A
             // muted track (Audible=false) holds at zero, so skip the reads there.

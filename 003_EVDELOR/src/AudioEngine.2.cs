@@ -181,13 +181,13 @@ public sealed class AudioEngine : IDisposable
 
         RenderSnapshot built = _builder.Build(
             project,
-            only: null,
-            muteSolo: true,
+            onlyClips: null,
+            applyMuteSolo: true,
             metronome: UseMetronome,
             limiter: _limiter,
             offline: false,
             sampleRate: _sampleRate,
-            resolver: _host.Bind);
+            bind: _host.Bind);
 
         string[] trackIds = new string[built.Tracks.Length];
         for (int t = 0; t < trackIds.Length; t++)
@@ -684,7 +684,7 @@ public sealed class AudioEngine : IDisposable
         {
             RenderSnapshot exportSnapshot = _builder.Build(
                 project, only, muteSolo, metronome: false, limiter: _limiter, offline: true,
-                sampleRate: _sampleRate, resolver: _host.Bind);
+                sampleRate: _sampleRate, bind: _host.Bind);
 
             // A second renderer, so the live one keeps its continuity target.
             var exportRenderer = new ProjectRenderer();
@@ -694,7 +694,7 @@ public sealed class AudioEngine : IDisposable
             // Starts 1/8 s before zero and discards that audio, so plugins and effects settle
             // before the first written frame.
             int warmup = _sampleRate / 8;
-            transport.Seek(-warmup, looping: false);
+            transport.Seek(-warmup, clampZero: false);
             transport.Play();
 
             // Tails still sounding at the musical end ride past it rather than
@@ -710,9 +710,9 @@ public sealed class AudioEngine : IDisposable
                 exportRenderer.Render(exportSnapshot, transport, scratch.AsSpan(0, frames * 2), false, null);
                 remaining -= frames;
             }
-            // Seek(0, looping: true) enables looping from 0; looping is not used during the
-            // warmup.
-            transport.Seek(0, looping: true);
+            // Back to frame 0 after the warmup; the clamp keeps the written audio from starting
+            // before the song.
+            transport.Seek(0, clampZero: true);
 
             var outFormat = WaveFormat.CreateIeeeFloatWaveFormat(_sampleRate, 2);
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);

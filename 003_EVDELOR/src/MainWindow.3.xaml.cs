@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Microsoft.Win32;
 using NAudio.Wave;
 using NAudio.Midi;
-using OwnVST3Host.PluginHosting;
 
 using System.Windows;
 using System.Windows.Controls;
