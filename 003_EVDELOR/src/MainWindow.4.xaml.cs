@@ -322,6 +322,30 @@ namespace EVDELOR
             Focus();
         }
 
+        private void ExportWav_Click(object sender, RoutedEventArgs e)
+        {
+            // The dialog opens in the Rendered folder, which EnsureReady creates if it is missing.
+            AppPaths.EnsureReady();
+            var dlg = new SaveFileDialog
+            {
+                Title = "Export WAV",
+                Filter = "WAV Audio (*.wav)|*.wav",
+                DefaultExt = ".wav",
+                FileName = project.Name,
+                InitialDirectory = RenderedFolder
+            };
+            if (dlg.ShowDialog() != true) return;
+            try
+            {
+                audioEngine.ExportToWav(project, dlg.FileName);
+                ShowToast("Exported " + Path.GetFileName(dlg.FileName));
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Export error: " + ex.Message, "EVDELOR", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+        }
+
         // Undo snapshots leave out the global library and favorites; they
         // are put back after serializing.
         private string UndoSnapshot()
