@@ -650,7 +650,7 @@ public sealed class AudioEngine : IDisposable
         double lengthBars = 4.0;
         if (project.Clips.Count > 0)
         {
-            lengthBars = Math.Max(lengthBars, project.Clips.Max(c => c.StartBar + c.LengthBars));
+            lengthBars = Math.Max(lengthBars, project.Clips.Max(c => c.StartBar - 1 + c.LengthBars));
         }
         long totalFramesNeeded = (long)(lengthBars * secondsPerBar * _sampleRate);
 

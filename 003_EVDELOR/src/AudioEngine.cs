@@ -210,9 +210,9 @@ internal sealed class SnapshotBuilder
             {
                 Id = track.Id,
                 Volume = track.Volume, Pan = track.Pan, Audible = audible,
-                Automation = ToCurve(track.VolumeAutomation, spBarOut),
-                PanAutomation = ToCurve(track.PanAutomation, spBarOut),
-                Params = BuildParamLanes(track, bound, spBarOut, sampleRate),
+                Automation = ToCurve(track.VolumeAutomation, spBarOut, minBar),
+                PanAutomation = ToCurve(track.PanAutomation, spBarOut, minBar),
+                Params = BuildParamLanes(track, bound, spBarOut, sampleRate, minBar),
                 Processors = bound.Select(b => b.Proc).ToArray(),
                 Audio = audio.ToArray(),
                 Midi = midi.ToArray(),
@@ -401,7 +401,7 @@ internal sealed class SnapshotBuilder
     private static float Clamp01(float v) => v < 0 ? 0 : v > 1 ? 1 : v;
 
     private static ParamLane[] BuildParamLanes(PlaylistTrack track,
-        List<(PluginState State, IRealtimeProcessor Proc)> bound, double samplesPerBar, int sampleRate)
+        List<(PluginState State, IRealtimeProcessor Proc)> bound, double samplesPerBar, int sampleRate, double firstBar)
     {
         if (track.ParameterLanes == null || track.ParameterLanes.Count == 0 || bound.Count == 0)
             return Array.Empty<ParamLane>();
@@ -423,14 +423,14 @@ internal sealed class SnapshotBuilder
                     for (int i = 0; i < impl.Parameters.Count; i++)
                         if (impl.Parameters[i].Name == pl.ParameterName) { idx = i; break; }
             }
-            var curve = ToCurve(pl.Points, samplesPerBar);
+            var curve = ToCurve(pl.Points, samplesPerBar, firstBar);
             if (curve == null || idx < 0) continue;
             list.Add(new ParamLane { Processor = klon, Parameter = idx, Curve = curve });
         }
         return list.ToArray();
     }
 
-    private static AutomationCurve? ToCurve(List<AutomationPoint>? points, double samplesPerBar)
+    private static AutomationCurve? ToCurve(List<AutomationPoint>? points, double samplesPerBar, double firstBar)
     {
         if (points is not { Count: > 0 }) return null;
         var sorted = points.OrderBy(p => p.Bar).ToArray();
@@ -442,8 +442,9 @@ internal sealed class SnapshotBuilder
         };
         for (int i = 0; i < sorted.Length; i++)
         {
-            // Stored bars become 0-based to match frame positions that start at bar 1.
-            c.Bars[i] = sorted[i].Bar - 1;
+            // Stored bars become 0-based from the first rendered bar (bar 1, or the first selected
+            // clip's bar in a consolidate), matching the clip frames.
+            c.Bars[i] = sorted[i].Bar - firstBar;
             c.Values[i] = sorted[i].Value;
         }
         return c;
@@ -506,16 +507,20 @@ internal sealed class SnapshotBuilder
                 // Slivers shorter than a thousandth of a bar are dropped so float rounding at
                 // shared edges does not produce empty clips.
                 if (seg.End - seg.Start < 0.001) continue;
-                // barOffset is how far this piece starts into the original clip; source offset and
-                // note times shift by it, e.g. a piece starting 0.5 bar in at 120 BPM reads the
-                // source 1 s later.
+                // barOffset is how far this piece starts into the original clip; note times shift
+                // by it, and the source offset by the source time it covers at the clip's warp
+                // speed, e.g. a piece starting 0.5 bar in at 120 BPM unwarped reads the source 1 s
+                // later. A reversed clip plays its source span backwards, so a reversed piece's
+                // source starts as far into the span as the piece ends before the clip's end.
                 double barOffset = seg.Start - start;
+                double sourceBars = clip.IsReversed ? end - seg.End : barOffset;
+                double speed = WarpMath.PlaybackSpeed(clip.Warp, clip.OriginalBpm, tempoBpm);
                 var newClip = new PlaylistClip
                 {
                     Id = clip.Id, TrackId = clip.TrackId, Name = clip.Name,
                     StartBar = seg.Start, LengthBars = seg.End - seg.Start,
                     SourcePath = clip.SourcePath,
-                    SourceOffsetSeconds = clip.SourceOffsetSeconds + barOffset * samplesPerBar,
+                    SourceOffsetSeconds = clip.SourceOffsetSeconds + sourceBars * samplesPerBar * speed,
                     FadeInSeconds = Math.Abs(barOffset) < 0.001 ? clip.FadeInSeconds : 0,
                     FadeOutSeconds = Math.Abs(seg.End - end) < 0.001 ? clip.FadeOutSeconds : 0,
                     IsMidi = clip.IsMidi,

@@ -179,8 +179,8 @@ namespace EVDELOR
 
             public void SetPeaking(float sampleRate, float freq, float q, float gainDb)
             {
-                // Peaking uses 10^(dB/40), the square root of the linear gain; the shelves below
-                // use dB/20 on purpose for their formulas.
+                // Peaking uses 10^(dB/40), the square root of the linear gain; so do the shelves
+                // below, whose formulas take the same A.
                 float A = (float)Math.Pow(10, gainDb / 40.0);
                 float w0 = 2 * (float)Math.PI * freq / sampleRate;
                 float alpha = (float)Math.Sin(w0) / (2 * q);
@@ -198,7 +198,7 @@ namespace EVDELOR
 
             public void SetLowShelf(float sampleRate, float freq, float gainDb)
             {
-                float A = (float)Math.Pow(10, gainDb / 20.0);
+                float A = (float)Math.Pow(10, gainDb / 40.0);
                 float w0 = 2 * (float)Math.PI * freq / sampleRate;
                 // Shelf slope is fixed by the 0.707 constant; there is no Q parameter for the
                 // shelves.
@@ -218,7 +218,7 @@ namespace EVDELOR
 
             public void SetHighShelf(float sampleRate, float freq, float gainDb)
             {
-                float A = (float)Math.Pow(10, gainDb / 20.0);
+                float A = (float)Math.Pow(10, gainDb / 40.0);
                 float w0 = 2 * (float)Math.PI * freq / sampleRate;
                 float alpha = (float)Math.Sin(w0) / 2 * (float)Math.Sqrt((A + 1 / A) * (1 / 0.707f - 1) + 2);
                 float cos = (float)Math.Cos(w0);

@@ -218,7 +218,7 @@ public static class MidiImport
                 if (notes.Count == 0) continue;
                 parts.Add(new Part
                 {
-                    Name = active.Count > 1 ? $"{name} ch {channel + 1}" : name,
+                    Name = active.Count > 1 ? $"{name} ch {channel}" : name,
                     Channel = channel,
                     Tempo = tempo,
                     Notes = notes

@@ -475,6 +475,8 @@ namespace EVDELOR
                     RefreshLibraryUI();
                     RefreshVst3UI();
                     UpdateBottomPanel();
+                    // The saved MIDI input opens at start, not only after Preferences closes.
+                    _midiIn.Open(AudioSettingsStore.Load().MidiInput);
                 });
 
                 // After the window is fully ready, check for a crash recovery save

@@ -315,6 +315,8 @@ namespace EVDELOR
             // _vstWrappers while it is being enumerated.
             foreach (var ps in _vstWrappers.Keys.ToList()) DestroyVstInstance(ps);
             CreateDefaultProject();
+            // The default project has an empty library; the global one is loaded back, as Open does.
+            LoadGlobalLibrary();
             BpmTextBox.Text = project.TempoBpm.ToString("0.0");
             selectedTrackId = project.Tracks.FirstOrDefault()?.Id;
             _projectFilePath = null; _dirty = false;

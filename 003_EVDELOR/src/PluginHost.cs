@@ -75,9 +75,17 @@ namespace EVDELOR
         public int SampleRate
         {
         get => _sampleRate;
-        // This is not under _gate, so already-loaded instances keep their old rate until
-        // RetargetAsync runs.
-        set => _sampleRate = value; // read by binds/loads on the next audio request
+        // A new rate drops the cached built-in slots, so the next Bind rebuilds them at that rate;
+        // loaded VST3 instances keep their old rate until RetargetAsync runs.
+        set
+        {
+            lock (_gate)
+            {
+                if (value != _sampleRate)
+                    foreach (var s in _live.Keys.Where(s => !s.IsVst3).ToList()) _live.Remove(s);
+                _sampleRate = value; // read by binds/loads on the next audio request
+            }
+        }
         }
 
         /// <summary>
@@ -214,7 +222,7 @@ namespace EVDELOR
 
         private IRealtimeProcessor? GetOrCreate(PluginState state)
         {
-        // A cached slot is returned even if the sample rate has changed since it was created.
+        // A cached slot runs at the current rate: SampleRate drops the built-in slots when it changes.
         if (_live.TryGetValue(state, out var existing)) return existing;
 
         if (!state.IsVst3)

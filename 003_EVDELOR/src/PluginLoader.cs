@@ -155,6 +155,7 @@ namespace EVDELOR
                     if (state.ParameterValues.TryGetValue(p.Name, out float val))
                         p.Value = val;
                 }
+                if (inst is EvdelorEQ eq) eq.UpdateFilters();
                 // Record the rate this instance was set up at, so EnsureSampleRate can skip a
                 // later call at the same rate.
                 lock (_liveRate) _liveRate[state] = sampleRate;
