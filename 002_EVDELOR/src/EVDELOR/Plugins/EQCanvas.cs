@@ -204,7 +204,7 @@ namespace EVDELOR.Plugins
             DrawNode(dc, _eq.GetHi(), Color.FromRgb(0x10, 0xB9, 0x81), w, h, 3); // Emerald
             
             var cut = _eq.GetCut();
-            if (cut.en)
+            if (cut.on)
             {
                 var pos = GetNodePos(cut, w, h);
                 if (pos != null)
