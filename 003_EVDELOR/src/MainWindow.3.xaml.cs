@@ -101,7 +101,7 @@ namespace EVDELOR
             };
 
             // The built-in section is always shown, even when no external plugins were found.
-            var builtInPlugins = PluginLoader.DiscoveredPlugins.Where(p => p.AssemblyPath == "Built-in").ToList();
+            var builtInPlugins = PluginLoader.DiscoveredPlugins.ToList();
             foreach (var plugin in builtInPlugins)
             {
                 var pluginText = new TextBlock
@@ -251,17 +251,19 @@ namespace EVDELOR
 
                 var track = project.Tracks[trackIndex];
 
-                // Built-in entries are dragged with their TypeName packed into Vst3PluginInfo.Path
-                // (see RefreshVst3UI), so matching Path against a built-in TypeName is how a
-                // built-in effect is told apart from an external VST.
-                bool isBuiltIn = PluginLoader.DiscoveredPlugins.Any(p => p.AssemblyPath == "Built-in" && p.TypeName == plugin.Path);
+                // Evdelor entries (built-in or from Plugins/Evdelor) are dragged with their TypeName
+                // packed into Vst3PluginInfo.Path (see RefreshVst3UI), so matching Path against a
+                // PluginLoader TypeName is how an Evdelor effect is told apart from an external VST.
+                var evdelor = PluginLoader.DiscoveredPlugins.FirstOrDefault(p => p.TypeName == plugin.Path);
+                bool isBuiltIn = evdelor != null;
 
-                // A built-in effect stores its type name with the "Built-in" marker, while an
-                // external plugin stores its display name and file path and is flagged as VST3.
+                // An Evdelor effect stores its type name with its descriptor's AssemblyPath ("Built-in"
+                // or its DLL), while an external plugin stores its display name and file path and is
+                // flagged as VST3.
                 var pluginState = new PluginState
                 {
                     TypeName = isBuiltIn ? plugin.Path : plugin.Name,
-                    AssemblyPath = isBuiltIn ? "Built-in" : plugin.Path,
+                    AssemblyPath = isBuiltIn ? evdelor!.AssemblyPath : plugin.Path,
                     IsVst3 = !isBuiltIn
                 };
 
@@ -400,12 +402,13 @@ namespace EVDELOR
             if (e.Data.GetDataPresent("Vst3Plugin"))
             {
                 var plugin = (Vst3PluginInfo)e.Data.GetData("Vst3Plugin");
-                bool isBuiltIn = PluginLoader.DiscoveredPlugins.Any(p => p.AssemblyPath == "Built-in" && p.TypeName == plugin.Path);
+                var evdelor = PluginLoader.DiscoveredPlugins.FirstOrDefault(p => p.TypeName == plugin.Path);
+                bool isBuiltIn = evdelor != null;
 
                 var pluginState = new PluginState
                 {
                     TypeName = isBuiltIn ? plugin.Path : plugin.Name,
-                    AssemblyPath = isBuiltIn ? "Built-in" : plugin.Path,
+                    AssemblyPath = isBuiltIn ? evdelor!.AssemblyPath : plugin.Path,
                     IsVst3 = !isBuiltIn
                 };
 
