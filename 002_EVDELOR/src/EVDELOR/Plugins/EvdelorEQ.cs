@@ -94,11 +94,13 @@ public class EvdelorEQ : IEvdelorPluginWithUI
     }
 
     /// <summary>
-    /// Runs once per block. Coefficients are recomputed on every call so values set from the editor
-    /// take effect on the next block without a separate update step.
+    /// Runs once per block. The Parameters (saved values, automation, the editor) are read and
+    /// coefficients recomputed on every call, so a change takes effect on the next block without a
+    /// separate update step.
     /// </summary>
     public void Process(float[] buffer, int offset, int count)
     {
+        ReadParameters();
         // When bypassed, the buffer passes through untouched and the analyzer stops receiving
         // samples, so it keeps showing the last audio it was fed.
         if (_bypass) return;
@@ -176,6 +178,20 @@ public class EvdelorEQ : IEvdelorPluginWithUI
         _bypass  = Get("Bypass", 0f) > 0.5f;
     }
 
+    /// <summary>
+    /// Copies the Parameters, which PluginLoader, BuiltinSlot and automation write, into the live
+    /// fields.
+    /// </summary>
+    private void ReadParameters()
+    {
+        _lowFreq = _params[0].Value;  _lowGain = _params[1].Value;  _lowOn = _params[2].Value > 0.5f;
+        _p1Freq  = _params[3].Value;  _p1Gain  = _params[4].Value;  _p1On  = _params[5].Value > 0.5f;
+        _p2Freq  = _params[6].Value;  _p2Gain  = _params[7].Value;  _p2On  = _params[8].Value > 0.5f;
+        _hiFreq  = _params[9].Value;  _hiGain  = _params[10].Value; _hiOn  = _params[11].Value > 0.5f;
+        _cutFreq = _params[12].Value; _cutOn   = _params[13].Value > 0.5f;
+        _outGain = _params[14].Value; _bypass  = _params[15].Value > 0.5f;
+    }
+
     // ── UI accessors ───────────────────────────────────────────────────────
     internal void SetLow(float f, float g, bool on)  { _lowFreq = f; _lowGain = g; _lowOn = on; Persist("Low Shelf Freq", f); Persist("Low Shelf Gain", g); Persist("Low Shelf Enabled", on ? 1 : 0); }
     internal void SetP1(float f, float g, bool on)   { _p1Freq = f; _p1Gain = g; _p1On = on; Persist("Peak 1 Freq", f); Persist("Peak 1 Gain", g); Persist("Peak 1 Enabled", on ? 1 : 0); }
@@ -185,10 +201,10 @@ public class EvdelorEQ : IEvdelorPluginWithUI
     internal void SetOut(float g)                    { _outGain = g; Persist("Output Gain", g); }
     internal void SetBypass(bool b)                  { _bypass = b; Persist("Bypass", b ? 1 : 0); }
     /// <summary>
-    /// Changes are written to the project state only after CreateEditor has supplied it. Until
-    /// then, setters change only live values.
+    /// Changes are written to the Parameters, and to the project state only after CreateEditor has
+    /// supplied it.
     /// </summary>
-    private void Persist(string k, float v)          { if (_state != null) _state.ParameterValues[k] = v; }
+    private void Persist(string k, float v)          { _params.First(p => p.Name == k).Value = v; if (_state != null) _state.ParameterValues[k] = v; }
 
     internal (float f, float g, bool on) GetLow()  => (_lowFreq, _lowGain, _lowOn);
     internal (float f, float g, bool on) GetP1()   => (_p1Freq, _p1Gain, _p1On);
