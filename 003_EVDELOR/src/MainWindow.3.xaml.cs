@@ -701,5 +701,48 @@ namespace EVDELOR
                 e.Handled = true;
             }
         }
+
+        private void TrackHeader_MouseRightButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            if (sender is not Border header || header.Tag is not string trackId) return;
+            var track = project.Tracks.FirstOrDefault(t => t.Id == trackId);
+            if (track == null) return;
+
+            var menu = new ContextMenu();
+            var synthItem = new MenuItem { Header = "EVDELOR Synth..." };
+            synthItem.Click += (s, ev) =>
+            {
+                // The editor turns the track into a synth track, so the switch gets an undo
+                // entry of its own.
+                PushUndo();
+                OpenSynthEditor(track);
+                RebuildAudioGraph();
+            };
+            menu.Items.Add(synthItem);
+            menu.Items.Add(new Separator());
+
+            // The built-in lanes are picked by key, as LanePoints reads them: "volume" and "pan".
+            var volumeItem = new MenuItem { Header = "Automate Volume" };
+            volumeItem.Click += (s, ev) =>
+            {
+                track.AutomationLane = "volume";
+                track.ShowAutomation = true;
+                DrawTimeline();
+            };
+            menu.Items.Add(volumeItem);
+            var panItem = new MenuItem { Header = "Automate Pan" };
+            panItem.Click += (s, ev) =>
+            {
+                track.AutomationLane = "pan";
+                track.ShowAutomation = true;
+                DrawTimeline();
+            };
+            menu.Items.Add(panItem);
+            AddPluginAutomationItems(menu, track);
+
+            menu.PlacementTarget = header;
+            menu.IsOpen = true;
+            e.Handled = true;
+        }
     }
 }

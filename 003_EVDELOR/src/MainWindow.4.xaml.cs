@@ -58,6 +58,31 @@ namespace EVDELOR
             DrawTimeline(); DrawMixer(); UpdateBottomPanel(); Focus();
         }
 
+        private void DeleteTrack_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is not FrameworkElement { Tag: string trackId }) return;
+            var track = project.Tracks.FirstOrDefault(t => t.Id == trackId);
+            if (track == null) return;
+
+            PushUndo();
+            // The track's VST3 instances are retired with it.
+            foreach (var state in track.Plugins.Where(p => p.IsVst3).ToList()) DestroyVstInstance(state);
+            var clipIds = project.Clips.Where(c => c.TrackId == trackId).Select(c => c.Id).ToList();
+            project.Clips.RemoveAll(c => c.TrackId == trackId);
+            project.Tracks.Remove(track);
+
+            // Selection that pointed into the removed track is dropped with it.
+            selectedClipIds.RemoveWhere(clipIds.Contains);
+            if (activeClipId != null && clipIds.Contains(activeClipId)) activeClipId = null;
+            if (selectedMidiClipId != null && clipIds.Contains(selectedMidiClipId)) selectedMidiClipId = null;
+            if (_armedAudioTrackId == trackId) _armedAudioTrackId = null;
+            if (selectedTrackId == trackId) selectedTrackId = project.Tracks.FirstOrDefault()?.Id;
+
+            DrawTimeline(); DrawMixer(); UpdateBottomPanel();
+            if (audioEngine.IsPlaying) RebuildAudioGraph();
+            e.Handled = true;
+        }
+
         private void CreateMidiClipAtPlayhead()
         {
             var selectedTrack = project.Tracks.FirstOrDefault(t => t.Id == selectedTrackId && t.IsMidi);
@@ -300,6 +325,27 @@ namespace EVDELOR
                 MessageBox.Show("Save error: " + ex.Message, "EVDELOR", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return false;
             }
+        }
+
+        private void CaptureVstStates()
+        {
+            // Each loaded VST3 hands over its current state, which PluginHost.LoadAsync gives back
+            // when the project is opened again. A plug-in that is not loaded keeps the state it has.
+            foreach (var state in project.Tracks.SelectMany(t => t.Plugins).Concat(project.MasterPlugins))
+            {
+                if (!state.IsVst3 || !audioEngine.TryGetVstPlugin(state, out var wrapper) || wrapper == null) continue;
+                var data = AudioEngine.TryGetState(wrapper);
+                if (data != null) state.StateData = data;
+            }
+        }
+
+        private void DestroyVstInstance(PluginState state)
+        {
+            if (_openVstEditors.Remove(state, out var editor)) editor.Dispose();
+            _vstWrappers.Remove(state);
+            // Unpinned first, so the host lets the instance go; retiring disposes it a little later.
+            audioEngine.UnpinVst(state);
+            audioEngine.RetireVst(state);
         }
 
         private void NewProject_Click(object sender, RoutedEventArgs e)
