@@ -383,6 +383,21 @@ namespace EVDELOR
             }
         }
 
+        private void ClosePluginEditor_Click(object sender, RoutedEventArgs e)
+        {
+            // Closing the master chain gives the selected track its header highlight back.
+            _showPluginEditor = false;
+            _isMasterPluginEditor = false;
+            UpdateTrackHeaderSelection();
+            UpdateBottomPanel();
+        }
+
+        private void ClosePianoRoll_Click(object? sender, EventArgs e)
+        {
+            selectedMidiClipId = null;
+            UpdateBottomPanel();
+        }
+
         private void Window_PreviewKeyUp(object sender, KeyEventArgs e)
         {
             // Key-up is mirrored from the pressed-key set and the typing keyboard so notes don't
@@ -412,6 +427,301 @@ namespace EVDELOR
             base.OnClosed(e);
             // Ends the process outright, including any background threads left running.
             Environment.Exit(0);
+        }
+
+        /// <summary>
+        /// Shows one bottom view: the plug-in chain of the selected track or of the master, else
+        /// the piano roll of the open MIDI clip, else the mixer. The chain lies over the roll: FX
+        /// buttons and plug-in drops open it whatever clip is open, and a double-click on a MIDI
+        /// clip closes it to show the roll.
+        /// </summary>
+        private void UpdateBottomPanel()
+        {
+            var track = project.Tracks.FirstOrDefault(t => t.Id == selectedTrackId);
+            var midiClip = project.Clips.FirstOrDefault(c => c.Id == selectedMidiClipId && c.IsMidi);
+            var midiTrack = midiClip == null ? null : project.Tracks.FirstOrDefault(t => t.Id == midiClip.TrackId);
+            bool showChain = _showPluginEditor && (_isMasterPluginEditor || track != null);
+            bool showRoll = !showChain && midiTrack != null;
+
+            PluginEditorView.Visibility = showChain ? Visibility.Visible : Visibility.Collapsed;
+            PianoRollView.Visibility = showRoll ? Visibility.Visible : Visibility.Collapsed;
+            MixerView.Visibility = showChain || showRoll ? Visibility.Collapsed : Visibility.Visible;
+
+            if (showRoll)
+            {
+                // The roll is loaded only for another clip object (a new clip, or one replaced by
+                // undo); the clip it already holds is redrawn, keeping its selection and scroll.
+                if (ReferenceEquals(PianoRollPanel.CurrentClip, midiClip))
+                {
+                    PianoRollPanel.RefreshFromModel();
+                }
+                else
+                {
+                    PianoRollPanel.Initialize(midiClip!, project, midiTrack!,
+                        pitch => PreviewTrackNote(midiTrack!, pitch),
+                        () =>
+                        {
+                            DrawTimeline();
+                            if (audioEngine.IsPlaying) RebuildAudioGraph();
+                        },
+                        PushUndo,
+                        SeekTo);
+                }
+                return;
+            }
+            if (!showChain)
+            {
+                DrawMixer();
+                return;
+            }
+
+            var chain = _isMasterPluginEditor ? project.MasterPlugins : track!.Plugins;
+            PluginEditorTitle.Text = _isMasterPluginEditor ? "Master FX" : track!.Name + " FX";
+            PluginChainPanel.Children.Clear();
+            foreach (var state in chain)
+            {
+                var body = new StackPanel();
+                var head = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
+                var enabled = new CheckBox
+                {
+                    Content = "On",
+                    IsChecked = state.IsEnabled,
+                    Foreground = (Brush)Application.Current.Resources["TextPrimary"],
+                    VerticalAlignment = VerticalAlignment.Center,
+                    Focusable = false
+                };
+                // The slots crossfade in and out of bypass on their own, so nothing is rebuilt.
+                enabled.Click += (s, ev) =>
+                {
+                    PushUndo();
+                    state.IsEnabled = enabled.IsChecked == true;
+                };
+                DockPanel.SetDock(enabled, Dock.Right);
+                head.Children.Add(enabled);
+                var name = new TextBlock
+                {
+                    Foreground = (Brush)Application.Current.Resources["TextPrimary"],
+                    FontWeight = FontWeights.Bold,
+                    FontSize = 11,
+                    VerticalAlignment = VerticalAlignment.Center,
+                    TextTrimming = TextTrimming.CharacterEllipsis,
+                    Margin = new Thickness(0, 0, 8, 0)
+                };
+                head.Children.Add(name);
+                body.Children.Add(head);
+
+                if (state.IsVst3)
+                {
+                    name.Text = state.TypeName;
+                    var editorBtn = new Button
+                    {
+                        Content = "Editor",
+                        Padding = new Thickness(10, 4, 10, 4),
+                        Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#7B48FF")),
+                        Foreground = Brushes.White,
+                        BorderThickness = new Thickness(0),
+                        Cursor = Cursors.Hand,
+                        Focusable = false
+                    };
+                    editorBtn.Click += async (s, ev) =>
+                    {
+                        try
+                        {
+                            var wrapper = await audioEngine.GetOrLoadVstAsync(state);
+                            if (wrapper == null)
+                            {
+                                ShowToast("Couldn't load " + state.TypeName);
+                                return;
+                            }
+                            // Pinned while the window holds it, so a rebuild never retires the
+                            // instance under its open editor.
+                            audioEngine.PinVst(state);
+                            _vstWrappers[state] = wrapper;
+                            if (!_openVstEditors.TryGetValue(state, out var editor))
+                            {
+                                editor = new OwnVST3Host.NativeWindow.VstEditorController(wrapper);
+                                _openVstEditors[state] = editor;
+                            }
+                            editor.Show();
+                        }
+                        catch (Exception ex)
+                        {
+                            MessageBox.Show(ex.Message, "Plugin", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        }
+                    };
+                    body.Children.Add(editorBtn);
+                }
+                else
+                {
+                    // The live instance is the one the engine plays, so edits are heard at once.
+                    var instance = PluginLoader.GetOrCreate(state, audioEngine.SampleRate, 2);
+                    name.Text = instance?.Name ?? state.TypeName;
+                    if (instance is IEvdelorPluginWithUI withUi)
+                    {
+                        body.Children.Add(withUi.CreateEditor(state));
+                    }
+                    else if (instance != null)
+                    {
+                        foreach (var parameter in instance.Parameters)
+                        {
+                            body.Children.Add(new TextBlock
+                            {
+                                Text = parameter.Name,
+                                Foreground = (Brush)Application.Current.Resources["TextSecondary"],
+                                FontSize = 10
+                            });
+                            var slider = SliderOf(parameter.Min, parameter.Max, parameter.Value);
+                            slider.Width = 160;
+                            // One undo entry per drag, taken when the slider is pressed.
+                            slider.PreviewMouseLeftButtonDown += (s, ev) => PushUndo();
+                            slider.ValueChanged += (s, ev) =>
+                            {
+                                parameter.Value = (float)slider.Value;
+                                state.ParameterValues[parameter.Name] = parameter.Value;
+                            };
+                            body.Children.Add(slider);
+                        }
+                    }
+                }
+
+                PluginChainPanel.Children.Add(new Border
+                {
+                    Background = (Brush)Application.Current.Resources["ControlBackground"],
+                    BorderBrush = (Brush)Application.Current.Resources["BorderColor"],
+                    BorderThickness = new Thickness(1),
+                    CornerRadius = new CornerRadius(6),
+                    Padding = new Thickness(10),
+                    Margin = new Thickness(0, 0, 8, 0),
+                    VerticalAlignment = VerticalAlignment.Top,
+                    Child = body
+                });
+            }
+
+            var addBtn = new Button
+            {
+                Content = "+ Add",
+                Padding = new Thickness(10, 4, 10, 4),
+                Background = (Brush)Application.Current.Resources["ControlBackground"],
+                Foreground = (Brush)Application.Current.Resources["TextPrimary"],
+                BorderThickness = new Thickness(0),
+                Cursor = Cursors.Hand,
+                Focusable = false,
+                VerticalAlignment = VerticalAlignment.Top
+            };
+            addBtn.Click += (s, ev) =>
+            {
+                var browser = new PluginBrowserWindow { Owner = this };
+                if (browser.ShowDialog() != true || browser.SelectedPlugin == null) return;
+                // The browser lists VST plug-ins, so the choice goes on the chain as a dropped
+                // VST3 does.
+                PushUndo();
+                chain.Add(new PluginState
+                {
+                    TypeName = browser.SelectedPlugin.Name,
+                    AssemblyPath = browser.SelectedPlugin.Path,
+                    IsVst3 = true
+                });
+                UpdateBottomPanel();
+                if (audioEngine.IsPlaying) RebuildAudioGraph();
+            };
+            PluginChainPanel.Children.Add(addBtn);
+        }
+
+        private void DrawMixer()
+        {
+            MixerPanel.Children.Clear();
+            // Meters are registered again with their strips, so no meter of a removed track stays.
+            _channelMeters.Clear();
+
+            foreach (var track in project.Tracks)
+            {
+                var pan = new Slider { Minimum = -1, Maximum = 1, Value = track.Pan, ToolTip = "Pan", Margin = new Thickness(0, 8, 0, 0) };
+                pan.PreviewMouseLeftButtonDown += (s, ev) => PushUndo();
+                pan.ValueChanged += (s, ev) =>
+                {
+                    track.Pan = (float)pan.Value;
+                    RebuildAudioGraph();
+                };
+                // Track volume has no live setter in the engine, so the graph is rebuilt.
+                MixerPanel.Children.Add(MixerStrip(track.Id, track.Name, ThemeManager.GetTrackColor(track.Color), track.Volume, v =>
+                {
+                    track.Volume = v;
+                    RebuildAudioGraph();
+                }, pan));
+            }
+
+            // The master has no pan. Its volume goes straight into the live snapshot, and its strip
+            // takes the plug-ins dropped on it; its FX button opens the master chain.
+            var fx = CreateTrackToggleButton("FX", false, Color.FromRgb(123, 72, 255), (s, ev) =>
+            {
+                _showPluginEditor = true;
+                _isMasterPluginEditor = true;
+                UpdateTrackHeaderSelection();
+                UpdateBottomPanel();
+                ev.Handled = true;
+            });
+            fx.Margin = new Thickness(0, 8, 0, 0);
+            var master = MixerStrip("master", "Master", Color.FromRgb(168, 85, 247), project.MasterVolume, v =>
+            {
+                project.MasterVolume = v;
+                audioEngine.SetVolume(v);
+            }, fx);
+            master.AllowDrop = true;
+            master.DragOver += Master_DragOver;
+            master.Drop += Master_Drop;
+            MixerPanel.Children.Add(master);
+
+            // A strip: name, volume fader (0 to 1.5, as the volume lane), meter, and the control
+            // given below them.
+            Border MixerStrip(string meterId, string title, Color color, float volume, Action<float> setVolume, FrameworkElement below)
+            {
+                const double meterHeight = 120;
+                var body = new StackPanel();
+                body.Children.Add(new Border { Height = 3, CornerRadius = new CornerRadius(2), Background = new SolidColorBrush(color), Margin = new Thickness(0, 0, 0, 6) });
+                body.Children.Add(new TextBlock
+                {
+                    Text = title,
+                    Foreground = (Brush)Application.Current.Resources["TextPrimary"],
+                    FontWeight = FontWeights.Bold,
+                    FontSize = 11,
+                    TextTrimming = TextTrimming.CharacterEllipsis,
+                    HorizontalAlignment = HorizontalAlignment.Center
+                });
+
+                var fader = new Slider { Orientation = Orientation.Vertical, Minimum = 0, Maximum = 1.5, Value = volume, Height = meterHeight, ToolTip = "Volume" };
+                // One undo entry per drag, taken when the fader is pressed.
+                fader.PreviewMouseLeftButtonDown += (s, ev) => PushUndo();
+                fader.ValueChanged += (s, ev) => setVolume((float)fader.Value);
+
+                var peak = new Border { Width = 5, Height = 1, VerticalAlignment = VerticalAlignment.Bottom, Background = new SolidColorBrush(color) };
+                var rms = new Border { Width = 5, Height = 1, VerticalAlignment = VerticalAlignment.Bottom, Background = new SolidColorBrush(Color.FromArgb(140, color.R, color.G, color.B)), Margin = new Thickness(2, 0, 0, 0) };
+                var clip = new System.Windows.Shapes.Ellipse { Width = 8, Height = 8, Fill = MeterClipOff, Margin = new Thickness(0, 0, 0, 3) };
+                var bars = new StackPanel { Orientation = Orientation.Horizontal, Height = meterHeight };
+                bars.Children.Add(peak);
+                bars.Children.Add(rms);
+                var meter = new StackPanel { Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Bottom };
+                meter.Children.Add(clip);
+                meter.Children.Add(new Border { Background = (Brush)Application.Current.Resources["WindowBackground"], Padding = new Thickness(2, 0, 2, 0), Child = bars });
+                _channelMeters[meterId] = new ChannelMeter(peak, rms, clip, meterHeight);
+
+                var faderAndMeter = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 8, 0, 0) };
+                faderAndMeter.Children.Add(fader);
+                faderAndMeter.Children.Add(meter);
+                body.Children.Add(faderAndMeter);
+                body.Children.Add(below);
+
+                return new Border
+                {
+                    Width = 90,
+                    Background = (Brush)Application.Current.Resources["ControlBackground"],
+                    BorderBrush = (Brush)Application.Current.Resources["BorderColor"],
+                    BorderThickness = new Thickness(1),
+                    CornerRadius = new CornerRadius(6),
+                    Padding = new Thickness(8),
+                    Margin = new Thickness(0, 0, 6, 0),
+                    Child = body
+                };
+            }
         }
 
         /// <summary>

@@ -8,6 +8,11 @@ public sealed class VstEditorController : IDisposable
     {
     }
 
+    public void Show()
+    {
+        // There is no native editor to show.
+    }
+
     public void Dispose()
     {
     }
