@@ -726,6 +726,14 @@ namespace EVDELOR
             e.Handled = true;
         }
 
+        private double CalculateSecondsFromX(double x)
+        {
+            // x = HeaderWidth is bar 1, the start of the song, and a point over the header counts
+            // as bar 1 too. A bar is 240 / BPM seconds: at 120 BPM, bar 3.5 is 5 s.
+            double bar = Math.Max(1.0, (x - HeaderWidth) / BarWidth + 1.0);
+            return (bar - 1.0) * (240.0 / Math.Max(1, project.TempoBpm));
+        }
+
         private void TracksCanvas_MouseLeftButtonDown_Automation(MouseButtonEventArgs e, PlaylistTrack track, Point clickPoint)
         {
             double bar = Math.Max(1, Math.Round(((clickPoint.X - HeaderWidth) / BarWidth + 1) / SnapStep) * SnapStep);

@@ -226,6 +226,17 @@ namespace EVDELOR
             }
         }
 
+        private void PushLoopToEngine()
+        {
+            // Bars are 1-based and a bar lasts 240 / BPM seconds, so at 120 BPM bars 3 to 5 loop 4 s
+            // to 8 s. A start of 0 means no loop, and the engine takes an empty range as none.
+            double secondsPerBar = 240.0 / Math.Max(1, project.TempoBpm);
+            if (_loopEndBar > _loopStartBar && _loopStartBar > 0)
+                audioEngine.SetLoop((_loopStartBar - 1.0) * secondsPerBar, (_loopEndBar - 1.0) * secondsPerBar);
+            else
+                audioEngine.SetLoop(0, 0);
+        }
+
         private void DrawGrid()
         {
             double totalWidth = TimelineGrid.Width;

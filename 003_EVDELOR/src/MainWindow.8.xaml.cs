@@ -267,6 +267,35 @@ private void Window_Minimize(object sender, RoutedEventArgs e)
             catch (Exception) { }
         }
 
+        // The timeline playhead, a thin line across all tracks. DrawTimeline clears TracksCanvas,
+        // so UpdatePlayheadPosition adds it back whenever it finds it gone.
+        private Rectangle? _playhead;
+
+        private void UpdatePlayheadPosition(double seconds)
+        {
+            if (_playhead == null)
+            {
+                _playhead = new Rectangle { Width = 2, IsHitTestVisible = false };
+                // The colour follows the theme's accent.
+                _playhead.SetResourceReference(Shape.FillProperty, "AccentColor");
+                // Drawn above the clips, including a clip lifted while it is dragged.
+                Panel.SetZIndex(_playhead, 2);
+            }
+            if (_playhead.Parent == null) TracksCanvas.Children.Add(_playhead);
+            _playhead.Height = TracksCanvas.Height;
+
+            // The playhead is not moved while the user is dragging it.
+            if (isDraggingPlayhead) return;
+
+            // Bars are 1-based and last 240 / BPM seconds, so 0 s sits at HeaderWidth; at 120 BPM, 5
+            // s is bar 3.5. The 2 px line is centred on that point.
+            double bar = seconds / (240.0 / Math.Max(1, project.TempoBpm)) + 1.0;
+            Canvas.SetLeft(_playhead, HeaderWidth + (bar - 1.0) * BarWidth - 1);
+
+            if (PianoRollView.Visibility == Visibility.Visible)
+                PianoRollPanel.UpdatePlayhead(seconds);
+        }
+
         private void FadeIn_MouseDown(object sender, MouseButtonEventArgs e)
         {
             if ((sender is Border border) && border.Tag is string clipId)

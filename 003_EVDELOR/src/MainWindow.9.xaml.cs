@@ -406,6 +406,72 @@ namespace EVDELOR
             ReleaseTypingKey(e.Key);
         }
 
+        /// <summary>
+        /// Hands the edited project to the engine, which builds a fresh snapshot and swaps it in.
+        /// </summary>
+        private void RebuildAudioGraph()
+        {
+            audioEngine.UpdateProject(project);
+        }
+
+        /// <summary>
+        /// Plays the project from the playhead. The loop range is handed over first, so a loop
+        /// cleared by a new or opened project does not keep playing from the engine.
+        /// </summary>
+        private void StartPlayback()
+        {
+            PushLoopToEngine();
+            audioEngine.Play(project, audioEngine.PositionSeconds);
+        }
+
+        private void SeekTo(double seconds)
+        {
+            audioEngine.Seek(seconds);
+            UpdatePlayheadPosition(seconds);
+        }
+
+        /// <summary>
+        /// Runs once per rendered frame: the playhead follows playback, the meters are read, MIDI
+        /// from a hardware keyboard is taken in, and the clip being recorded grows with its take.
+        /// </summary>
+        private void OnCompositionRendering(object? sender, EventArgs e)
+        {
+            if (audioEngine.IsPlaying) UpdatePlayheadPosition(audioEngine.PositionSeconds);
+            UpdateChannelMeters();
+            DrainMidiInput();
+
+            // The recording clip is resized and its peaks redrawn at most every 50 ms, not on every
+            // frame.
+            if (_recordingClip == null || !audioEngine.IsRecording) return;
+            if ((DateTime.UtcNow - _lastRecordUiUpdate).TotalMilliseconds < 50) return;
+            _lastRecordUiUpdate = DateTime.UtcNow;
+
+            // The clip spans what has been recorded so far, never less than its 0.05-bar start.
+            double secondsPerBar = 240.0 / Math.Max(1, project.TempoBpm);
+            _recordingClip.LengthBars = Math.Max(0.05, audioEngine.RecordedSeconds / secondsPerBar);
+            var border = TracksCanvas.Children.OfType<Border>().FirstOrDefault(IsRecordingClipBorder);
+            if (border == null) return;
+            border.Width = _recordingClip.LengthBars * BarWidth;
+
+            // DrawClips gives the recording clip an empty polyline on a canvas below its label.
+            var liveFill = (border.Child as Grid)?.Children.OfType<Canvas>().FirstOrDefault()?
+                .Children.OfType<System.Windows.Shapes.Polyline>().FirstOrDefault();
+            if (liveFill == null) return;
+            int n = audioEngine.CopyPeaks(_recordPeaks);
+            // Each peak is a vertical stroke about the middle of the 25 px-shorter lane below the
+            // label, and the peaks are spread evenly over the clip's width.
+            double mid = (border.Height - 25) / 2;
+            var points = new PointCollection(n * 2);
+            for (int i = 0; i < n; i++)
+            {
+                double x = i * border.Width / n;
+                double a = Math.Min(1f, _recordPeaks[i]) * mid;
+                points.Add(new Point(x, mid - a));
+                points.Add(new Point(x, mid + a));
+            }
+            liveFill.Points = points;
+        }
+
         protected override void OnClosed(EventArgs e)
         {
             try
