@@ -465,7 +465,7 @@ internal sealed class SnapshotBuilder
         return h;
     }
 
-    private static List<PlaylistClip> GetRenderedClips(List<PlaylistClip> allClips, double tempoBpm)
+    internal static List<PlaylistClip> GetRenderedClips(List<PlaylistClip> allClips, double tempoBpm)
     {
         var result = new List<PlaylistClip>();
         var occluded = new List<(double Start, double End)>();

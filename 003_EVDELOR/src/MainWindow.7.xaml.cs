@@ -547,5 +547,129 @@ namespace EVDELOR
                 }
             }
         }
+
+        /// <summary>
+        /// What of each clip shows on the timeline: on each track, a later clip covers an earlier
+        /// one wherever they overlap, cut by the same SnapshotBuilder.GetRenderedClips that decides
+        /// what is heard. A clip left whole comes back as the same object, so reference checks
+        /// such as the one against the recording clip still hold; a cut clip comes back as its
+        /// visible pieces, each with the clip's id, and a covered clip not at all.
+        /// </summary>
+        private List<PlaylistClip> GetVisualClips(List<PlaylistClip> clips)
+        {
+            var pieces = clips.GroupBy(c => c.TrackId)
+                .SelectMany(g => SnapshotBuilder.GetRenderedClips(g.ToList(), Math.Max(1, project.TempoBpm)))
+                .ToLookup(p => p.Id);
+
+            // The list order is kept, so later clips are still drawn last.
+            var visual = new List<PlaylistClip>();
+            foreach (var clip in clips)
+            {
+                var parts = pieces[clip.Id].OrderBy(p => p.StartBar).ToList();
+                bool whole = parts.Count == 1
+                    && Math.Abs(parts[0].StartBar - clip.StartBar) < 0.001
+                    && Math.Abs(parts[0].LengthBars - clip.LengthBars) < 0.001;
+                if (whole) visual.Add(clip);
+                else visual.AddRange(parts);
+            }
+            return visual;
+        }
+
+        // Peaks kept per second of source audio in waveformCache. Each point's X is its time in
+        // seconds and Y the loudest sample of that slice, 0 to 1.
+        private const int WaveformPeaksPerSecond = 200;
+
+        private FrameworkElement? CreateWaveform(string path, double width, double height, double offsetSeconds, double windowSeconds)
+        {
+            if (width <= 0 || height <= 0 || windowSeconds <= 0) return null;
+
+            // A file is decoded once; later draws at any zoom or offset take their window from the
+            // cached peaks.
+            if (!waveformCache.TryGetValue(path, out var peaks))
+            {
+                peaks = ReadWaveformPeaks(path);
+                if (peaks == null) return null;
+                waveformCache[path] = peaks;
+            }
+
+            int first = Math.Max(0, (int)Math.Floor(offsetSeconds * WaveformPeaksPerSecond));
+            int last = Math.Min(peaks.Count - 1, (int)Math.Ceiling((offsetSeconds + windowSeconds) * WaveformPeaksPerSecond));
+            double mid = height / 2;
+
+            // The upper edge runs left to right. Peaks that fall on the same pixel column are
+            // folded into the loudest of them.
+            var upper = new List<Point>();
+            for (int i = first; i <= last; i++)
+            {
+                double x = (peaks[i].X - offsetSeconds) / windowSeconds * width;
+                double y = mid - peaks[i].Y * mid;
+                if (upper.Count > 0 && (int)upper[^1].X == (int)x)
+                {
+                    if (y < upper[^1].Y) upper[^1] = new Point(upper[^1].X, y);
+                    continue;
+                }
+                upper.Add(new Point(x, y));
+            }
+            if (upper.Count == 0) return null;
+
+            // The lower edge mirrors the upper one about the middle and runs back, closing the
+            // shape.
+            var outline = new PointCollection(upper.Count * 2);
+            foreach (var p in upper) outline.Add(p);
+            for (int i = upper.Count - 1; i >= 0; i--) outline.Add(new Point(upper[i].X, height - upper[i].Y));
+
+            return new Polygon
+            {
+                Points = outline,
+                Fill = new SolidColorBrush(Color.FromArgb(140, 255, 255, 255)),
+                Width = width,
+                Height = height,
+                HorizontalAlignment = HorizontalAlignment.Left,
+                VerticalAlignment = VerticalAlignment.Top
+            };
+        }
+
+        /// <summary>
+        /// Decodes a file into WaveformPeaksPerSecond peaks per second, taken over all channels.
+        /// Returns null when the file can't be read or holds no audio.
+        /// </summary>
+        private static PointCollection? ReadWaveformPeaks(string path)
+        {
+            try
+            {
+                using var reader = new NAudio.Wave.AudioFileReader(path);
+                int channels = Math.Max(1, reader.WaveFormat.Channels);
+                double framesPerPeak = reader.WaveFormat.SampleRate / (double)WaveformPeaksPerSecond;
+                var points = new PointCollection();
+                var buffer = new float[4096 * channels];
+                long frame = 0;
+                int channel = 0;
+                float peak = 0;
+                int n;
+                while ((n = reader.Read(buffer)) > 0)
+                {
+                    for (int i = 0; i < n; i++)
+                    {
+                        float a = Math.Abs(buffer[i]);
+                        if (a > peak) peak = a;
+                        if (++channel < channels) continue;
+                        channel = 0;
+                        frame++;
+                        // Peak k covers the frames from k to k + 1 times framesPerPeak, so point k
+                        // sits at k / WaveformPeaksPerSecond seconds whatever the sample rate.
+                        if (frame >= (points.Count + 1) * framesPerPeak)
+                        {
+                            points.Add(new Point(points.Count / (double)WaveformPeaksPerSecond, Math.Min(1f, peak)));
+                            peak = 0;
+                        }
+                    }
+                }
+                // The last, partial slice still gets its point.
+                if (frame > points.Count * framesPerPeak)
+                    points.Add(new Point(points.Count / (double)WaveformPeaksPerSecond, Math.Min(1f, peak)));
+                return points.Count > 0 ? points : null;
+            }
+            catch { return null; }
+        }
     }
 }
