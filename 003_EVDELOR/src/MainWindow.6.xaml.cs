@@ -189,6 +189,68 @@ public partial class MainWindow : Window
         e.Handled = true;
     }
 
+    private void ResizeHandle_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        if (sender is not Border handle || handle.Tag is not string clipId)
+            return;
+
+        var clip = project.Clips.FirstOrDefault(c => c.Id == clipId);
+        // The handle sits in the grid of the clip's own border, and that border is what gets
+        // resized.
+        if (clip == null || handle.Parent is not Grid grid || grid.Parent is not Border border)
+            return;
+
+        // Undo is pushed before the resize starts, so one undo restores the length from before it.
+        PushUndo();
+        activeClipBorder = border;
+        activeClipId = clipId;
+
+        dragStartPoint = e.GetPosition(TracksCanvas);
+        initialClipStartBar = clip.StartBar;
+        initialClipLength = clip.LengthBars;
+        initialTrackIndex = project.Tracks.FindIndex((PlaylistTrack t) => t.Id == clip.TrackId);
+
+        isResizingClip = true;
+        isDraggingClip = false;
+
+        // The clip's border takes the capture, so its move and release handlers see the whole
+        // drag, and Clip_MouseLeftButtonUp releases it.
+        border.CaptureMouse();
+        e.Handled = true;
+    }
+
+    private void Clip_MouseMove(object sender, MouseEventArgs e)
+    {
+        if ((!isDraggingClip && !isResizingClip) || activeClipBorder == null)
+            return;
+
+        if (e.LeftButton != MouseButtonState.Pressed)
+            return;
+
+        Point pos = e.GetPosition(TracksCanvas);
+        double deltaBars = (pos.X - dragStartPoint.X) / BarWidth;
+
+        if (isResizingClip)
+        {
+            // Only the width changes, snapped to the grid with the same quarter-bar floor that
+            // Clip_MouseLeftButtonUp applies when it reads the width back as the length.
+            double lengthBars = Math.Max(0.25, Math.Round((initialClipLength + deltaBars) / SnapStep) * SnapStep);
+            activeClipBorder.Width = lengthBars * BarWidth;
+            return;
+        }
+
+        // The clip follows the pointer from where it was grabbed: its start is snapped to the grid
+        // and never goes before bar 1, and it changes row in whole TrackHeight steps within the
+        // track list. Clip_MouseLeftButtonUp turns this left and top back into bar and track.
+        double startBar = Math.Max(1.0, Math.Round((initialClipStartBar + deltaBars) / SnapStep) * SnapStep);
+        int trackIndex = Math.Clamp(initialTrackIndex + (int)Math.Round((pos.Y - dragStartPoint.Y) / TrackHeight), 0, project.Tracks.Count - 1);
+
+        Canvas.SetLeft(activeClipBorder, HeaderWidth + (startBar - 1.0) * BarWidth);
+        Canvas.SetTop(activeClipBorder, trackIndex * TrackHeight + 10);
+        // The dragged clip is lifted above the others it passes over.
+        Panel.SetZIndex(activeClipBorder, 1);
+    }
+
     private void Clip_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
         if (activeClipBorder == null || activeClipId == null)
@@ -763,6 +825,23 @@ public partial class MainWindow : Window
                 b.BorderThickness = isSelectedTrack 
                     ? new Thickness(0, 0, 2, 0) 
                     : new Thickness(0, 0, 1, 0);
+            }
+        }
+    }
+
+    private void HighlightClip(string? clipId)
+    {
+        var clipIds = project.Clips.Select(c => c.Id).ToHashSet();
+        foreach (UIElement child in TracksCanvas.Children)
+        {
+            // Clip borders are the canvas borders whose Tag is a clip id. The styling must stay in
+            // step with the clip borders built in DrawClips: selected clips and the given clip get
+            // the white 2 px border.
+            if (child is Border b && b.Tag is string id && clipIds.Contains(id))
+            {
+                bool isHighlighted = selectedClipIds.Contains(id) || id == clipId;
+                b.BorderBrush = isHighlighted ? Brushes.White : new SolidColorBrush(Color.FromArgb(80, 0, 0, 0));
+                b.BorderThickness = new Thickness(isHighlighted ? 2 : 1);
             }
         }
     }
