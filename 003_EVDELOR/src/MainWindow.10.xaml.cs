@@ -229,6 +229,36 @@ public static class MidiImport
     }
 }
 
+/// <summary>
+/// The tempo a file states itself, or 0 when it states none: a MIDI file's tempo, or for audio a
+/// tempo written in the file name, such as "Loop_128bpm.wav" or "Pad 90 BPM.mp3".
+/// </summary>
+public static class FileTempo
+{
+    public static double Read(string path)
+    {
+        if (path.EndsWith(".mid", StringComparison.OrdinalIgnoreCase))
+        {
+            // The first part's tempo, as LoadMidiNotesFromFile takes it; a file that can't be read
+            // or holds no notes states none.
+            try
+            {
+                var parts = MidiImport.Read(path);
+                return parts.Count > 0 ? parts[0].Tempo : 0;
+            }
+            catch { return 0; }
+        }
+        // Two or three digits, optionally with decimals, then "bpm" in any case, with an optional
+        // space, underscore or hyphen between; digits just before the number make it no match.
+        var match = System.Text.RegularExpressions.Regex.Match(
+            Path.GetFileNameWithoutExtension(path), @"(?<![\d.])(\d{2,3}(?:\.\d+)?)[\s_-]*bpm",
+            System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        return match.Success
+            ? double.Parse(match.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)
+            : 0;
+    }
+}
+
 /// <summary>One MIDI channel-voice message queued for the UI thread.</summary>
 public readonly struct MidiMessage { public int Note { get; init; } public int Velocity { get; init; } public bool On { get; init; } }
 

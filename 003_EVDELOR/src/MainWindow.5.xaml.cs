@@ -403,6 +403,9 @@ namespace EVDELOR
             return all;
         }
 
+        // The tempo the file itself states, or 0. FileTempo holds the logic, outside the window.
+        private static double GetFileBpm(string path) => FileTempo.Read(path);
+
         private void AddLibraryFileToTimeline(LibraryFile file)
         {
             if (project.Tracks.Count == 0) return;
