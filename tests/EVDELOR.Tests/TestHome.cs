@@ -17,5 +17,7 @@ internal static class TestHome
         Directory.CreateDirectory(Path.Combine(Folder, "Documents"));
         Environment.SetEnvironmentVariable("HOME", Folder);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+        // The WAVs the tests write and export go with the folder when the run ends.
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Folder, true); } catch { } };
     }
 }
