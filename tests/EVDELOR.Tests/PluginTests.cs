@@ -1,4 +1,3 @@
-using NAudio.Wave;
 using Xunit;
 
 namespace EVDELOR.Tests;
@@ -7,6 +6,7 @@ namespace EVDELOR.Tests;
 /// The plug-ins DLL (002_EVDELOR) as the app finds and plays it: PluginLoader scans
 /// Plugins/Evdelor beside the running assembly, where the test project puts the built DLL.
 /// </summary>
+[Collection("App")]
 public class PluginTests
 {
     private static readonly string Dll = Path.Combine(PluginLoader.PluginsDirectory, "Evdelor", "EVDELOR.Plugins.dll");
@@ -27,41 +27,19 @@ public class PluginTests
     {
         PluginLoader.Rescan();
         using var engine = new AudioEngine();
-        int rate = engine.SampleRate;
-        string tone = Path.Combine(TestHome.Folder, "tone.wav");
-        using (var writer = new WaveFileWriter(tone, WaveFormat.CreateIeeeFloatWaveFormat(rate, 2)))
+        string tone = Media.Write(Path.Combine(Media.Dir("gain"), "tone.wav"), 88200,
+            (i, _) => 0.5f * MathF.Sin(2 * MathF.PI * 440 * i / 44100));
+
+        // Peak of 0.5..1.5 s of the export, away from the clip's edges.
+        float ExportPeak(params PluginState[] plugins)
         {
-            for (int i = 0; i < rate * 2; i++)
-            {
-                float s = 0.5f * MathF.Sin(2 * MathF.PI * 440 * i / rate);
-                writer.WriteSample(s);
-                writer.WriteSample(s);
-            }
+            var project = new PlaylistProject { TempoBpm = 120 };
+            Media.AddTrack(project, new PlaylistClip { SourcePath = tone, StartBar = 1, LengthBars = 1 }).Plugins.AddRange(plugins);
+            return Media.Export(engine, project).Peak(0.5, 1.5);
         }
 
-        // Peak of the second 0.5..1.5 s of the export, away from the clip's edges.
-        float ExportPeak(List<PluginState> plugins, string name)
-        {
-            var track = new PlaylistTrack { Plugins = plugins };
-            var project = new PlaylistProject { TempoBpm = 120, Tracks = { track } };
-            project.Clips.Add(new PlaylistClip { TrackId = track.Id, SourcePath = tone, StartBar = 1, LengthBars = 1 });
-            string path = Path.Combine(TestHome.Folder, name);
-            engine.ExportToWav(project, path);
-
-            using var reader = new WaveFileReader(path);
-            var samples = reader.ToSampleProvider();
-            var buffer = new float[rate * 2 * 3 / 2];
-            int read = samples.Read(buffer);
-            float peak = 0f;
-            for (int i = rate; i < read; i++) peak = Math.Max(peak, Math.Abs(buffer[i]));
-            return peak;
-        }
-
-        float plain = ExportPeak(new List<PluginState>(), "plain.wav");
-        float gained = ExportPeak(new List<PluginState>
-        {
-            new PluginState { TypeName = "MyPlugins.GainPlugin", AssemblyPath = Dll, ParameterValues = { ["Gain"] = 0.5f } }
-        }, "gain.wav");
+        float plain = ExportPeak();
+        float gained = ExportPeak(new PluginState { TypeName = "MyPlugins.GainPlugin", AssemblyPath = Dll, ParameterValues = { ["Gain"] = 0.5f } });
 
         Assert.True(plain > 0.2f, $"plain export peak {plain}");
         Assert.Equal(0.5f, gained / plain, 2);
