@@ -466,6 +466,10 @@ public class ProjectFileTests
         var n = Assert.Single(parts[0].Notes);
         Assert.Equal((60, 90, 0.25, 0.5), (n.Pitch, n.Velocity, n.StartBar, n.LengthBars));
         Assert.Equal(1.0, parts[2].Notes[0].StartBar);
+        // The tempo an import adopts (GetFileBpm): the MIDI file's, or one an audio file names.
+        Assert.Equal(100, FileTempo.Read(path));
+        Assert.Equal(128, FileTempo.Read("Loops/drums_128bpm.wav"));
+        Assert.Equal(0, FileTempo.Read("Loops/kick 909.wav"));
     }
 }
 
