@@ -52,6 +52,8 @@ public sealed class AudioEngine : IDisposable
     private int _xfade;
 
     private bool _stopAfterFade, _pauseAfterFade;
+    // Where the clock rests once a stop fade ends: 0, or a seek queued behind the stop.
+    private long _stopAt;
     private long _posSamples;
     private int _playingFlag, _pausedFlag;
     private long _latencySamples;
@@ -863,6 +865,7 @@ public sealed class AudioEngine : IDisposable
                 else
                 {
                     _clock.Stop();
+                    _clock.Seek(_stopAt);
                 }
                 _stopAfterFade = false;
                 _pauseAfterFade = false;
@@ -956,6 +959,7 @@ public sealed class AudioEngine : IDisposable
             case CmdStop:
                 _pauseAfterFade = false;
                 _stopAfterFade = true;
+                _stopAt = 0;
                 Volatile.Write(ref _pausedFlag, 0);
                 _env.SetTarget(0f, fadeFrames);
                 break;
@@ -969,6 +973,7 @@ public sealed class AudioEngine : IDisposable
             // remembered history, so the jump is smoothed rather than heard as a step.
             case CmdSeek:
                 _clock.Seek(cmd.A, true);
+                if (_stopAfterFade) _stopAt = _clock.Position;
                 _renderer.ResetContinuity();
                 _xfade = HistoryFrames;
                 Volatile.Write(ref _posSamples, Math.Max(0, cmd.A));
