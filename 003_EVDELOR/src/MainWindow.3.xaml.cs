@@ -722,22 +722,17 @@ namespace EVDELOR
             menu.Items.Add(new Separator());
 
             // The built-in lanes are picked by key, as LanePoints reads them: "volume" and "pan".
-            var volumeItem = new MenuItem { Header = "Automate Volume" };
-            volumeItem.Click += (s, ev) =>
+            foreach (var (title, lane) in new[] { ("Automate Volume", "volume"), ("Automate Pan", "pan") })
             {
-                track.AutomationLane = "volume";
-                track.ShowAutomation = true;
-                DrawTimeline();
-            };
-            menu.Items.Add(volumeItem);
-            var panItem = new MenuItem { Header = "Automate Pan" };
-            panItem.Click += (s, ev) =>
-            {
-                track.AutomationLane = "pan";
-                track.ShowAutomation = true;
-                DrawTimeline();
-            };
-            menu.Items.Add(panItem);
+                var laneItem = new MenuItem { Header = title };
+                laneItem.Click += (s, ev) =>
+                {
+                    track.AutomationLane = lane;
+                    track.ShowAutomation = true;
+                    DrawTimeline();
+                };
+                menu.Items.Add(laneItem);
+            }
             AddPluginAutomationItems(menu, track);
 
             menu.PlacementTarget = header;
