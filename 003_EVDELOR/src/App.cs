@@ -170,6 +170,7 @@ namespace EVDELOR
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EVDELOR");
 
         public static string LibraryFile => Path.Combine(Root, "library.json");
+        public static string FavoritesFile => Path.Combine(Root, "favorites.json");
         public static string ThemeFile => Path.Combine(Root, "theme.txt");
         public static string VstPathsFile => Path.Combine(Root, "vst_paths.json");
         public static string AudioSettingsFile => Path.Combine(Root, "audio.json");

@@ -384,6 +384,8 @@ namespace EVDELOR
                     DrawMixer();
                     if (PianoRollPanel.CurrentClip != null) PianoRollPanel.RefreshFromModel(); // refresh grid visibility
                     UpdateBottomPanel(); // refresh VST chain
+                    RefreshLibraryUI();
+                    RefreshVst3UI();
                 };
                 // Piano roll preview/record + Typing keys / Rec quantize buttons → DAW logic
                 PianoRollPanel.PerformNote = (pitch, on) => NoteFromPerformance(pitch, on);

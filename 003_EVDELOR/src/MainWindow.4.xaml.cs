@@ -24,11 +24,20 @@ namespace EVDELOR
                     if (folders != null) project.LibraryFolders = folders;
                 } catch { }
             }
+            if (File.Exists(AppPaths.FavoritesFile)) {
+                try {
+                    var favorites = JsonSerializer.Deserialize<List<string>>(File.ReadAllText(AppPaths.FavoritesFile));
+                    if (favorites != null) project.Favorites = favorites;
+                } catch { }
+            }
         }
 
         private void SaveGlobalLibrary()
         {
-            try { File.WriteAllText(LibraryFilePath, JsonSerializer.Serialize(project.LibraryFolders, new JsonSerializerOptions { WriteIndented = true })); }
+            try {
+                File.WriteAllText(LibraryFilePath, JsonSerializer.Serialize(project.LibraryFolders, new JsonSerializerOptions { WriteIndented = true }));
+                File.WriteAllText(AppPaths.FavoritesFile, JsonSerializer.Serialize(project.Favorites));
+            }
             catch { }
         }
 

@@ -427,6 +427,9 @@ public partial class MainWindow : Window
             _projectFilePath = null;
             _dirty = true;
             selectedTrackId = project.Tracks.FirstOrDefault()?.Id;
+            BpmTextBox.Text = project.TempoBpm.ToString("0.0");
+            LoadGlobalLibrary();
+            RefreshLibraryUI();
             DrawTimeline(); DrawMixer(); UpdateBottomPanel(); RebuildAudioGraph();
         }
         catch { }
