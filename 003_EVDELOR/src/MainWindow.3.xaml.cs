@@ -361,8 +361,9 @@ namespace EVDELOR
             }
 
             PushUndo();
-            // Four beats per bar: 240 / BPM gives seconds per bar. At 120 BPM one bar is 2 s.
-            double secondsPerBar = 240.0 / project.TempoBpm;
+            // Four beats per bar: 240 / BPM gives seconds per bar. At 120 BPM one bar is 2 s. A
+            // file that states its tempo is measured at that tempo, which a warped clip plays at.
+            double secondsPerBar = 240.0 / (fileBpm > 0 ? fileBpm : project.TempoBpm);
             double audioLengthBars = 4.0;
 
             try

@@ -179,8 +179,17 @@ namespace EVDELOR
                     BpmTextBox.Text = detectedBpm.ToString("0.0");
                 }
 
-                // Recomputed per file because the first file may just have changed the tempo.
-                double secondsPerBar = 60.0 / project.TempoBpm * 4.0;
+                // A MIDI file is placed on a MIDI track as the drop does, and keeps the 4-bar step.
+                if (file.EndsWith(".mid", StringComparison.OrdinalIgnoreCase))
+                {
+                    PlaceImportedMidi(file, Path.GetFileNameWithoutExtension(file), RequireTrack(true), currentBar);
+                    currentBar += 4;
+                    continue;
+                }
+
+                // A file that states its tempo is measured at that tempo, which a warped clip
+                // plays at; otherwise at the project tempo.
+                double secondsPerBar = 60.0 / (detectedBpm > 0 ? detectedBpm : project.TempoBpm) * 4.0;
                 double durationBars = 4.0;
                 if (!file.EndsWith(".mid", StringComparison.OrdinalIgnoreCase))
                 {

@@ -478,8 +478,9 @@ namespace EVDELOR
                     using var reader = new NAudio.Wave.AudioFileReader(file.FilePath);
                     // The clip length in bars is the file duration divided by the seconds per bar,
                     // rounded to 2 decimals and floored at MinZoom. A 10-second file at 120 BPM
-                    // gives 5 bars. If the file cannot be opened, the 4-bar default stays.
-                    barsLen = Math.Max(MinZoom, Math.Round(reader.TotalTime.TotalSeconds / secPerBar, 2));
+                    // gives 5 bars. If the file cannot be opened, the 4-bar default stays. A file
+                    // that states its tempo is measured at that tempo, which a warped clip plays at.
+                    barsLen = Math.Max(MinZoom, Math.Round(reader.TotalTime.TotalSeconds / (fileBpm > 0 ? 240.0 / fileBpm : secPerBar), 2));
                 }
                 catch { }
 

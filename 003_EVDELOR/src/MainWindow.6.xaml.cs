@@ -9,6 +9,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using Microsoft.Win32;
 using NAudio.Wave;
+using EVDELOR.Engine;
 
 namespace EVDELOR;
 
@@ -265,7 +266,9 @@ public partial class MainWindow : Window
                 // cannot leave a zero-length or negative clip.
                 draggedClip.LengthBars = Math.Max(0.25, Math.Round(activeClipBorder.Width / BarWidth / SnapStep) * SnapStep);
             }
-            else if (isDraggingClip)
+            // A press and release without a drag leaves the clip where it was: the border of a
+            // partly covered clip is drawn at its visible piece, not at the clip's start.
+            else if (isDraggingClip && e.GetPosition(TracksCanvas) != dragStartPoint)
             {
                 double rawLeft = Canvas.GetLeft(activeClipBorder);
                 double rawTop = Canvas.GetTop(activeClipBorder);
@@ -352,6 +355,10 @@ public partial class MainWindow : Window
         {
             double origStart = underlying.StartBar;
             double origEnd = underlying.StartBar + underlying.LengthBars;
+            // Source seconds a bar of this clip covers at its warp speed. A reversed clip plays
+            // its source span backwards, so a piece's source starts as far into the span as the
+            // piece ends before the clip's end, as SnapshotBuilder.GetRenderedClips counts it.
+            double sourcePerBar = secondsPerBar * WarpMath.PlaybackSpeed(underlying.Warp, underlying.OriginalBpm, project.TempoBpm);
             double newStart = topClip.StartBar;
             double newEnd = topClip.StartBar + topClip.LengthBars;
 
@@ -372,15 +379,26 @@ public partial class MainWindow : Window
             if (overlapStart <= origStart + 0.001 && overlapEnd < origEnd - 0.001)
             {
                 // Example: the underlying clip spans bars 3 to 7 and the top clip ends at bar 5,
-                // so cutBars = 2; at 2 s per bar the source offset grows by 4 s and the clip
-                // becomes bars 5 to 7. MIDI notes are not shifted here, only the offset.
+                // so cutBars = 2; at 2 s per bar the source offset grows by 4 s (a reversed clip's
+                // stays) and the clip becomes bars 5 to 7.
                 double cutBars = overlapEnd - origStart;
-                underlying.SourceOffsetSeconds += cutBars * secondsPerBar;
+                underlying.SourceOffsetSeconds += (underlying.IsReversed ? 0 : cutBars) * sourcePerBar;
                 underlying.StartBar = overlapEnd;
                 underlying.LengthBars -= cutBars;
                 // The new start is a cut made by another clip, not the clip's original start, so
                 // any fade-in set earlier no longer applies there.
                 underlying.FadeInSeconds = 0; // no fade needed, boundary is mid-clip
+                // Notes are clip-relative: those that end before the cut go, one crossing it is
+                // trimmed to start there, and the rest move left by the cut.
+                if (underlying.IsMidi)
+                {
+                    underlying.MidiNotes.RemoveAll(n => n.StartBar + n.LengthBars <= cutBars);
+                    foreach (var n in underlying.MidiNotes)
+                    {
+                        if (n.StartBar < cutBars) { n.LengthBars -= cutBars - n.StartBar; n.StartBar = cutBars; }
+                        n.StartBar -= cutBars;
+                    }
+                }
                 continue;
             }
 
@@ -388,7 +406,8 @@ public partial class MainWindow : Window
             if (overlapStart > origStart + 0.001 && overlapEnd >= origEnd - 0.001)
             {
                 // Only the length shrinks; the start and source offset are unchanged because the
-                // remaining audio still begins where it did.
+                // remaining audio still begins where it did, unless the clip plays reversed.
+                if (underlying.IsReversed) underlying.SourceOffsetSeconds += (origEnd - overlapStart) * sourcePerBar;
                 underlying.LengthBars = overlapStart - origStart;
                 underlying.FadeOutSeconds = 0;
                 continue;
@@ -411,7 +430,7 @@ public partial class MainWindow : Window
                     StartBar = overlapEnd,
                     LengthBars = rightLength,
                     SourcePath = underlying.SourcePath,
-                    SourceOffsetSeconds = underlying.SourceOffsetSeconds + (overlapEnd - origStart) * secondsPerBar,
+                    SourceOffsetSeconds = underlying.SourceOffsetSeconds + (underlying.IsReversed ? 0 : overlapEnd - origStart) * sourcePerBar,
                     FadeInSeconds = 0,
                     FadeOutSeconds = underlying.FadeOutSeconds,
                     IsMidi = underlying.IsMidi,
@@ -421,6 +440,7 @@ public partial class MainWindow : Window
                 };
 
                 // Left half stays as the original (shortened)
+                if (underlying.IsReversed) underlying.SourceOffsetSeconds += (origEnd - overlapStart) * sourcePerBar;
                 underlying.LengthBars = overlapStart - origStart;
                 // Any fade-out belongs to the original end and moves with the right half, so the
                 // shortened left half ends without one.

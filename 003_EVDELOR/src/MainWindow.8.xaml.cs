@@ -14,6 +14,7 @@ using System.Windows.Shapes;
 using System.Windows.Media.Animation;
 using Microsoft.Win32;
 using OwnVST3Host;
+using EVDELOR.Engine;
 
 namespace EVDELOR
 {
@@ -490,9 +491,12 @@ private void Window_Minimize(object sender, RoutedEventArgs e)
                 if (clip != null && playheadBar > clip.StartBar + 0.01 && playheadBar < clip.StartBar + clip.LengthBars - 0.01)
                 {
                     // The right-hand piece starts at the playhead and moves its source offset
-                    // forward by the same span in seconds. For example, at 120 BPM a cut 1.5 bars
-                    // in adds 1.5 × 2.0 = 3.0 s to SourceOffsetSeconds.
+                    // forward by the same span in seconds at the clip's warp speed. For example,
+                    // at 120 BPM unwarped a cut 1.5 bars in adds 1.5 × 2.0 = 3.0 s to
+                    // SourceOffsetSeconds. A reversed clip plays its source backwards, so there
+                    // the left piece moves its offset by the right piece's span instead.
                     double offsetBars = playheadBar - clip.StartBar;
+                    double sourcePerBar = 240.0 / project.TempoBpm * WarpMath.PlaybackSpeed(clip.Warp, clip.OriginalBpm, project.TempoBpm);
                     var newClip = new PlaylistClip
                     {
                         TrackId = clip.TrackId,
@@ -500,7 +504,7 @@ private void Window_Minimize(object sender, RoutedEventArgs e)
                         StartBar = playheadBar,
                         LengthBars = clip.LengthBars - offsetBars,
                         SourcePath = clip.SourcePath,
-                        SourceOffsetSeconds = clip.SourceOffsetSeconds + (offsetBars * (240.0 / project.TempoBpm)),
+                        SourceOffsetSeconds = clip.SourceOffsetSeconds + (clip.IsReversed ? 0 : offsetBars * sourcePerBar),
                         FadeInSeconds = 0,
                         FadeOutSeconds = clip.FadeOutSeconds,
                         IsMidi = clip.IsMidi,
@@ -511,6 +515,7 @@ private void Window_Minimize(object sender, RoutedEventArgs e)
 
                     // The left piece keeps the original Id and its fade-in, while the new right
                     // piece takes over the fade-out. This way no fade lands at the cut point.
+                    if (clip.IsReversed) clip.SourceOffsetSeconds += (clip.LengthBars - offsetBars) * sourcePerBar;
                     clip.LengthBars = offsetBars;
                     clip.FadeOutSeconds = 0;
 
