@@ -55,19 +55,21 @@ public partial class MainWindow : Window
 
         internal void OnPresetChanged(object s, SelectionChangedEventArgs e)
         {
-            // Falls back to the "Init" preset when the selected item has no string content.
-            ApplySynthPreset(patch, (preset.SelectedItem as ComboBoxItem)?.Content as string ?? "Init");
+            // Falls back to the "Init" preset when the selected item has no string content. The
+            // preset is read into its own patch, because setting each control raises its change
+            // handler, which writes all the control values back into the patch and rebuilds the
+            // audio graph, and the controls not yet set would put the old values back.
+            var chosen = new SynthPatch();
+            ApplySynthPreset(chosen, (preset.SelectedItem as ComboBoxItem)?.Content as string ?? "Init");
             // Wave is clamped to the four entries of the wave list so an out-of-range stored value
             // cannot break the selection.
-            wave.SelectedIndex = Math.Clamp(patch.Wave, 0, 3);
-            // Setting each control raises its change handler, which writes the control values back
-            // into the patch and rebuilds the audio graph.
-            cutoff.Value = patch.Cutoff;
-            resonance.Value = patch.Resonance;
-            attack.Value = patch.Attack;
-            decay.Value = patch.Decay;
-            sustain.Value = patch.Sustain;
-            release.Value = patch.Release;
+            wave.SelectedIndex = Math.Clamp(chosen.Wave, 0, 3);
+            cutoff.Value = chosen.Cutoff;
+            resonance.Value = chosen.Resonance;
+            attack.Value = chosen.Attack;
+            decay.Value = chosen.Decay;
+            sustain.Value = chosen.Sustain;
+            release.Value = chosen.Release;
         }
     }
 }

@@ -76,30 +76,19 @@ namespace EVDELOR
             panel.Children.Add(LabelOf("Release"));
             panel.Children.Add(release);
             win.Content = panel;
-            wave.SelectionChanged += (_, e) => { patch.Wave = wave.SelectedIndex; };
-            cutoff.ValueChanged += (_, e) => { patch.Cutoff = (float)cutoff.Value; };
-            resonance.ValueChanged += (_, e) => { patch.Resonance = (float)resonance.Value; };
-            attack.ValueChanged += (_, e) => { patch.Attack = (float)attack.Value; };
-            decay.ValueChanged += (_, e) => { patch.Decay = (float)decay.Value; };
-            sustain.ValueChanged += (_, e) => { patch.Sustain = (float)sustain.Value; };
-            release.ValueChanged += (_, e) => { patch.Release = (float)release.Value; };
-            // The preset rewrites the whole patch, then the controls are set from it. Those
-            // setters fire the ValueChanged handlers above, which write the same values back; that
-            // is harmless but keeps the handlers in step.
-            preset.SelectionChanged += (_, e) =>
-            {
-                // The first item is selected before this handler is attached, so opening the
-                // editor never resets the patch to Init.
-                ApplySynthPreset(patch, ((ComboBoxItem)preset.SelectedItem).Content.ToString());
-                wave.SelectedIndex = patch.Wave;
-                cutoff.Value = patch.Cutoff;
-                resonance.Value = patch.Resonance;
-                attack.Value = patch.Attack;
-                decay.Value = patch.Decay;
-                sustain.Value = patch.Sustain;
-                release.Value = patch.Release;
-                DrawTimeline();
-            };
+            // The editor writes the controls into the patch and rebuilds the audio graph, which
+            // copies the patch, so a change is heard while playing. The first preset item is
+            // selected before its handler is attached, so opening the editor never resets the
+            // patch to Init.
+            var editor = new SynthPatchEditor { patch = patch, wave = wave, cutoff = cutoff, resonance = resonance, attack = attack, decay = decay, sustain = sustain, release = release, owner = this, preset = preset };
+            wave.SelectionChanged += editor.OnWaveChanged;
+            cutoff.ValueChanged += editor.OnCutoffChanged;
+            resonance.ValueChanged += editor.OnResonanceChanged;
+            attack.ValueChanged += editor.OnAttackChanged;
+            decay.ValueChanged += editor.OnDecayChanged;
+            sustain.ValueChanged += editor.OnSustainChanged;
+            release.ValueChanged += editor.OnReleaseChanged;
+            preset.SelectionChanged += editor.OnPresetChanged;
             win.Show();
             DrawTimeline();
         }

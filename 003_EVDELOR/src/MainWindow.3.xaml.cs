@@ -323,6 +323,7 @@ namespace EVDELOR
                 {
                     PushUndo();
                     track.SamplerPath = sourcePath;
+                    track.Instrument = ""; // a synth track becomes a sampler track
                     DrawTimeline();
                     if (audioEngine.IsPlaying) RebuildAudioGraph();
                 }

@@ -468,6 +468,7 @@ namespace EVDELOR
                 {
                     // new audio file onto a MIDI track => becomes the new sound in the sampler (instrument mode)
                     track.SamplerPath = file.FilePath;
+                    track.Instrument = ""; // a synth track becomes a sampler track
                     DrawTimeline();
                     if (audioEngine.IsPlaying) RebuildAudioGraph();
                     return;

@@ -237,10 +237,10 @@ namespace EVDELOR
 
             bool typingOnly = _typingKeyboard && Keyboard.Modifiers == ModifierKeys.None;
 
-            if (pianoRollActive && (e.Key == Key.C || e.Key == Key.V))
+            if (pianoRollActive && (e.Key == Key.C || e.Key == Key.V || e.Key == Key.D))
             {
-                // Unless only the typing keyboard is in play, C and V return unhandled here so the
-                // piano roll gets them for its own copy and paste.
+                // Unless only the typing keyboard is in play, C, V and D return unhandled here so
+                // the piano roll gets them for its own copy, paste and duplicate.
                 if (!typingOnly) return;
             }
 
@@ -336,7 +336,7 @@ namespace EVDELOR
                 // Space first takes focus out of any text box so it acts as transport control
                 // instead of typing a space.
                 if (Keyboard.FocusedElement is TextBox) { Keyboard.ClearFocus(); this.Focus(); }
-                if (audioEngine.IsRecording || audioEngine.IsCountIn)
+                if (audioEngine.IsRecordActive || _midiTake)
                 {
                     try { StopRecordingAndReturnAsync(); }
                     catch (Exception ex) { MessageBox.Show(ex.Message, "Recording", MessageBoxButton.OK, MessageBoxImage.Warning); }

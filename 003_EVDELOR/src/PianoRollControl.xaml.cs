@@ -506,7 +506,9 @@ namespace EVDELOR
                 keyBorder.MouseLeftButtonDown += (s, e) =>
                 {
                     keyBorder.Background = new SolidColorBrush(Color.FromRgb(168, 85, 247));
-                    _previewNoteAction?.Invoke(currentPitch);
+                    // The press goes through PerformNote as the release does, which previews the
+                    // note and records it into an open take.
+                    PerformNote?.Invoke(currentPitch, true);
                     e.Handled = true;
                 };
 
@@ -515,8 +517,6 @@ namespace EVDELOR
                     // Restores the color the key was drawn with, which may be the scale highlight,
                     // not the plain key color.
                     keyBorder.Background = new SolidColorBrush(keyColor);
-                    // Press previews through _previewNoteAction, but release goes through
-                    // PerformNote with false, so the two callbacks are separate.
                     PerformNote?.Invoke(currentPitch, false);
                     e.Handled = true;
                 };

@@ -66,9 +66,11 @@ namespace EVDELOR
             {
                 string[] defaultNames = { "Kick", "Snare", "Clap", "Hi-Hat", "Open Hat" };
                 int[] defaultPitches = { 36, 38, 39, 42, 46 };
+                // The generated hi-hats run from closed (HiHat_1) to open (HiHat_5) by decay.
+                string[] sampleNames = { "Kick", "Snare", "Clap", "HiHat_1", "HiHat_5" };
                 for (int i = 0; i < 5; i++)
                 {
-                    string sample = FindSampleInLibrary(defaultNames[i]);
+                    string sample = FindSampleInLibrary(sampleNames[i]);
                     _channels.Add(new DrumChannel { Name = defaultNames[i], SamplePath = sample, Pitch = defaultPitches[i] });
                 }
                 // This writes the default channels back to the track so its DrumKit matches the

@@ -202,6 +202,7 @@ namespace EVDELOR.Plugins
             stack.Children.Add(knob);
             stack.Children.Add(freqText);
 
+            stack.Children.Add(gainKnob);
             stack.Children.Add(gainText);
 
             ((Grid)card.Child).Children.Add(stack);
