@@ -62,8 +62,14 @@ public sealed class ProjectRenderer
         {
             int chunk = Math.Min(MaxFrames, total - done);
             int produced = RenderChunk(snap, clock, chunk, metronome, first);
-            // A stopped clock produces nothing; the rest of dest is left zeroed.
-            if (produced == 0) break;
+            // A stopped clock produces nothing; the rest of dest is left zeroed and the meters fall
+            // over it as over silence.
+            if (produced == 0)
+            {
+                for (int slot = 0; slot <= snap.Tracks.Length; slot++)
+                    MeasureLevel(slot, 0f, 0f, total - done, snap.SampleRate);
+                break;
+            }
             _chunk.AsSpan(0, produced * 2).CopyTo(dest.Slice(done * 2, produced * 2));
             done += produced;
             first = false;

@@ -313,6 +313,30 @@ public class DspTests
     private static float[] Ones(int frames) => Enumerable.Repeat(1f, frames * 2).ToArray();
 }
 
+public class ProjectRendererTests
+{
+    [Fact]
+    public void Meters_FallOverSilence_WhileTheClockIsStopped()
+    {
+        // A full-scale track lights its clip light; a second of stopped clock puts it out.
+        var clip = new AudioClipRender { Pcm = Enumerable.Repeat(1f, 44100 * 2).ToArray() };
+        var snap = new RenderSnapshot { Tracks = new[] { new TrackRender { Audio = new[] { clip } } } };
+        var clock = new TransportClock();
+        var renderer = new ProjectRenderer();
+        var meters = new MeterBank();
+        var buf = new float[44100 * 2];
+        renderer.SnapToTargets(snap);
+        clock.Play();
+        renderer.Render(snap, clock, buf, false, meters);
+        Assert.True(meters.Peak[1] > 0.99f && meters.ClipHold[1] > 0);
+
+        clock.Stop();
+        renderer.Render(snap, clock, buf, false, meters);
+        Assert.True(meters.Peak[0] < 0.01f && meters.Peak[1] < 0.01f && meters.Rms[1] < 0.01f);
+        Assert.Equal(0, meters.ClipHold[1]);
+    }
+}
+
 public class PreviewMixerTests
 {
     // A tone at a quarter of the rate steps pi/2 a frame: sin runs 0, 1, 0, -1. On an 8-frame voice
