@@ -219,6 +219,7 @@ private void Window_Minimize(object sender, RoutedEventArgs e)
                 BpmTextBox.Text = newBpm.ToString("0.0");
                 DrawTimeline();
                 RebuildAudioGraph(); // Tempo change ke baad audio graph ka Offset recompute karna zaroori hai!
+                PushLoopToEngine();
             }
             else
             {
