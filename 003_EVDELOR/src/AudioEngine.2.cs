@@ -911,11 +911,12 @@ public sealed class AudioEngine : IDisposable
     private void MixMonitorAndPreview(Span<float> buffer)
     {
         _preview.Mix(buffer, _sampleRate);
+        // The ring is read even while monitoring is off, so it never holds stale input.
+        int read = _monitor.Read(Math.Min(buffer.Length, _monitorRead.Length), _monitorRead);
         if (!InputMonitor)
         {
             return;
         }
-        int read = _monitor.Read(Math.Min(buffer.Length, _monitorRead.Length), _monitorRead);
         for (int i = 0; i < read && i < buffer.Length; i++)
         {
             buffer[i] += _monitorRead[i] * 0.8f;

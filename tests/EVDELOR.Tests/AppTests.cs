@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json;
 using EVDELOR.Engine;
 using NAudio.Midi;
@@ -576,5 +577,43 @@ public class PluginAndSettingsTests
         {
             File.Delete(AppPaths.AudioSettingsFile);
         }
+    }
+}
+
+// The capture and device callbacks are private; they are reached by reflection so no sound
+// device is needed.
+[Collection("App")]
+public class InputMonitorTests
+{
+    private delegate int ReadCallback(Span<float> buffer);
+
+    // The capture thread's hand-off to the monitor ring, the same value on both sides.
+    private static void Capture(AudioEngine engine, IEnumerable<float> mono, int rate)
+    {
+        float[] stereo = mono.SelectMany(v => new[] { v, v }).ToArray();
+        typeof(AudioEngine).GetMethod("ResampleToOutput", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(engine, new object[] { stereo, stereo.Length / 2, rate });
+    }
+
+    // One output device callback.
+    private static float[] Render(AudioEngine engine, int frames)
+    {
+        var buffer = new float[frames * 2];
+        typeof(AudioEngine).GetMethod("ReadCallback", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .CreateDelegate<ReadCallback>(engine)(buffer);
+        return buffer;
+    }
+
+    [Fact]
+    public void WhatCameInWhileMonitoringWasOff_IsNotHeardOnceItIsOn()
+    {
+        using var engine = new AudioEngine();
+        engine.InputMonitor = false;
+        Capture(engine, Enumerable.Repeat(0.5f, 1024), engine.SampleRate);
+        Render(engine, 1024);
+
+        engine.InputMonitor = true;
+        Capture(engine, Enumerable.Repeat(0.25f, 1024), engine.SampleRate);
+        Assert.Equal(0.25f * 0.8f, Render(engine, 1024)[0], 1e-6f);
     }
 }
