@@ -112,6 +112,7 @@ public sealed class AudioEngine : IDisposable
     private float _bucketPeak;
     private int _bucketFill;
     private double _resampleCursor;
+    private float _resampleLastL, _resampleLastR;
 
     private string? _outputId, _inputId;
     private int _reconfiguring, _closing, _lossRaised, _exporting;
@@ -1353,27 +1354,30 @@ public sealed class AudioEngine : IDisposable
         }
 
         // Linear interpolation from the capture rate to the output rate. The step is the number of
-        // source frames per output frame, for example 48000/44100 ≈ 1.088. The cursor's fraction
-        // carries across buffers; the last frame of each buffer only serves as the right-hand
-        // point.
+        // source frames per output frame, for example 48000/44100 ≈ 1.088. The cursor carries
+        // across buffers; between a buffer's last frame and the next one's first it runs from -1
+        // to 0, with the last frame kept as the left-hand point.
         double step = srcRate / (double)Math.Max(1, _sampleRate);
         double cursor = _resampleCursor;
         int produced = 0;
         int maxFrames = _resampleBatch.Length / 2;
         while (produced < maxFrames)
         {
-            int idx = (int)cursor;
+            int idx = (int)Math.Floor(cursor);
             if (idx >= frames - 1)
             {
                 break;
             }
             float frac = (float)(cursor - idx);
-            _resampleBatch[produced * 2] = stereo[idx * 2] + (stereo[(idx + 1) * 2] - stereo[idx * 2]) * frac;
-            _resampleBatch[produced * 2 + 1] = stereo[idx * 2 + 1] + (stereo[(idx + 1) * 2 + 1] - stereo[idx * 2 + 1]) * frac;
+            float l = idx < 0 ? _resampleLastL : stereo[idx * 2], r = idx < 0 ? _resampleLastR : stereo[idx * 2 + 1];
+            _resampleBatch[produced * 2] = l + (stereo[(idx + 1) * 2] - l) * frac;
+            _resampleBatch[produced * 2 + 1] = r + (stereo[(idx + 1) * 2 + 1] - r) * frac;
             produced++;
             cursor += step;
         }
-        _resampleCursor = cursor >= frames ? cursor - frames : cursor;
+        _resampleCursor = cursor >= frames - 1 ? cursor - frames : cursor;
+        _resampleLastL = stereo[(frames - 1) * 2];
+        _resampleLastR = stereo[(frames - 1) * 2 + 1];
         if (produced > 0)
         {
             _monitor.Write(_resampleBatch.AsSpan(0, produced * 2));

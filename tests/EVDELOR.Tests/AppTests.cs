@@ -616,4 +616,16 @@ public class InputMonitorTests
         Capture(engine, Enumerable.Repeat(0.25f, 1024), engine.SampleRate);
         Assert.Equal(0.25f * 0.8f, Render(engine, 1024)[0], 1e-6f);
     }
+
+    [Fact]
+    public void InputAtHalfTheOutputRate_ResamplesOnAcrossCaptureBuffers()
+    {
+        using var engine = new AudioEngine();
+        engine.InputMonitor = true;
+        // A ramp in two buffers of 64 frames: output frame n reads the ramp at n / 2, across the join too.
+        Capture(engine, Enumerable.Range(0, 64).Select(i => i / 256f), engine.SampleRate / 2);
+        Capture(engine, Enumerable.Range(64, 64).Select(i => i / 256f), engine.SampleRate / 2);
+        var o = Render(engine, 512);
+        for (int n = 0; n < 254; n++) Assert.Equal(n / 512f * 0.8f, o[n * 2], 1e-6f);
+    }
 }
