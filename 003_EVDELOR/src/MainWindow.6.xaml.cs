@@ -84,6 +84,12 @@ public partial class MainWindow : Window
         if (sender is not Border border)
             return;
 
+        // On a row that shows its automation lane the click is left unhandled, so it bubbles to
+        // TracksCanvas, which hands it to the lane.
+        int row = (int)(e.GetPosition(TracksCanvas).Y / TrackHeight);
+        if (row < project.Tracks.Count && project.Tracks[row].ShowAutomation)
+            return;
+
         if (e.ClickCount == 2)
         {
             var tag = border.Tag;
