@@ -179,14 +179,6 @@ namespace EVDELOR
                     BpmTextBox.Text = detectedBpm.ToString("0.0");
                 }
 
-                // A MIDI file is placed on a MIDI track as the drop does, and keeps the 4-bar step.
-                if (file.EndsWith(".mid", StringComparison.OrdinalIgnoreCase))
-                {
-                    PlaceImportedMidi(file, Path.GetFileNameWithoutExtension(file), RequireTrack(true), currentBar);
-                    currentBar += 4;
-                    continue;
-                }
-
                 // A file that states its tempo is measured at that tempo, which a warped clip
                 // plays at; otherwise at the project tempo.
                 double secondsPerBar = 60.0 / (detectedBpm > 0 ? detectedBpm : project.TempoBpm) * 4.0;
@@ -204,6 +196,14 @@ namespace EVDELOR
                         }
                     }
                     catch { }
+                }
+                else
+                {
+                    // A MIDI file is placed on a MIDI track as the drop does, and keeps the 4-bar
+                    // step.
+                    PlaceImportedMidi(file, Path.GetFileNameWithoutExtension(file), RequireTrack(true), currentBar);
+                    currentBar += (int)Math.Ceiling(durationBars);
+                    continue;
                 }
 
                 project.Clips.Add(new PlaylistClip
