@@ -182,15 +182,21 @@ public partial class MainWindow : Window
 
         HighlightClip(activeClipId);
 
-        dragStartPoint = e.GetPosition(TracksCanvas);
-        initialClipStartBar = draggedClip.StartBar;
-        initialClipLength = draggedClip.LengthBars;
-        // The starting values are recorded here so the move handler can compute positions from the
-        // drag origin.
-        initialTrackIndex = project.Tracks.FindIndex((PlaylistTrack t) => t.Id == draggedClip.TrackId);
+        BeginClipGesture(border, draggedClip, e, resizing: false);
+    }
 
-        isDraggingClip = true;
-        isResizingClip = false;
+    // The starting values are recorded here so the move handler can compute positions from the
+    // drag origin. The clip's border takes the capture, so its move and release handlers see the
+    // whole drag or resize, and Clip_MouseLeftButtonUp releases it.
+    private void BeginClipGesture(Border border, PlaylistClip clip, MouseButtonEventArgs e, bool resizing)
+    {
+        dragStartPoint = e.GetPosition(TracksCanvas);
+        initialClipStartBar = clip.StartBar;
+        initialClipLength = clip.LengthBars;
+        initialTrackIndex = project.Tracks.FindIndex((PlaylistTrack t) => t.Id == clip.TrackId);
+
+        isDraggingClip = !resizing;
+        isResizingClip = resizing;
 
         border.CaptureMouse();
         e.Handled = true;
@@ -212,18 +218,7 @@ public partial class MainWindow : Window
         activeClipBorder = border;
         activeClipId = clipId;
 
-        dragStartPoint = e.GetPosition(TracksCanvas);
-        initialClipStartBar = clip.StartBar;
-        initialClipLength = clip.LengthBars;
-        initialTrackIndex = project.Tracks.FindIndex((PlaylistTrack t) => t.Id == clip.TrackId);
-
-        isResizingClip = true;
-        isDraggingClip = false;
-
-        // The clip's border takes the capture, so its move and release handlers see the whole
-        // drag, and Clip_MouseLeftButtonUp releases it.
-        border.CaptureMouse();
-        e.Handled = true;
+        BeginClipGesture(border, clip, e, resizing: true);
     }
 
     private void Clip_MouseMove(object sender, MouseEventArgs e)
