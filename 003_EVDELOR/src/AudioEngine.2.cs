@@ -713,8 +713,7 @@ public sealed class AudioEngine : IDisposable
                 exportRenderer.Render(exportSnapshot, transport, scratch.AsSpan(0, frames * 2), false, null);
                 remaining -= frames;
             }
-            // Back to frame 0 after the warmup; the clamp keeps the written audio from starting
-            // before the song.
+            // Back to frame 0 after the warmup.
             transport.Seek(0, clampZero: true);
 
             var outFormat = WaveFormat.CreateIeeeFloatWaveFormat(_sampleRate, 2);

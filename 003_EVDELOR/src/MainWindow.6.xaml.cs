@@ -261,7 +261,9 @@ public partial class MainWindow : Window
         var draggedClip = project.Clips.Find((PlaylistClip c) => c.Id == activeClipId);
         if (draggedClip != null)
         {
-            if (isResizingClip)
+            // The width is read only after a move: a partly covered clip's border is drawn at its
+            // visible piece, so a plain click on its handle would shorten it to that piece.
+            if (isResizingClip && e.GetPosition(TracksCanvas) != dragStartPoint)
             {
                 // The width is snapped to the grid and never goes below a quarter bar, so a resize
                 // cannot leave a zero-length or negative clip.

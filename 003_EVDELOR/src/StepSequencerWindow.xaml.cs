@@ -66,8 +66,9 @@ namespace EVDELOR
             {
                 string[] defaultNames = { "Kick", "Snare", "Clap", "Hi-Hat", "Open Hat" };
                 int[] defaultPitches = { 36, 38, 39, 42, 46 };
-                // The generated hi-hats run from closed (HiHat_1) to open (HiHat_5) by decay.
-                string[] sampleNames = { "Kick", "Snare", "Clap", "HiHat_1", "HiHat_5" };
+                // The generated hi-hats decay faster as their number rises: HiHat_5 is the most
+                // closed, HiHat_1 the most open.
+                string[] sampleNames = { "Kick", "Snare", "Clap", "HiHat_5", "HiHat_1" };
                 for (int i = 0; i < 5; i++)
                 {
                     string sample = FindSampleInLibrary(sampleNames[i]);
