@@ -259,19 +259,17 @@ public partial class MainWindow : Window
             return;
 
         var draggedClip = project.Clips.Find((PlaylistClip c) => c.Id == activeClipId);
-        if (draggedClip != null)
+        // A press and release without a move leaves the clip as it was: the border of a partly
+        // covered clip is drawn at its visible piece, not at the clip's start and length.
+        if (draggedClip != null && e.GetPosition(TracksCanvas) != dragStartPoint)
         {
-            // The width is read only after a move: a partly covered clip's border is drawn at its
-            // visible piece, so a plain click on its handle would shorten it to that piece.
-            if (isResizingClip && e.GetPosition(TracksCanvas) != dragStartPoint)
+            if (isResizingClip)
             {
                 // The width is snapped to the grid and never goes below a quarter bar, so a resize
                 // cannot leave a zero-length or negative clip.
                 draggedClip.LengthBars = Math.Max(0.25, Math.Round(activeClipBorder.Width / BarWidth / SnapStep) * SnapStep);
             }
-            // A press and release without a drag leaves the clip where it was: the border of a
-            // partly covered clip is drawn at its visible piece, not at the clip's start.
-            else if (isDraggingClip && e.GetPosition(TracksCanvas) != dragStartPoint)
+            else if (isDraggingClip)
             {
                 double rawLeft = Canvas.GetLeft(activeClipBorder);
                 double rawTop = Canvas.GetTop(activeClipBorder);
