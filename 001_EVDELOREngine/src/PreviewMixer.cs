@@ -80,9 +80,8 @@ public sealed class PreviewMixer
             if (Volatile.Read(in slot.Active) != 1 || slot.Pitch != pitch) continue;
             // About 25 ms at the slot's own rate, e.g. 1102 frames at 44100 Hz.
             int fade = Math.Max(1, slot.SampleRate / 40);
-            // The remaining length is only ever shortened, so a release never lengthens a short
-            // voice.
-            if (slot.Remaining > fade) slot.Remaining = fade;
+            // The mixer applies it at its next block, so only the audio thread writes Remaining.
+            Volatile.Write(ref slot.Release, fade);
         }
     }
 
@@ -93,6 +92,10 @@ public sealed class PreviewMixer
         {
             var slot = _slots[i];
             if (Volatile.Read(in slot.Active) != 1) continue;
+            // The remaining length is only ever shortened, so a release never lengthens a short
+            // voice.
+            int release = Interlocked.Exchange(ref slot.Release, 0);
+            if (release > 0 && slot.Remaining > release) slot.Remaining = release;
             if (slot.Sampler) MixSample(slot, dest, frames);
             else MixSynth(slot, dest, frames, sampleRate);
             // A voice that runs out frees its slot for the next claim on a later trigger.
@@ -107,7 +110,11 @@ public sealed class PreviewMixer
             // Only a free slot (0) can be claimed; the swap to 2 makes two triggers at once unable
             // to take the same slot.
             if (Interlocked.CompareExchange(ref _slots[i].Active, 2, 0) == 0)
+            {
+                // A release that reached the previous voice as it ended is not the new voice's.
+                _slots[i].Release = 0;
                 return _slots[i];
+            }
         }
         // When all eight slots are busy the new preview is dropped rather than stealing one.
         return null;
@@ -202,7 +209,7 @@ public sealed class PreviewMixer
         public bool Sampler;
         public int Pitch = -1;
         public double Freq, Phase;
-        public int Remaining, Total;
+        public int Remaining, Total, Release;
         public float Velocity = 1.0f;
         public float[]? Pcm;
         public int Channels = 1;

@@ -683,8 +683,8 @@ public sealed class ProjectRenderer
     }
 
     /// <summary>
-    /// Ramps 0→1 across width frames both before and after frame, capped at 128; both sides reach
-    /// zero near the join.
+    /// Ramps 1→0 across the width frames before frame and 0→1 across the width frames from it,
+    /// capped at 128; both sides reach zero near the join.
     /// </summary>
     private static void Dip(float[] buffer, int frame, int width)
     {
@@ -694,7 +694,7 @@ public sealed class ProjectRenderer
             int left = frame - width + i;
             if (left >= 0)
             {
-                float g = i / (float)width;
+                float g = (width - 1 - i) / (float)width;
                 buffer[left * 2] *= g;
                 buffer[left * 2 + 1] *= g;
             }

@@ -335,6 +335,27 @@ public class ProjectRendererTests
         Assert.True(meters.Peak[0] < 0.01f && meters.Peak[1] < 0.01f && meters.Rms[1] < 0.01f);
         Assert.Equal(0, meters.ClipHold[1]);
     }
+
+    [Fact]
+    public void LoopWrap_FallsToSilenceBeforeTheJoinAndRisesAfterIt()
+    {
+        // A half-scale track looped over its first 6000 frames: the wrap is a join inside one
+        // render, with a 32-frame dip on each side of it.
+        var clip = new AudioClipRender { Pcm = Enumerable.Repeat(0.5f, 8000 * 2).ToArray() };
+        var snap = new RenderSnapshot { Tracks = new[] { new TrackRender { Audio = new[] { clip } } }, Limiter = false };
+        var clock = new TransportClock();
+        clock.SetLoop(0, 6000);
+        clock.Play();
+        var renderer = new ProjectRenderer();
+        renderer.SnapToTargets(snap);
+        var buf = new float[8000 * 2];
+        renderer.Render(snap, clock, buf, false);
+        Assert.Equal(0.5f, buf[5967 * 2], 1e-6f);
+        Assert.Equal(0.5f * 31 / 32, buf[5968 * 2], 1e-6f);
+        Assert.Equal(0f, buf[5999 * 2], 1e-6f);
+        Assert.Equal(0f, buf[6000 * 2], 1e-6f);
+        Assert.Equal(0.5f * 31 / 32, buf[6031 * 2], 1e-6f);
+    }
 }
 
 public class PreviewMixerTests
