@@ -258,6 +258,8 @@ namespace EVDELOR.Plugins
         private static void ComputeFFT(float[] data, double[] mag)
         {
             int n = data.Length;
+            // The input is real, so the imaginary parts start at zero and need no reordering.
+            var im = new float[n];
             // Bit-reversal
             int j = 0;
             for (int i = 1; i < n; i++)
@@ -284,12 +286,12 @@ namespace EVDELOR.Plugins
                     for (int jj = 0; jj < len / 2; jj++)
                     {
                         int u = i + jj, v = i + jj + len / 2;
-                        float tr = data[v] * cr;
-                        // Only real parts are carried through the butterflies and the imaginary
-                        // twiddle term is dropped, so the output is an approximation used for
-                        // display.
-                        data[v] = data[u] - tr; // Assuming real input for simplicity of analyzer
+                        float tr = data[v] * cr - im[v] * ci;
+                        float ti = data[v] * ci + im[v] * cr;
+                        data[v] = data[u] - tr;
+                        im[v] = im[u] - ti;
                         data[u] = data[u] + tr;
+                        im[u] = im[u] + ti;
                         float oldCr = cr;
                         cr = oldCr * wr - ci * wi;
                         ci = oldCr * wi + ci * wr;
@@ -298,7 +300,7 @@ namespace EVDELOR.Plugins
             }
             // Magnitude
             for (int i = 0; i < mag.Length && i < n / 2; i++)
-                mag[i] = Math.Sqrt(data[i] * data[i] + data[i + n / 2] * data[i + n / 2]); 
+                mag[i] = Math.Sqrt(data[i] * data[i] + im[i] * im[i]);
         }
     }
 }

@@ -69,6 +69,10 @@ namespace EVDELOR.Plugins
                 if (_dragging) { _dragging = false; ReleaseMouseCapture(); }
             };
 
+            // A capture taken away mid-drag (another window, a dialog) ends the drag as a release
+            // would.
+            LostMouseCapture += (s, e) => _dragging = false;
+
             MouseWheel += (s, e) =>
             {
                 // Each wheel notch moves by 1% of the range whatever the size of Delta; the event
