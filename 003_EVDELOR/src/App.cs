@@ -37,31 +37,32 @@ namespace EVDELOR
         // it is the only visible window before the main one is ready.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
-        // 1. Mostrar la ventana de Splash
-        var splash = new SplashWindow();
-        splash.Show();
-
-        // 2. Inicializar la MainWindow en segundo plano
-        var mainWindow = new MainWindow();
-        // Setting MainWindow before Show keeps the splash from being taken as the main window.
-        Current.MainWindow = mainWindow;
-        mainWindow.Opacity = 0;
-
-        // Prevents the main window from appearing in the taskbar while it is
-        // still initializing behind the splash.
-        mainWindow.ShowInTaskbar = false;
-        // The window is shown at zero opacity so its layout and handles exist while
-        // InitializeAppAsync runs.
-        mainWindow.Show(); // Mostrada pero a 0 de opacidad
-
-        // 3. Conectar barra de carga del Splash con el método de inicialización
-        var progressHandler = new Progress<(double percentage, string status)>(update =>
-        {
-            splash.UpdateProgress(update.percentage, update.status);
-        });
-
+        // The windows are made inside the try too: a failure there must also reach Shutdown.
         try
         {
+            // 1. Mostrar la ventana de Splash
+            var splash = new SplashWindow();
+            splash.Show();
+
+            // 2. Inicializar la MainWindow en segundo plano
+            var mainWindow = new MainWindow();
+            // Setting MainWindow before Show keeps the splash from being taken as the main window.
+            Current.MainWindow = mainWindow;
+            mainWindow.Opacity = 0;
+
+            // Prevents the main window from appearing in the taskbar while it is
+            // still initializing behind the splash.
+            mainWindow.ShowInTaskbar = false;
+            // The window is shown at zero opacity so its layout and handles exist while
+            // InitializeAppAsync runs.
+            mainWindow.Show(); // Mostrada pero a 0 de opacidad
+
+            // 3. Conectar barra de carga del Splash con el método de inicialización
+            var progressHandler = new Progress<(double percentage, string status)>(update =>
+            {
+                splash.UpdateProgress(update.percentage, update.status);
+            });
+
             // ConfigureAwait(true) is required here: the code after this await touches WPF windows
             // and has to resume on the UI thread.
             await mainWindow.InitializeAppAsync(progressHandler).ConfigureAwait(true);

@@ -1097,6 +1097,7 @@ public sealed class AudioEngine : IDisposable
         // While this flag is set, the player's stop events are ignored, so closing the old device
         // does not report a device loss.
         Interlocked.Exchange(ref _reconfiguring, 1);
+        WasapiPlayer? player = null;
         try
         {
             CloseOutput();
@@ -1115,7 +1116,7 @@ public sealed class AudioEngine : IDisposable
                 builder.WithDevice(device);
             }
 
-            WasapiPlayer player = builder.Build();
+            player = builder.Build();
             _callback = new Callback(this, _sampleRate);
             player.PlaybackStopped += OnPlaybackStopped;
             player.Init(new SampleToWaveProvider(_callback));
@@ -1129,6 +1130,8 @@ public sealed class AudioEngine : IDisposable
         catch (Exception)
         {
             _player = null;
+            // A player built but not started still holds the device.
+            if (player is not null) { player.PlaybackStopped -= OnPlaybackStopped; try { player.Dispose(); } catch { } }
         }
         finally
         {
@@ -1360,7 +1363,7 @@ public sealed class AudioEngine : IDisposable
         double cursor = _resampleCursor;
         int produced = 0;
         int maxFrames = _resampleBatch.Length / 2;
-        while (produced < maxFrames)
+        while (true)
         {
             int idx = (int)Math.Floor(cursor);
             if (idx >= frames - 1)
@@ -1373,6 +1376,12 @@ public sealed class AudioEngine : IDisposable
             _resampleBatch[produced * 2 + 1] = r + (stereo[(idx + 1) * 2 + 1] - r) * frac;
             produced++;
             cursor += step;
+            // A full batch goes to the monitor at once, so the rest of the buffer is still read.
+            if (produced == maxFrames)
+            {
+                _monitor.Write(_resampleBatch.AsSpan(0, produced * 2));
+                produced = 0;
+            }
         }
         _resampleCursor = cursor >= frames - 1 ? cursor - frames : cursor;
         _resampleLastL = stereo[(frames - 1) * 2];

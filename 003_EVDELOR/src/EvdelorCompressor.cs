@@ -27,16 +27,16 @@ namespace EVDELOR
         private int _sampleRate = 44100;
         private int _channels = 2;
         /// <summary>
-        /// Smoothed linear gain; starting at 0 means the first samples rise from silence at the
-        /// release rate.
+        /// Smoothed linear gain; it starts at unity, so the first samples pass at full level and
+        /// are only pulled down at the attack rate if they are over the threshold.
         /// </summary>
-        private float _env = 0f;
+        private float _env = 1f;
 
         public void Initialize(int sampleRate, int channels)
         {
             _sampleRate = sampleRate;
             _channels = channels;
-            _env = 0f;
+            _env = 1f;
         }
 
         public void Process(float[] buffer, int offset, int count)

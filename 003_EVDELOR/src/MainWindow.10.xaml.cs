@@ -316,22 +316,29 @@ public sealed class MidiInputService : IDisposable
         var n = 0;
         // The ring length is 256, so masking with 255 maps the ever-growing counters to a slot;
         // the counters themselves are never wrapped.
-        while (_read < w && n < dest.Length) { dest[n++] = _ring[_read & 255]; _read++; }
+        // OnMessage reserves a slot and stores its message under this lock, so a slot counted in
+        // w holds its message once the lock is taken.
+        lock (_ring)
+            while (_read < w && n < dest.Length) { dest[n++] = _ring[_read & 255]; _read++; }
         return n;
     }
 
     private void OnMessage(object? sender, NAudio.Midi.MidiInMessageEventArgs e)
     {
         int note, vel; bool on;
-        // A note-on with velocity 0 is reported as a note-off.
+        // A note-on with velocity 0 is reported as a note-off; NAudio hands it over as a plain
+        // NoteEvent that keeps the note-on code.
         if (e.MidiEvent is NAudio.Midi.NoteOnEvent noteOn) { note = noteOn.NoteNumber; vel = noteOn.Velocity; on = noteOn.Velocity > 0; }
-        else if (e.MidiEvent is NAudio.Midi.NoteEvent noteOff && (int)noteOff.CommandCode == 0x80) { note = noteOff.NoteNumber; vel = 0; on = false; }
+        else if (e.MidiEvent is NAudio.Midi.NoteEvent noteOff && ((int)noteOff.CommandCode == 0x80 || (int)noteOff.CommandCode == 0x90)) { note = noteOff.NoteNumber; vel = 0; on = false; }
         else return;
         // Interlocked.Increment reserves a unique slot per message even if callbacks overlap;
         // subtracting 1 gives the slot index before the increment, so the first message lands in
         // slot 0.
-        var slot = Interlocked.Increment(ref _write) - 1;
-        _ring[slot & 255] = new MidiMessage { Note = note, Velocity = vel, On = on };
+        lock (_ring)
+        {
+            var slot = Interlocked.Increment(ref _write) - 1;
+            _ring[slot & 255] = new MidiMessage { Note = note, Velocity = vel, On = on };
+        }
     }
 
     public void Close()

@@ -435,6 +435,9 @@ namespace EVDELOR
 
         private async void Record_Click(object sender, MouseButtonEventArgs e)
         {
+            // The click is marked handled before the await, while the event is still routing, and
+            // even when recording fails.
+            e.Handled = true;
             try
             {
                 await ToggleRecordingAsync();
@@ -443,8 +446,6 @@ namespace EVDELOR
             {
                 MessageBox.Show(ex.Message, "Recording", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
-            // The click is marked handled even when recording failed.
-            e.Handled = true;
         }
         public float InputLevel => audioEngine.InputLevel;
         public void ApplySavedAudioSettings()
@@ -688,12 +689,12 @@ namespace EVDELOR
                     var track = project.Tracks.FirstOrDefault(t => t.Id == trackId);
                     if (track != null)
                     {
-                        PushUndo();
                         var result = ShowInputDialog("Rename Track", track.Name);
-                        // A blank or cancelled entry leaves the name unchanged, and the new name
-                        // is stored trimmed.
+                        // A blank or cancelled entry leaves the name unchanged, and no undo step;
+                        // the new name is stored trimmed.
                         if (!string.IsNullOrWhiteSpace(result))
                         {
+                            PushUndo();
                             track.Name = result.Trim();
                             DrawTimeline();
                             DrawMixer();

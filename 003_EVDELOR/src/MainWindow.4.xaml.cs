@@ -161,8 +161,9 @@ namespace EVDELOR
             int currentBar = 1;
             if (project.Clips.Count > 0)
             {
-                // Looking for the end of the last clip
-                currentBar = (int)(project.Clips[project.Clips.Count - 1].StartBar + project.Clips[project.Clips.Count - 1].LengthBars);
+                // Looking for the end of the clip that ends last, whichever was added last, from
+                // the next whole bar so nothing overlaps it
+                currentBar = (int)Math.Ceiling(project.Clips.Max(c => c.StartBar + c.LengthBars));
             }
 
             var audioTrack = project.Tracks.FirstOrDefault(t => !t.IsMidi) ?? project.Tracks[0];
@@ -253,13 +254,15 @@ namespace EVDELOR
             if (string.IsNullOrWhiteSpace(folder.Name)) folder.Name = dirPath; // e.g., root Drive
             
             // Only the three library extensions are kept, matched case-insensitively, and only
-            // from this directory; subdirectories are handled by the recursion below.
-            foreach (var f in Directory.GetFiles(dirPath, "*.*", SearchOption.TopDirectoryOnly).Where(f => f.EndsWith(".wav", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".mid", StringComparison.OrdinalIgnoreCase)).ToArray())
+            // from this directory; subdirectories are handled by the recursion below. A folder
+            // that can't be read is passed over as empty.
+            var readable = new EnumerationOptions { MatchType = MatchType.Win32, AttributesToSkip = 0 };
+            foreach (var f in Directory.GetFiles(dirPath, "*.*", readable).Where(f => f.EndsWith(".wav", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".mid", StringComparison.OrdinalIgnoreCase)).ToArray())
             {
                 folder.Files.Add(new LibraryFile { Name = Path.GetFileNameWithoutExtension(f), FilePath = f });
             }
 
-            foreach (var sub in Directory.GetDirectories(dirPath))
+            foreach (var sub in Directory.GetDirectories(dirPath, "*", readable))
             {
                 var subFolder = CreateFolderTree(sub);
                 // Empty branches are pruned bottom-up, so a chain of folders holding no matching

@@ -481,7 +481,6 @@ private void Window_Minimize(object sender, RoutedEventArgs e)
             double playheadBar = (audioEngine.PositionSeconds / (240.0 / project.TempoBpm)) + 1.0;
             playheadBar = Math.Max(1.0, Math.Round(playheadBar / SnapStep) * SnapStep);
 
-            PushUndo();
             bool changed = false;
             foreach (var cid in selectedClipIds.ToList())
             {
@@ -491,6 +490,9 @@ private void Window_Minimize(object sender, RoutedEventArgs e)
                 // either edge.
                 if (clip != null && playheadBar > clip.StartBar + 0.01 && playheadBar < clip.StartBar + clip.LengthBars - 0.01)
                 {
+                    // The undo step is taken before the first split, so a split that cuts nothing
+                    // leaves none.
+                    if (!changed) PushUndo();
                     // The right-hand piece starts at the playhead and moves its source offset
                     // forward by the same span in seconds at the clip's warp speed. For example,
                     // at 120 BPM unwarped a cut 1.5 bars in adds 1.5 × 2.0 = 3.0 s to

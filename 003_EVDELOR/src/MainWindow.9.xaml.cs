@@ -175,9 +175,10 @@ namespace EVDELOR
         catch { }
 
         // The merged clip goes on the track of the first selected clip in project order, even if
-        // the selection spans several tracks.
+        // the selection spans several tracks. The clips merged are those rendered, whatever is
+        // selected now.
         string targetTrackId = clipsToMerge[0].TrackId;
-        project.Clips.RemoveAll(c => selectedClipIds.Contains(c.Id));
+        project.Clips.RemoveAll(c => clipsToMerge.Contains(c));
 
         var newClip = new PlaylistClip
         {

@@ -432,7 +432,7 @@ public partial class MainWindow : Window
             RefreshLibraryUI();
             DrawTimeline(); DrawMixer(); UpdateBottomPanel(); RebuildAudioGraph();
         }
-        catch { }
+        catch (Exception ex) { MessageBox.Show("Recovery error: " + ex.Message); }
     }
     #endregion
     #region "Automation"

@@ -322,9 +322,9 @@ namespace EVDELOR
             if (_noteClipboard.Count == 0) return;
             _pushUndoAction?.Invoke();
             _selectedNotes.Clear();
-            // The paste point is rounded to the nearest whole bar, which can overlap the source.
-            // An end of 2.4 pastes at bar 2, and 2.6 at bar 3.
-            double paste = _lastPasteBar > 0 ? Math.Round(_lastPasteBar) : 0;
+            // The paste point is rounded up to a whole bar, so it never lands on the source. An end
+            // of 2.4 pastes at bar 3, and so does 2.6.
+            double paste = _lastPasteBar > 0 ? Math.Ceiling(_lastPasteBar) : 0;
 
             foreach (var c in _noteClipboard)
             {
@@ -974,8 +974,8 @@ namespace EVDELOR
         private void PianoRollCanvas_MouseMove(object sender, MouseEventArgs e)
         {
             // Only Pencil and Brush keep drawing while the mouse moves, so a double-click in
-            // another tool adds a single note.
-            if (_isDrawingPencil && (_currentTool == ToolType.Pencil || _currentTool == ToolType.Brush))
+            // another tool adds a single note; a stroke released outside the canvas draws no more.
+            if (_isDrawingPencil && e.LeftButton == MouseButtonState.Pressed && (_currentTool == ToolType.Pencil || _currentTool == ToolType.Brush))
             {
                 DrawNoteAtPosition(e.GetPosition(PianoRollCanvas));
                 return;
@@ -1060,7 +1060,8 @@ namespace EVDELOR
 
         private void Note_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            if (_currentTool == ToolType.Eraser) return;
+            // The eraser and the slice tool act on the canvas's own press.
+            if (_currentTool == ToolType.Eraser || _currentTool == ToolType.Slice) return;
             if (!(sender is Border note) || !(note.Tag is MidiNote midi)) return;
 
             Keyboard.ClearFocus();

@@ -127,7 +127,7 @@ namespace EVDELOR
             if (_vst.TryGetValue(state, out var w)) return w;
         }
         // This call does not check _loading, so it can run alongside a load started by Bind;
-        // whichever finishes last overwrites the _vst entry.
+        // whichever finishes first keeps the _vst entry, and the other's wrapper is retired.
         await LoadAsync(state);
         lock (_gate)
         {
@@ -158,9 +158,12 @@ namespace EVDELOR
         {
             var live = new HashSet<PluginState>();
             foreach (var t in project.Tracks)
-                foreach (var p in t.Plugins) if (p.IsVst3) live.Add(p);
+                foreach (var p in t.Plugins) live.Add(p);
             if (project.MasterPlugins != null)
-                foreach (var p in project.MasterPlugins) if (p.IsVst3) live.Add(p);
+                foreach (var p in project.MasterPlugins) live.Add(p);
+            // A built-in slot of a state the project no longer holds goes too, so the state and
+            // its instance can be collected.
+            foreach (var s in _live.Keys.Where(s => !s.IsVst3 && !live.Contains(s)).ToList()) _live.Remove(s);
 
             // ToList takes a snapshot first, because RetireLocked removes entries from _vst during
             // the loop.
@@ -294,9 +297,11 @@ namespace EVDELOR
             }
             lock (_gate)
             {
-                _vst[state] = wrapper;
+                // A second load of the same state keeps the first wrapper, which a slot may
+                // already use; the second goes to the retirement queue.
+                if (!_vst.TryAdd(state, wrapper)) _retire.Add((Environment.TickCount64, wrapper));
                 // Clearing the local variable stops the catch block from disposing a wrapper that
-                // _vst now owns.
+                // _vst or the queue now owns.
                 wrapper = null; // owned now
             }
             var ui = _ui;

@@ -135,8 +135,9 @@ namespace EVDELOR
             new ConditionalWeakTable<PluginState, IEvdelorPlugin>();
         /// <summary>Sample rate each live instance was last Initialize()'d at. Keeps a re-acquired
         /// cached instance (still alive in the ConditionalWeakTable across effect-object recreation)
-        /// from being wrongly skipped for a different rate.</summary>
-        private static readonly Dictionary<PluginState, int> _liveRate = new Dictionary<PluginState, int>();
+        /// from being wrongly skipped for a different rate. Keyed weakly too, so a discarded state
+        /// is not kept alive here.</summary>
+        private static readonly ConditionalWeakTable<PluginState, StrongBox<int>> _liveRate = new ConditionalWeakTable<PluginState, StrongBox<int>>();
 
         private static IEvdelorPlugin? InstantiateInternal(PluginState state, int sampleRate, int channels)
         {
@@ -158,7 +159,7 @@ namespace EVDELOR
                 if (inst is EvdelorEQ eq) eq.UpdateFilters();
                 // Record the rate this instance was set up at, so EnsureSampleRate can skip a
                 // later call at the same rate.
-                lock (_liveRate) _liveRate[state] = sampleRate;
+                lock (_liveRate) _liveRate.AddOrUpdate(state, new StrongBox<int>(sampleRate));
                 return inst;
             }
             catch
@@ -187,7 +188,7 @@ namespace EVDELOR
             {
                 // Re-initialize only when the rate differs or no rate is recorded. Parameter edits
                 // at the same rate keep the delay lines and tails intact.
-                if (_liveRate.TryGetValue(state, out int setUp) && setUp == sampleRate) return;
+                if (_liveRate.TryGetValue(state, out var setUp) && setUp.Value == sampleRate) return;
             }
             // Initialize may reset parameters, so the saved values are reapplied after it. A
             // parameter missing from the saved state keeps whatever Initialize gave it.
@@ -199,7 +200,7 @@ namespace EVDELOR
             // The EQ needs its filters rebuilt for the new rate after its parameters are
             // reassigned.
             if (inst is EvdelorEQ eq) eq.UpdateFilters();
-            lock (_liveRate) _liveRate[state] = sampleRate;
+            lock (_liveRate) _liveRate.AddOrUpdate(state, new StrongBox<int>(sampleRate));
         }
 
         /// <summary>Return a live instance for rendering: <b>reuse</b> the instance cached for this

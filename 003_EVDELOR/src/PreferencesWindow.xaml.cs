@@ -112,7 +112,7 @@ namespace EVDELOR
             // window from opening.
             try 
             {
-                var enumerator = new MMDeviceEnumerator();
+                using var enumerator = new MMDeviceEnumerator();
                 FillDevices(PrefInputDeviceCombo, enumerator, DataFlow.Capture, settings.InputDeviceId);
                 FillDevices(PrefOutputDeviceCombo, enumerator, DataFlow.Render, settings.OutputDeviceId);
             } 
@@ -142,14 +142,15 @@ namespace EVDELOR
         private static void FillDevices(ComboBox box, MMDeviceEnumerator enumerator, DataFlow flow, string selectedId)
         {
             box.Items.Clear();
-            var devices = enumerator.EnumerateAudioEndPoints(flow, DeviceState.Active);
+            using var devices = enumerator.EnumerateAudioEndPoints(flow, DeviceState.Active);
             int pick = 0;
             for (int i = 0; i < devices.Count; i++)
             {
-                box.Items.Add(new ComboBoxItem { Content = devices[i].FriendlyName, Tag = devices[i].ID });
+                using var device = devices[i];
+                box.Items.Add(new ComboBoxItem { Content = device.FriendlyName, Tag = device.ID });
                 // If the stored ID is empty or not among the active devices, the first device is
                 // selected.
-                if (!string.IsNullOrEmpty(selectedId) && devices[i].ID == selectedId) pick = i;
+                if (!string.IsNullOrEmpty(selectedId) && device.ID == selectedId) pick = i;
             }
             if (box.Items.Count > 0) box.SelectedIndex = pick;
         }
@@ -171,8 +172,9 @@ namespace EVDELOR
             // Loads the stored settings first so fields this window doesn't edit are kept when
             // saving.
             AudioSettings settings = AudioSettingsStore.Load();
-            settings.InputDeviceId = (PrefInputDeviceCombo.SelectedItem as ComboBoxItem)?.Tag as string;
-            settings.OutputDeviceId = (PrefOutputDeviceCombo.SelectedItem as ComboBoxItem)?.Tag as string;
+            // A device list left empty (enumeration failed) keeps the stored device.
+            settings.InputDeviceId = (PrefInputDeviceCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? settings.InputDeviceId;
+            settings.OutputDeviceId = (PrefOutputDeviceCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? settings.OutputDeviceId;
             settings.SampleRate = PrefSampleRateCombo.SelectedIndex == 1 ? 48000 : 44100;
             settings.BufferFrames = PrefBufferCombo.SelectedIndex switch { 0 => 512, 2 => 2048, _ => 1024 };
             settings.CountIn = PrefCountInCheck.IsChecked ?? false;

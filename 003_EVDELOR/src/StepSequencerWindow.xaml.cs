@@ -125,7 +125,7 @@ namespace EVDELOR
                     stepsGrid.ColumnDefinitions.Add(new ColumnDefinition());
                     Border step = new Border
                     {
-                        Background = new SolidColorBrush(Color.FromRgb(50, 50, 50)),
+                        Background = new SolidColorBrush(ch.Steps[i] ? Color.FromRgb(255, 100, 100) : Color.FromRgb(50, 50, 50)),
                         Margin = new Thickness(1),
                         CornerRadius = new CornerRadius(3),
                         Cursor = Cursors.Hand
@@ -138,8 +138,8 @@ namespace EVDELOR
 
                     Grid.SetColumn(step, i);
                     stepsGrid.Children.Add(step);
-                    // BuildGrid replaces each channel's StepBorders but not its Steps. After a
-                    // rebuild, every border is back to grey, even for steps that are on.
+                    // BuildGrid replaces each channel's StepBorders but not its Steps, and each new
+                    // border shows its step as on or off.
                     ch.StepBorders[i] = step;
                 }
 
@@ -189,9 +189,11 @@ namespace EVDELOR
 
         private void AddChannel_Click(object sender, RoutedEventArgs e)
         {
-            // Each new channel takes pitch 36 plus the channel count, so it can end up with the
-            // same pitch as an existing channel.
-            _channels.Add(new DrumChannel { Name = $"New Instrument {_channels.Count + 1}", Pitch = 36 + _channels.Count });
+            // Each new channel takes pitch 36 plus the channel count, or the next pitch up that no
+            // channel has, since channels and notes are matched by pitch.
+            int pitch = 36 + _channels.Count;
+            while (_channels.Any(c => c.Pitch == pitch)) pitch++;
+            _channels.Add(new DrumChannel { Name = $"New Instrument {_channels.Count + 1}", Pitch = pitch });
             SyncDrumKit();
             BuildGrid();
         }
@@ -245,9 +247,9 @@ namespace EVDELOR
             }
             else
             {
-                // MidiNotes is taken as non-null here. When it is null, the lookup above yields
-                // null and this branch runs.
-                _clip.MidiNotes!.Add(new MidiNote { Pitch = pitch, StartBar = startBar, LengthBars = stepDuration, Velocity = 100 });
+                // When MidiNotes is null, the lookup above yields null and this branch runs, so
+                // the list is made here.
+                (_clip.MidiNotes ??= new List<MidiNote>()).Add(new MidiNote { Pitch = pitch, StartBar = startBar, LengthBars = stepDuration, Velocity = 100 });
                 ch.Steps[stepIndex] = true;
                 ch.StepBorders[stepIndex].Background = new SolidColorBrush(Color.FromRgb(255, 100, 100));
             }

@@ -93,6 +93,12 @@ public static class Vst3PluginManager
         return new PluginScanResult { Total = list.Count, Added = added };
     }
 
+    /// <summary>
+    /// Every file and folder below, as SearchOption.AllDirectories lists them, but passing over
+    /// the folders that can't be read instead of ending the listing.
+    /// </summary>
+    private static readonly EnumerationOptions AllReadable = new() { RecurseSubdirectories = true, MatchType = MatchType.Win32, AttributesToSkip = 0 };
+
     private static void ScanPath(string path, HashSet<string> foundNames, List<Vst3PluginInfo> into)
     {
         if (File.Exists(path))
@@ -105,7 +111,7 @@ public static class Vst3PluginManager
 
         try
         {
-            foreach (var file in Directory.GetFiles(path, "*.*", SearchOption.AllDirectories))
+            foreach (var file in Directory.GetFiles(path, "*.*", AllReadable))
             {
                 if (file.EndsWith(".vst3", StringComparison.OrdinalIgnoreCase) ||
                     file.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
@@ -116,9 +122,9 @@ public static class Vst3PluginManager
 
             // Folders ending in .vst3 are treated as bundles. Any .vst3 files inside are added,
             // and if there are none the folder itself counts as the plugin.
-            foreach (var dir in Directory.GetDirectories(path, "*.vst3", SearchOption.AllDirectories))
+            foreach (var dir in Directory.GetDirectories(path, "*.vst3", AllReadable))
             {
-                var bundleFiles = Directory.GetFiles(dir, "*.vst3", SearchOption.AllDirectories);
+                var bundleFiles = Directory.GetFiles(dir, "*.vst3", AllReadable);
                 if (bundleFiles.Length > 0)
                 {
                     foreach (var f in bundleFiles)

@@ -518,6 +518,30 @@ public class PluginAndSettingsTests
     }
 
     [Fact]
+    public void AnEffectTheProjectNoLongerHolds_IsLetGo()
+    {
+        PluginLoader.Rescan();
+        using var engine = new AudioEngine();
+        var effect = PlayWithADelay(engine);
+        // The next edit hands the engine a project without it, as a delete or an undo does.
+        engine.UpdateProject(new PlaylistProject());
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        GC.Collect();
+        Assert.False(effect.IsAlive);
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static WeakReference PlayWithADelay(AudioEngine engine)
+    {
+        var project = new PlaylistProject();
+        var state = Media.Builtin<EvdelorDelay>();
+        Media.AddTrack(project).Plugins.Add(state);
+        engine.UpdateProject(project);
+        return new WeakReference(state);
+    }
+
+    [Fact]
     public void Vst3Folders_AreSaved_AndScanFindsFilesBundlesAndVst2Dlls_EachNameOnce()
     {
         AppPaths.EnsureReady();
@@ -627,5 +651,29 @@ public class InputMonitorTests
         Capture(engine, Enumerable.Range(64, 64).Select(i => i / 256f), engine.SampleRate / 2);
         var o = Render(engine, 512);
         for (int n = 0; n < 254; n++) Assert.Equal(n / 512f * 0.8f, o[n * 2], 1e-6f);
+
+        // One long buffer resamples to more frames than a 4096-frame batch holds: all of them come.
+        using var second = new AudioEngine();
+        second.InputMonitor = true;
+        Capture(second, Enumerable.Range(0, 2100).Select(i => i / 4096f), second.SampleRate / 2);
+        o = Render(second, 4198);
+        for (int n = 0; n < 4198; n++) Assert.Equal(n / 8192f * 0.8f, o[n * 2], 1e-5f);
+    }
+}
+
+public class MidiInputTests
+{
+    [Fact]
+    public void NoteOnWithVelocityZero_EndsTheNoteAsANoteOffDoes()
+    {
+        // What the device's MidiIn raises: a note-on, the same key's note-on at velocity 0, a note-off.
+        var service = new MidiInputService();
+        var received = typeof(MidiInputService).GetMethod("OnMessage", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        foreach (int raw in new[] { 0x643C90, 0x003C90, 0x403C80 })
+            received.Invoke(service, new object?[] { null, new MidiInMessageEventArgs(raw, TimeSpan.Zero) });
+        var got = new MidiMessage[4];
+        Assert.Equal(3, service.Drain(got));
+        Assert.Equal(new[] { true, false, false }, got[..3].Select(m => m.On));
+        Assert.All(got[..3], m => Assert.Equal(60, m.Note));
     }
 }
