@@ -3,7 +3,7 @@ using Xunit;
 namespace EVDELOR.Tests;
 
 /// <summary>
-/// The plug-ins DLL (002_EVDELOR) as the app finds and plays it: PluginLoader scans
+/// The plug-ins DLL (EVDELOR.Plugins) as the app finds and plays it: PluginLoader scans
 /// Plugins/Evdelor beside the running assembly, where the test project puts the built DLL.
 /// </summary>
 [Collection("App")]
