@@ -104,10 +104,10 @@ public static class CaptureConvert
         if (channels < 1) channels = 1;
         // For float input the bit depth is ignored and four bytes are read; a depth under 8 bits
         // gives zero bytes and decodes nothing.
-        int bytesPerSampleOut = ieeeFloat ? 4 : bitsPerSample / 8;
-        if (bytesPerSampleOut <= 0) return 0;
+        int bytesPerSample = ieeeFloat ? 4 : bitsPerSample / 8;
+        if (bytesPerSample <= 0) return 0;
 
-        int srcFrameSize = bytesPerSampleOut * channels;
+        int srcFrameSize = bytesPerSample * channels;
         // Input shorter than one whole source frame, or an output with no room for one stereo
         // pair, yields zero frames.
         if (srcFrameSize <= 0 || source.Length < srcFrameSize || destStereo.Length < 2) return 0;
@@ -121,10 +121,10 @@ public static class CaptureConvert
         for (int f = 0; f < srcFrames; f++)
         {
             int o = f * srcFrameSize;
-            float left = ReadSample(source, o, bytesPerSampleOut, ieeeFloat);
+            float left = ReadSample(source, o, bytesPerSample, ieeeFloat);
             // Only the first two channels are read; mono is duplicated so both sides carry the
             // same signal.
-            float right = channels > 1 ? ReadSample(source, o + bytesPerSampleOut, bytesPerSampleOut, ieeeFloat) : left;
+            float right = channels > 1 ? ReadSample(source, o + bytesPerSample, bytesPerSample, ieeeFloat) : left;
             destStereo[f * 2] = left;
             destStereo[f * 2 + 1] = right;
         }

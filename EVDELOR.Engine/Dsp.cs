@@ -54,10 +54,10 @@ public static class Dsp
         if (magnitude <= LimitThreshold)
             return x;
 
-        const float Span = 1.0f - LimitThreshold;
+        const float Headroom = 1.0f - LimitThreshold;
         // The tanh curve starts with slope 1 at the knee, so the bend has no kink, and it
         // approaches the threshold plus the headroom, which is 1.0.
-        float limited = LimitThreshold + (Span * MathF.Tanh((magnitude - LimitThreshold) / Span));
+        float limited = LimitThreshold + (Headroom * MathF.Tanh((magnitude - LimitThreshold) / Headroom));
         // Guards against float rounding carrying the result a hair above 1.
         limited = Math.Min(limited, 1.0f);
         return MathF.CopySign(limited, x);

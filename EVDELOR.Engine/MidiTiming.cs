@@ -17,7 +17,7 @@ public static class MidiTiming
         long startTick, long endTick, int ppq, int beatsPerBar = 4)
     {
         int resolution = Math.Max(1, ppq);
-        int bar = Math.Max(1, beatsPerBar);
+        int beats = Math.Max(1, beatsPerBar);
         // A reversed span is collapsed to zero length, which is then counted as one tick below.
         if (endTick < startTick) endTick = startTick;
         double startBeat = (double)startTick / resolution;
@@ -25,6 +25,6 @@ public static class MidiTiming
         // length 0.25 bars.
         double lengthBeat = (double)Math.Max(1, endTick - startTick) / resolution;
         // Start bars are zero-based here, unlike the one-based bar in the record placement.
-        return (startBeat / bar, lengthBeat / bar);
+        return (startBeat / beats, lengthBeat / beats);
     }
 }

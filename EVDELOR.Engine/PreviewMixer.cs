@@ -146,14 +146,14 @@ public sealed class PreviewMixer
                     3 => (float)(t < 0.5 ? t * 4 - 1 : 3 - t * 4),
                     _ => (float)(t * 2 - 1),
                 };
-                float cfc = 0.05f + slot.Cutoff * 0.5f;
+                float coefficient = 0.05f + slot.Cutoff * 0.5f;
                 // Higher resonance lowers the damping; at full resonance q is about 0.23.
                 float q = 1.0f / (0.3f + slot.Resonance * 4.0f);
                 // State-variable filter: the high band is fed back into the band and low states,
                 // and the low output is what sounds.
                 float high = raw - slot.Filt - q * slot.FiltBand;
-                slot.FiltBand += cfc * high;
-                slot.Filt += cfc * slot.FiltBand;
+                slot.FiltBand += coefficient * high;
+                slot.Filt += coefficient * slot.FiltBand;
                 s = slot.Filt * env * slot.Velocity * 0.2f;
             }
             dest[i * 2] += s;

@@ -8,7 +8,7 @@ public sealed class ProjectRenderer
 {
     public const int MaxFrames = 8192;
     private const double TwoPi = System.Math.PI * 2.0;
-    private const int StealReleaseMsNum = 8;
+    private const int StealReleaseMs = 8;
     public bool BoundaryAtStart { get; private set; }
 
     public void ResetContinuity() => _renderedUntil = -1;
@@ -23,7 +23,7 @@ public sealed class ProjectRenderer
         _masterPrimed = true;
         // About 8 ms of steal release at the snapshot rate, never under 8 samples: 44100 gives
         // 352.
-        _stealReleaseSamples = Math.Max(8, snap.SampleRate * 8 / 1000);
+        _stealReleaseSamples = Math.Max(8, snap.SampleRate * StealReleaseMs / 1000);
         foreach (var track in snap.Tracks)
         {
             // Uses the automation value at frame 0, not the playhead.
@@ -55,7 +55,7 @@ public sealed class ProjectRenderer
         dest.Clear();
         BoundaryAtStart = false;
         _meters = meters;
-        _stealReleaseSamples = Math.Max(8, snap.SampleRate * 8 / 1000);
+        _stealReleaseSamples = Math.Max(8, snap.SampleRate * StealReleaseMs / 1000);
         int done = 0;
         bool first = true;
         while (done < total)
@@ -269,7 +269,7 @@ public sealed class ProjectRenderer
     {
         var meters = _meters;
         // Slots at 64 and above, an absent meter bank, or empty batches are ignored.
-        if (meters == null || (uint)slot >= 64u || frames <= 0) return;
+        if (meters == null || (uint)slot >= MeterBank.Max || frames <= 0) return;
         // Exponential fall shared by peak and RMS (decay per batch).
         float fallPeak = MathF.Exp(-frames / (float)Math.Max(1, sampleRate) * 6f);
         float held = meters.Peak[slot];
@@ -443,10 +443,10 @@ public sealed class ProjectRenderer
                         if ((uint)index < (uint)frameCount)
                         {
                             int i = index * v.Channels;
-                            float left2 = v.Data[i];
-                            float right = v.Channels > 1 ? v.Data[i + 1] : left2;
+                            float left = v.Data[i];
+                            float right = v.Channels > 1 ? v.Data[i + 1] : left;
                             float amp = env * v.Velocity * 0.5f;
-                            l += left2 * amp;
+                            l += left * amp;
                             r += right * amp;
                         }
                         // ReadPos advances even past the sample's end, where the voice goes silent
@@ -463,12 +463,12 @@ public sealed class ProjectRenderer
                     float band = v.FiltBand;
                     // Cutoff 0..1 maps to a coefficient of 0.02..0.52; the 0.95 cap keeps the
                     // filter stable.
-                    float f_ = 0.02f + v.Cutoff * 0.5f;
-                    if (f_ > 0.95f) f_ = 0.95f;
+                    float coefficient = 0.02f + v.Cutoff * 0.5f;
+                    if (coefficient > 0.95f) coefficient = 0.95f;
                     float q = 1f / (0.3f + v.Resonance * 4f);
                     float high = osc - low - q * band;
-                    band += f_ * high;
-                    low += f_ * band;
+                    band += coefficient * high;
+                    low += coefficient * band;
                     v.Filt = low;
                     v.FiltBand = band;
                     float sample = low * env * v.Velocity * 0.15f;
