@@ -1062,7 +1062,7 @@ namespace EVDELOR
         {
             // The eraser and the slice tool act on the canvas's own press.
             if (_currentTool == ToolType.Eraser || _currentTool == ToolType.Slice) return;
-            if (!(sender is Border note) || !(note.Tag is MidiNote midi)) return;
+            if (!(sender is Border noteBorder) || !(noteBorder.Tag is MidiNote midi)) return;
 
             Keyboard.ClearFocus();
             Focus();
@@ -1109,7 +1109,7 @@ namespace EVDELOR
                 _dragInitialPitches[selected] = selected.Pitch;
             }
 
-            note.CaptureMouse();
+            noteBorder.CaptureMouse();
             e.Handled = true;
         }
 
@@ -1241,8 +1241,8 @@ namespace EVDELOR
             _dragInitialPitches.Clear();
             _dragInitialLengths.Clear();
 
-            if (sender is Border note)
-                note.ReleaseMouseCapture();
+            if (sender is Border noteBorder)
+                noteBorder.ReleaseMouseCapture();
             _onNotesChangedAction?.Invoke();
         }
 
