@@ -834,13 +834,13 @@ namespace EVDELOR
                     if (n.Pitch < MinPitch || n.Pitch > MaxPitch) continue;
                     // Moves another clip's note onto this clip's timeline. A note at 0.5 in a clip
                     // at bar 3, seen from a clip at bar 2, shows at 1.5.
-                    double abs = other.StartBar + n.StartBar - _clip.StartBar;
-                    double end = abs + n.LengthBars;
+                    double start = other.StartBar + n.StartBar - _clip.StartBar;
+                    double end = start + n.LengthBars;
                     // Notes fully outside 0..BarsTotal are skipped; the rest are trimmed to that
                     // range.
-                    if (end <= 0 || abs >= BarsTotal) continue;
-                    double ghostX = Math.Max(0, abs) * ColWidth;
-                    double ghostW = Math.Max(2, (Math.Min(BarsTotal, end) - Math.Max(0, abs)) * ColWidth);
+                    if (end <= 0 || start >= BarsTotal) continue;
+                    double ghostX = Math.Max(0, start) * ColWidth;
+                    double ghostW = Math.Max(2, (Math.Min(BarsTotal, end) - Math.Max(0, start)) * ColWidth);
                     double ghostY = (MaxPitch - n.Pitch) * RowHeight;
                     var r = new Rectangle
                     {
