@@ -181,8 +181,7 @@ namespace EVDELOR
             settings.InputMonitor = PrefMonitorCheck.IsChecked ?? false;
             settings.MidiInput = (PrefMidiInputCombo.SelectedItem as ComboBoxItem)?.Tag as string;
             AudioSettingsStore.Save(settings);
-            var win = Owner as MainWindow;
-            win?.ApplySavedAudioSettings();
+            (Owner as MainWindow)?.ApplySavedAudioSettings();
         }
 
         private void LoadVstPaths()
@@ -222,8 +221,7 @@ namespace EVDELOR
 
             ThemeManager.ApplyTheme(theme);
 
-            var win = Owner as MainWindow;
-            win?.SaveTheme(theme);
+            (Owner as MainWindow)?.SaveTheme(theme);
         }
         
         private async void AddVstFolder_Click(object sender, RoutedEventArgs e)
@@ -282,8 +280,7 @@ namespace EVDELOR
                 var result = await System.Threading.Tasks.Task.Run(() => Vst3PluginManager.ScanAndCache(progress));
                 VstScanStatus.Text = $"Found {result.Total} ({result.Added} new)";
                 
-                var owner = Owner as MainWindow;
-                owner?.NotifyPluginsChanged(result);
+                (Owner as MainWindow)?.NotifyPluginsChanged(result);
             }
             finally
             {
