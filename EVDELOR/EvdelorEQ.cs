@@ -204,14 +204,14 @@ namespace EVDELOR
                 // shelves.
                 float alpha = (float)Math.Sin(w0) / 2 * (float)Math.Sqrt((A + 1 / A) * (1 / 0.707f - 1) + 2);
                 float cos = (float)Math.Cos(w0);
-                float s2 = (float)Math.Sqrt(A);
+                float sqrtA = (float)Math.Sqrt(A);
 
-                b0 = A * ((A + 1) - (A - 1) * cos + 2 * s2 * alpha);
+                b0 = A * ((A + 1) - (A - 1) * cos + 2 * sqrtA * alpha);
                 b1 = 2 * A * ((A - 1) - (A + 1) * cos);
-                b2 = A * ((A + 1) - (A - 1) * cos - 2 * s2 * alpha);
-                a0 = (A + 1) + (A - 1) * cos + 2 * s2 * alpha;
+                b2 = A * ((A + 1) - (A - 1) * cos - 2 * sqrtA * alpha);
+                a0 = (A + 1) + (A - 1) * cos + 2 * sqrtA * alpha;
                 a1 = -2 * ((A - 1) + (A + 1) * cos);
-                a2 = (A + 1) + (A - 1) * cos - 2 * s2 * alpha;
+                a2 = (A + 1) + (A - 1) * cos - 2 * sqrtA * alpha;
 
                 Normalize();
             }
@@ -222,14 +222,14 @@ namespace EVDELOR
                 float w0 = 2 * (float)Math.PI * freq / sampleRate;
                 float alpha = (float)Math.Sin(w0) / 2 * (float)Math.Sqrt((A + 1 / A) * (1 / 0.707f - 1) + 2);
                 float cos = (float)Math.Cos(w0);
-                float s2 = (float)Math.Sqrt(A);
+                float sqrtA = (float)Math.Sqrt(A);
 
-                b0 = A * ((A + 1) + (A - 1) * cos + 2 * s2 * alpha);
+                b0 = A * ((A + 1) + (A - 1) * cos + 2 * sqrtA * alpha);
                 b1 = -2 * A * ((A - 1) + (A + 1) * cos);
-                b2 = A * ((A + 1) + (A - 1) * cos - 2 * s2 * alpha);
-                a0 = (A + 1) - (A - 1) * cos + 2 * s2 * alpha;
+                b2 = A * ((A + 1) + (A - 1) * cos - 2 * sqrtA * alpha);
+                a0 = (A + 1) - (A - 1) * cos + 2 * sqrtA * alpha;
                 a1 = 2 * ((A - 1) - (A + 1) * cos);
-                a2 = (A + 1) - (A - 1) * cos - 2 * s2 * alpha;
+                a2 = (A + 1) - (A - 1) * cos - 2 * sqrtA * alpha;
 
                 Normalize();
             }
