@@ -167,10 +167,10 @@ namespace EVDELOR
             var specPoints = new PointCollection();
             // Matches FftMagnitudes length (2048 / 2); each bin spans sampleRate / 2048, about
             // 21.5 Hz at 44100 Hz.
-            int fftSize = 1024;
-            for (int i = 0; i < fftSize; i++)
+            int binCount = 1024;
+            for (int i = 0; i < binCount; i++)
             {
-                double freq = (double)i / fftSize * (_sampleRate / 2);
+                double freq = (double)i / binCount * (_sampleRate / 2);
                 if (freq < _minFreq) continue;
                 // Bins are ascending, so the first one beyond the top frequency ends the loop.
                 if (freq > _maxFreq) break;
