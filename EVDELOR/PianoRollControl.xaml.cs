@@ -834,13 +834,13 @@ namespace EVDELOR
                     if (n.Pitch < MinPitch || n.Pitch > MaxPitch) continue;
                     // Moves another clip's note onto this clip's timeline. A note at 0.5 in a clip
                     // at bar 3, seen from a clip at bar 2, shows at 1.5.
-                    double abs = other.StartBar + n.StartBar - _clip.StartBar;
-                    double end = abs + n.LengthBars;
+                    double start = other.StartBar + n.StartBar - _clip.StartBar;
+                    double end = start + n.LengthBars;
                     // Notes fully outside 0..BarsTotal are skipped; the rest are trimmed to that
                     // range.
-                    if (end <= 0 || abs >= BarsTotal) continue;
-                    double ghostX = Math.Max(0, abs) * ColWidth;
-                    double ghostW = Math.Max(2, (Math.Min(BarsTotal, end) - Math.Max(0, abs)) * ColWidth);
+                    if (end <= 0 || start >= BarsTotal) continue;
+                    double ghostX = Math.Max(0, start) * ColWidth;
+                    double ghostW = Math.Max(2, (Math.Min(BarsTotal, end) - Math.Max(0, start)) * ColWidth);
                     double ghostY = (MaxPitch - n.Pitch) * RowHeight;
                     var r = new Rectangle
                     {
@@ -1062,7 +1062,7 @@ namespace EVDELOR
         {
             // The eraser and the slice tool act on the canvas's own press.
             if (_currentTool == ToolType.Eraser || _currentTool == ToolType.Slice) return;
-            if (!(sender is Border note) || !(note.Tag is MidiNote midi)) return;
+            if (!(sender is Border noteBorder) || !(noteBorder.Tag is MidiNote midi)) return;
 
             Keyboard.ClearFocus();
             Focus();
@@ -1109,7 +1109,7 @@ namespace EVDELOR
                 _dragInitialPitches[selected] = selected.Pitch;
             }
 
-            note.CaptureMouse();
+            noteBorder.CaptureMouse();
             e.Handled = true;
         }
 
@@ -1241,8 +1241,8 @@ namespace EVDELOR
             _dragInitialPitches.Clear();
             _dragInitialLengths.Clear();
 
-            if (sender is Border note)
-                note.ReleaseMouseCapture();
+            if (sender is Border noteBorder)
+                noteBorder.ReleaseMouseCapture();
             _onNotesChangedAction?.Invoke();
         }
 
