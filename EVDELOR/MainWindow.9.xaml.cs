@@ -213,9 +213,9 @@ namespace EVDELOR
             // The handler can fire while TimelineGrid is still null, before the window's content
             // is built.
             if (TimelineGrid == null) return;
-            // Index 0 snaps at MinZoom. The others are fractions of a bar (1/8, 1/16, 1/32), and
-            // any other index falls back to 0.01 bar.
-            if (MainSnapCombo.SelectedIndex == 0) SnapStep = MinZoom;
+            // The entries are fractions of a bar (1/4, 1/8, 1/16, 1/32), and any other index
+            // falls back to 0.01 bar.
+            if (MainSnapCombo.SelectedIndex == 0) SnapStep = 0.25;
             else if (MainSnapCombo.SelectedIndex == 1) SnapStep = 0.125;
             else if (MainSnapCombo.SelectedIndex == 2) SnapStep = 0.0625;
             else if (MainSnapCombo.SelectedIndex == 3) SnapStep = 0.03125;
