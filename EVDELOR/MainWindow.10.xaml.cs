@@ -187,7 +187,7 @@ public static class MidiImport
         {
             trackNumber++;
             var name = $"Track {trackNumber}";
-            var active = new Dictionary<int, List<MidiNote>>();
+            var notesByChannel = new Dictionary<int, List<MidiNote>>();
             foreach (var ev in track)
             {
                 if (ev is NAudio.Midi.TextEvent text && text.MetaEventType == NAudio.Midi.MetaEventType.SequenceTrackName && !string.IsNullOrWhiteSpace(text.Text))
@@ -202,8 +202,8 @@ public static class MidiImport
                     // Bars are computed assuming 4 quarters per bar regardless of any time
                     // signature in the file.
                     var (startBar, lengthBars) = MidiTiming.BarsFromTicks(on.AbsoluteTime, endTick, ticksPerQuarter, 4);
-                    if (!active.TryGetValue(on.Channel, out var notes))
-                        active[on.Channel] = notes = new();
+                    if (!notesByChannel.TryGetValue(on.Channel, out var notes))
+                        notesByChannel[on.Channel] = notes = new();
                     notes.Add(new MidiNote
                     {
                         Pitch = on.NoteNumber,
@@ -215,12 +215,12 @@ public static class MidiImport
             }
             // One part per channel, in channel order; the channel suffix appears only when the
             // track used more than one channel, shown 1-based.
-            foreach (var (channel, notes) in active.OrderBy(p => p.Key))
+            foreach (var (channel, notes) in notesByChannel.OrderBy(p => p.Key))
             {
                 if (notes.Count == 0) continue;
                 parts.Add(new Part
                 {
-                    Name = active.Count > 1 ? $"{name} ch {channel}" : name,
+                    Name = notesByChannel.Count > 1 ? $"{name} ch {channel}" : name,
                     Channel = channel,
                     Tempo = tempo,
                     Notes = notes
