@@ -83,13 +83,13 @@ public class EvdelorEQ : IEvdelorPluginWithUI
     {
         // The loop index counts channels, not bands. Each channel gets its own Biquad per band, so
         // every channel keeps separate filter state while sharing the same settings.
-        for (int b = 0; b < _channels; b++)
+        for (int c = 0; c < _channels; c++)
         {
-            _bands[0][b].SetLowShelf(_sampleRate, _lowFreq, 0.7, _lowGain);
-            _bands[1][b].SetPeak(_sampleRate, _p1Freq, 1.0, _p1Gain);
-            _bands[2][b].SetPeak(_sampleRate, _p2Freq, 1.0, _p2Gain);
-            _bands[3][b].SetHighShelf(_sampleRate, _hiFreq, 0.7, _hiGain);
-            _bands[4][b].SetLowPass(_sampleRate, _cutFreq, 0.7);
+            _bands[0][c].SetLowShelf(_sampleRate, _lowFreq, 0.7, _lowGain);
+            _bands[1][c].SetPeak(_sampleRate, _p1Freq, 1.0, _p1Gain);
+            _bands[2][c].SetPeak(_sampleRate, _p2Freq, 1.0, _p2Gain);
+            _bands[3][c].SetHighShelf(_sampleRate, _hiFreq, 0.7, _hiGain);
+            _bands[4][c].SetLowPass(_sampleRate, _cutFreq, 0.7);
         }
     }
 
