@@ -220,10 +220,10 @@ namespace EVDELOR.Plugins
             if (!band.en) return;
             var pos = GetNodePos(band, w, h);
             if (pos == null) return;
-            bool isDraggedOrHoveredOrGlow = _dragNode == index;
-            double r = isDraggedOrHoveredOrGlow ? 7 : 5;
-            dc.DrawEllipse(new SolidColorBrush(Color.FromRgb(0x08, 0x0C, 0x14)), new Pen(new SolidColorBrush(color), isDraggedOrHoveredOrGlow ? 3 : 2), pos.Value, r, r);
-            dc.DrawEllipse(new SolidColorBrush(color), null, pos.Value, isDraggedOrHoveredOrGlow ? 4 : 3, isDraggedOrHoveredOrGlow ? 4 : 3);
+            bool isDragged = _dragNode == index;
+            double r = isDragged ? 7 : 5;
+            dc.DrawEllipse(new SolidColorBrush(Color.FromRgb(0x08, 0x0C, 0x14)), new Pen(new SolidColorBrush(color), isDragged ? 3 : 2), pos.Value, r, r);
+            dc.DrawEllipse(new SolidColorBrush(color), null, pos.Value, isDragged ? 4 : 3, isDragged ? 4 : 3);
         }
 
         private double FreqToX(double f, double w)
