@@ -138,7 +138,7 @@ namespace EVDELOR.Plugins
                 dc.DrawLine(db == 0 ? midPen : gridPen, new Point(0, y), new Point(w, y));
             }
 
-            // FFT Spectrum analyzer (pre-EQ)
+            // FFT Spectrum analyzer (post-EQ)
             _eq.ReadAnalyzer(_fftBuffer);
             // Hann window applied in place before the transform; ReadAnalyzer refills the buffer
             // every frame, so the scaling never accumulates.
