@@ -169,12 +169,12 @@ namespace EVDELOR.Plugins
 
             knob.ValueChanged += (s, v) => {
                 // Inverse of the log mapping: v = 0.5 on 100..8000 Hz gives 100 * 80^0.5 ≈ 894 Hz.
-                double nui = minFreq * Math.Pow(maxFreq / minFreq, v);
+                double newFreq = minFreq * Math.Pow(maxFreq / minFreq, v);
                 // Reads the current gain and enabled flag back so that turning frequency changes
                 // only frequency, leaving what the gain knob or a drag set.
                 var (_, curG, curOn) = getter();
-                setter((float)nui, curG, curOn);
-                freqText.Text = nui > 1000 ? $"{nui / 1000:F1} kHz" : $"{nui:F0} Hz";
+                setter((float)newFreq, curG, curOn);
+                freqText.Text = newFreq > 1000 ? $"{newFreq / 1000:F1} kHz" : $"{newFreq:F0} Hz";
                 _canvas.InvalidateVisual();
             };
 
@@ -219,16 +219,16 @@ namespace EVDELOR.Plugins
             // 0.5, and 20000 Hz gives 1.
             double norm = Math.Log10(f / 1000.0) / Math.Log10(20);
             var knob = new KnobControl { Min = 0, Max = 1, Value = norm, Default = norm, Accent = new SolidColorBrush(Color.FromRgb(255, 215, 0)) };
-            var text = new TextBlock { Text = $"{_eq.GetCut().Item1 / 1000f:F1} kHz", Foreground = Brushes.White, FontSize = 11, HorizontalAlignment = HorizontalAlignment.Center };
+            var text = new TextBlock { Text = $"{_eq.GetCut().f / 1000f:F1} kHz", Foreground = Brushes.White, FontSize = 11, HorizontalAlignment = HorizontalAlignment.Center };
 
             knob.ValueChanged += (s, v) => {
                 // Inverse mapping: v = 0.5 gives 1000 * 20^0.5 ≈ 4472 Hz. Since v runs 0..1 the
                 // result stays 1000..20000 Hz, so the Hz branch below only shows "1000 Hz" at the
                 // very bottom.
-                double nui = 1000 * Math.Pow(20, v);
+                double newFreq = 1000 * Math.Pow(20, v);
                 var (_, curOn) = _eq.GetCut();
-                _eq.SetCut((float)nui, curOn);
-                text.Text = nui > 1000 ? $"{nui / 1000:F1} kHz" : $"{nui:F0} Hz";
+                _eq.SetCut((float)newFreq, curOn);
+                text.Text = newFreq > 1000 ? $"{newFreq / 1000:F1} kHz" : $"{newFreq:F0} Hz";
                 _canvas.InvalidateVisual();
             };
 
