@@ -591,7 +591,7 @@ namespace EVDELOR
             // One standard wheel notch (120) zooms by a factor of 1.2; two notches give 1.44, and
             // a negative delta zooms out.
             double factor = Math.Pow(1.2, e.Delta / 120.0);
-            double newZoom = Math.Clamp(_zoomLevel * factor, MinZoom, 8.0);
+            double newZoom = Math.Clamp(_zoomLevel * factor, MinZoom, MaxZoom);
             // At a clamp limit the zoom does not change, so the redraw and scroll are skipped.
             if (Math.Abs(newZoom - _zoomLevel) < 0.0001) return;
             _zoomLevel = newZoom;
