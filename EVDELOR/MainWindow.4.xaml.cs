@@ -57,10 +57,10 @@ namespace EVDELOR
         private void AddNewTrack(bool isMidi)
         {
             PushUndo();
-            string[] colA = new[] { "#7C3AED", "#2563EB", "#DB2777", "#059669", "#D97706", "#DC2626" };
+            string[] trackColors = new[] { "#7C3AED", "#2563EB", "#DB2777", "#059669", "#D97706", "#DC2626" };
             int i = project.Tracks.Count + 1;
             string trackName = isMidi ? $"MIDI {i}" : $"Audio {i}";
-            var t = new PlaylistTrack { Name = trackName, Color = colA[project.Tracks.Count % colA.Length], IsMidi = isMidi };
+            var t = new PlaylistTrack { Name = trackName, Color = trackColors[project.Tracks.Count % trackColors.Length], IsMidi = isMidi };
             project.Tracks.Add(t);
             selectedTrackId = t.Id;
             _isMasterPluginEditor = false;
@@ -419,13 +419,13 @@ namespace EVDELOR
         // are put back after serializing.
         private string UndoSnapshot()
         {
-            var savedL = project.LibraryFolders; var savedF = project.Favorites;
+            var savedFolders = project.LibraryFolders; var savedFavorites = project.Favorites;
             project.LibraryFolders = new List<LibraryFolder>();
             project.Favorites = new List<string>();
             // The finally block puts the library back even if serialization throws, so a failed
             // snapshot never leaves the live project with an empty library.
             try { return JsonSerializer.Serialize(project); }
-            finally { project.LibraryFolders = savedL; project.Favorites = savedF; }
+            finally { project.LibraryFolders = savedFolders; project.Favorites = savedFavorites; }
         }
 
         private void PushUndo()
