@@ -330,10 +330,10 @@ namespace EVDELOR
                 return;
             }
 
-            int trackIndex2 = (int)Math.Floor(dropPos.Y / TrackHeight);
-            trackIndex2 = Math.Clamp(trackIndex2, 0, project.Tracks.Count - 1);
+            int targetTrackIndex = (int)Math.Floor(dropPos.Y / TrackHeight);
+            targetTrackIndex = Math.Clamp(targetTrackIndex, 0, project.Tracks.Count - 1);
 
-            var track2 = project.Tracks[trackIndex2];
+            var targetTrack = project.Tracks[targetTrackIndex];
             // Converts the pixel offset past the header into a 1-based bar, rounds it to the
             // nearest SnapStep and never goes below bar 1. For example, with BarWidth 100 and
             // SnapStep 0.25, an offset of 130 px gives 2.3, which snaps to 2.25.
@@ -351,12 +351,12 @@ namespace EVDELOR
 
             if (isMidi)
             {
-                PlaceImportedMidi(sourcePath, libName ?? "MIDI", track2, snappedStartBar);
+                PlaceImportedMidi(sourcePath, libName ?? "MIDI", targetTrack, snappedStartBar);
                 return;
             }
 
             // Audio files dropped onto a MIDI track's lane are ignored rather than placed.
-            if (track2.IsMidi)
+            if (targetTrack.IsMidi)
             {
                 return;
             }
@@ -381,7 +381,7 @@ namespace EVDELOR
 
             var clip = new PlaylistClip
             {
-                TrackId = track2.Id,
+                TrackId = targetTrack.Id,
                 Name = libName ?? "Audio",
                 SourcePath = sourcePath,
                 StartBar = snappedStartBar,
