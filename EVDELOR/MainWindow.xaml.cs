@@ -521,10 +521,10 @@ public partial class MainWindow : Window
             {
                 string typeName = state.TypeName;
                 string parameterName = parameter.Name;
-                var captured = new MenuItem { Header = $"Automate {parameterName}" };
+                var item = new MenuItem { Header = $"Automate {parameterName}" };
                 // -1 means the lane has no VST parameter id.
-                captured.Click += (_, _) => SelectParameterLane(track, typeName, parameterName, -1);
-                menu.Items.Add(captured);
+                item.Click += (_, _) => SelectParameterLane(track, typeName, parameterName, -1);
+                menu.Items.Add(item);
             }
         }
     }
