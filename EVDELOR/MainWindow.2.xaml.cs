@@ -241,9 +241,9 @@ namespace EVDELOR
         }
 
         private PlaylistTrack TypingTrack() {
-            var t = project.Tracks.FirstOrDefault(t => t.Id == selectedTrackId && t.IsMidi)
+            var track = project.Tracks.FirstOrDefault(t => t.Id == selectedTrackId && t.IsMidi)
                     ?? project.Tracks.FirstOrDefault(t => t.IsMidi);
-            if (t != null) return t;
+            if (track != null) return track;
             AddNewTrack(true);
             return project.Tracks[^1];
         }
