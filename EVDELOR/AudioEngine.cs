@@ -254,10 +254,10 @@ internal sealed class SnapshotBuilder
     }
     private void AttachSamples(MidiClipRender clip, PlaylistTrack track, int outputRate)
     {
-        string so = track.SamplerPath;
-        if (!string.IsNullOrEmpty(so) && System.IO.File.Exists(so))
+        string samplerPath = track.SamplerPath;
+        if (!string.IsNullOrEmpty(samplerPath) && System.IO.File.Exists(samplerPath))
         {
-            var (pcm, chs, sr) = CachedSample(so);
+            var (pcm, chs, sr) = CachedSample(samplerPath);
             clip.SamplePcm = pcm; clip.SampleChannels = chs; clip.SampleRate = sr;
         }
         else clip.SampleRate = outputRate;
@@ -409,23 +409,23 @@ internal sealed class SnapshotBuilder
         foreach (var pl in track.ParameterLanes)
         {
             if (pl.Points == null || pl.Points.Count == 0) continue;
-            int klon = -1;
+            int processorIndex = -1;
             for (int i = 0; i < bound.Count; i++)
-                if (bound[i].State.TypeName == pl.PluginTypeName) { klon = i; break; }
-            if (klon < 0) continue;
+                if (bound[i].State.TypeName == pl.PluginTypeName) { processorIndex = i; break; }
+            if (processorIndex < 0) continue;
             // VST3 lanes address parameters by ID; built-in plugins are resolved by parameter name
             // to an index, and lanes whose name matches nothing are dropped.
-            int idx = bound[klon].State.IsVst3 ? pl.VstParameterId : -1;
-            if (!bound[klon].State.IsVst3)
+            int idx = bound[processorIndex].State.IsVst3 ? pl.VstParameterId : -1;
+            if (!bound[processorIndex].State.IsVst3)
             {
-                var impl = PluginLoader.GetOrCreate(bound[klon].State, sampleRate, 2);
+                var impl = PluginLoader.GetOrCreate(bound[processorIndex].State, sampleRate, 2);
                 if (impl != null)
                     for (int i = 0; i < impl.Parameters.Count; i++)
                         if (impl.Parameters[i].Name == pl.ParameterName) { idx = i; break; }
             }
             var curve = ToCurve(pl.Points, samplesPerBar, firstBar);
             if (curve == null || idx < 0) continue;
-            list.Add(new ParamLane { Processor = klon, Parameter = idx, Curve = curve });
+            list.Add(new ParamLane { Processor = processorIndex, Parameter = idx, Curve = curve });
         }
         return list.ToArray();
     }
@@ -469,8 +469,8 @@ internal sealed class SnapshotBuilder
     {
         var result = new List<PlaylistClip>();
         var occluded = new List<(double Start, double End)>();
-        // Despite the name this is seconds per bar: four beats of 60/tempo seconds each.
-        double samplesPerBar = 240.0 / tempoBpm;
+        // Seconds per bar: four beats of 60/tempo seconds each.
+        double secondsPerBar = 240.0 / tempoBpm;
 
         // Clips are walked last-to-first, so a later clip in the list wins wherever it overlaps an
         // earlier one; each clip is cut by every span already claimed and then claims its own full
@@ -520,7 +520,7 @@ internal sealed class SnapshotBuilder
                     Id = clip.Id, TrackId = clip.TrackId, Name = clip.Name,
                     StartBar = seg.Start, LengthBars = seg.End - seg.Start,
                     SourcePath = clip.SourcePath,
-                    SourceOffsetSeconds = clip.SourceOffsetSeconds + sourceBars * samplesPerBar * speed,
+                    SourceOffsetSeconds = clip.SourceOffsetSeconds + sourceBars * secondsPerBar * speed,
                     FadeInSeconds = Math.Abs(barOffset) < 0.001 ? clip.FadeInSeconds : 0,
                     FadeOutSeconds = Math.Abs(seg.End - end) < 0.001 ? clip.FadeOutSeconds : 0,
                     IsMidi = clip.IsMidi,
