@@ -30,7 +30,7 @@ public sealed class AudioEngine : IDisposable
     private readonly TransportClock _clock = new();
     private readonly ProjectRenderer _renderer = new();
     private readonly MeterBank _meters = new();
-    private readonly string[] _meterIds = new string[64];
+    private readonly string[] _meterIds = new string[MeterBank.Max];
     private readonly PreviewMixer _preview = new();
     private readonly OutputEnvelope _env = new();
     private readonly SnapshotBuilder _builder = new();
@@ -201,7 +201,7 @@ public sealed class AudioEngine : IDisposable
         // beyond the 63rd get no meter, and unused slots are cleared to null so stale track ids do
         // not match.
         _meterIds[0] = "master";
-        for (int i = 1; i < 64; i++)
+        for (int i = 1; i < MeterBank.Max; i++)
         {
             _meterIds[i] = i - 1 < trackIds.Length ? trackIds[i - 1]! : null!;
         }
@@ -214,7 +214,7 @@ public sealed class AudioEngine : IDisposable
         peak = 0f;
         rms = 0f;
         clip = false;
-        for (int i = 0; i < 64; i++)
+        for (int i = 0; i < MeterBank.Max; i++)
         {
             if (string.Equals(_meterIds[i], id, StringComparison.Ordinal))
             {
