@@ -167,9 +167,9 @@ namespace EVDELOR
 
             // ToList takes a snapshot first, because RetireLocked removes entries from _vst during
             // the loop.
-            foreach (var kv in _vst.Keys.ToList())
+            foreach (var state in _vst.Keys.ToList())
             {
-                if (!live.Contains(kv) && !_pinned.Contains(kv)) RetireLocked(kv);
+                if (!live.Contains(state) && !_pinned.Contains(state)) RetireLocked(state);
             }
         }
         }
@@ -213,8 +213,8 @@ namespace EVDELOR
             if (w == null) continue;
             try
             {
-                // The 8192 maximum block matches the size used by LoadAsync and the slots.
-                await w.InitializeAsync(sampleRate, 8192);
+                // The maximum block matches the size used by LoadAsync and the slots.
+                await w.InitializeAsync(sampleRate, ProjectRenderer.MaxFrames);
                     }
             catch
             {
@@ -235,14 +235,14 @@ namespace EVDELOR
             var plugin = PluginLoader.GetOrCreate(state, _sampleRate, 2);
             if (plugin == null) return null;
             PluginLoader.EnsureSampleRate(state, plugin, _sampleRate, 2);
-            var slot = new BuiltinSlot(plugin, state, _sampleRate, 8192);
+            var slot = new BuiltinSlot(plugin, state, _sampleRate, ProjectRenderer.MaxFrames);
             _live[state] = slot;
             return slot;
         }
 
         if (_vst.TryGetValue(state, out var wrapper))
         {
-            var slot = new VstSlot(wrapper, state, 8192);
+            var slot = new VstSlot(wrapper, state, ProjectRenderer.MaxFrames);
             _live[state] = slot;
             return slot;
         }
@@ -278,7 +278,7 @@ namespace EVDELOR
                 wrapper = null;
                 return;
             }
-            if (!await wrapper.InitializeAsync(rate, 8192))
+            if (!await wrapper.InitializeAsync(rate, ProjectRenderer.MaxFrames))
             {
                 wrapper.Dispose();
                 wrapper = null;
