@@ -93,13 +93,13 @@ namespace EVDELOR
                         {
                             if (t != null && t.IsClass && !t.IsAbstract && typeof(IEvdelorPlugin).IsAssignableFrom(t))
                             {
-                                string dn = t.Name;
+                                string displayName = t.Name;
                                 try
                                 {
                                     // A throwaway instance is made here only to read its display
                                     // name. If construction fails, the class name is used instead.
                                     var inst = Activator.CreateInstance(t) as IEvdelorPlugin;
-                                    if (inst != null) dn = inst.Name;
+                                    if (inst != null) displayName = inst.Name;
                                 }
                                 catch { }
 
@@ -107,7 +107,7 @@ namespace EVDELOR
                                 {
                                     TypeName = t.FullName ?? t.Name,
                                     AssemblyPath = dll,
-                                    DisplayName = dn,
+                                    DisplayName = displayName,
                                     Type = t
                                 });
                             }
