@@ -18,7 +18,7 @@ namespace EVDELOR
             LibraryPanel.Children.Clear();
             FavoritesPanel.Children.Clear();
 
-            // 1. populate favorites
+            // populate favorites
             if (project.Favorites.Count > 0)
             {
                 // This loop iterates over a copy, because missing files are removed from Favorites
@@ -55,7 +55,7 @@ namespace EVDELOR
                 });
             }
 
-            // 2. filter library
+            // filter library
             string filter = _lastSearchQuery.Trim().ToLower();
 
             // A non-empty query shows a flat list of matching files from all folders and
@@ -86,7 +86,7 @@ namespace EVDELOR
             }
         }
 
-        // 1. recursive file search
+        // recursive file search
         private List<LibraryFile> GetAllFiles(List<LibraryFolder> folders)
         {
             var list = new List<LibraryFile>();
@@ -100,7 +100,7 @@ namespace EVDELOR
             return list;
         }
 
-        // 2. working with Folder UI
+        // working with Folder UI
         private UIElement CreateFolderUI(LibraryFolder folder)
         {
             StackPanel wrapper = new StackPanel { Margin = new Thickness(0, 0, 0, 5) };
@@ -130,7 +130,7 @@ namespace EVDELOR
             });
             headerBorder.Child = nameStack;
 
-            // 1. Creating contect menu button (....) for folder
+            // Creating contect menu button (....) for folder
             Button menuBtn = new Button
             {
                 Content = "⋮",
@@ -181,7 +181,7 @@ namespace EVDELOR
             folderMenuBtn.PreviewMouseLeftButtonDown += (s, e) => { e.Handled = true; };
 
 
-            // 3. operate collapsing using header border
+            // operate collapsing using header border
             Grid.SetColumn(headerBorder, 0);
             Grid.SetColumn(folderMenuBtn, 1);
             header.Children.Add(headerBorder);
