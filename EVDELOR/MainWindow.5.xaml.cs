@@ -131,7 +131,7 @@ namespace EVDELOR
             headerBorder.Child = nameStack;
 
             // Creating contect menu button (....) for folder
-            Button menuBtn = new Button
+            Button folderMenuBtn = new Button
             {
                 Content = "⋮",
                 Background = Brushes.Transparent,
@@ -141,7 +141,6 @@ namespace EVDELOR
                 Padding = new Thickness(5, 0, 5, 0),
                 Cursor = Cursors.Hand
             };
-            Button folderMenuBtn = menuBtn;
 
             // context menu for folder
             ContextMenu folderContextMenu = new ContextMenu
@@ -253,7 +252,7 @@ namespace EVDELOR
             fileText.MouseLeave += (s, ev) => fileText.Foreground = (Brush)Application.Current.Resources["TextSecondary"];
 
             // Kontextové menu button
-            Button menuBtn = new Button
+            Button fileMenuBtn = new Button
             {
                 Content = "⋮",
                 Background = Brushes.Transparent,
@@ -264,7 +263,6 @@ namespace EVDELOR
                 Cursor = Cursors.Hand,
                 Tag = file
             };
-            Button fileMenuBtn = menuBtn;
 
             // context menu for files
             ContextMenu fileContextMenu = new ContextMenu
