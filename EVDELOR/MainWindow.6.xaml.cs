@@ -93,8 +93,7 @@ public partial class MainWindow : Window
 
         if (e.ClickCount == 2)
         {
-            var tag = border.Tag;
-            string? clipId = tag as string;
+            string? clipId = border.Tag as string;
             if (clipId != null)
             {
                 var clip = project.Clips.FirstOrDefault(c => c.Id == clipId);
