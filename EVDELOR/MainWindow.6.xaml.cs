@@ -132,7 +132,7 @@ public partial class MainWindow : Window
 
         activeClipId = border.Tag?.ToString();
 
-        var draggedClip = project.Clips.Find((PlaylistClip c) => c.Id == activeClipId);
+        var draggedClip = project.Clips.Find(c => c.Id == activeClipId);
         if (draggedClip == null)
             return;
 
@@ -192,7 +192,7 @@ public partial class MainWindow : Window
         dragStartPoint = e.GetPosition(TracksCanvas);
         initialClipStartBar = clip.StartBar;
         initialClipLength = clip.LengthBars;
-        initialTrackIndex = project.Tracks.FindIndex((PlaylistTrack t) => t.Id == clip.TrackId);
+        initialTrackIndex = project.Tracks.FindIndex(t => t.Id == clip.TrackId);
 
         isDraggingClip = !resizing;
         isResizingClip = resizing;
@@ -257,7 +257,7 @@ public partial class MainWindow : Window
         if (activeClipBorder == null || activeClipId == null)
             return;
 
-        var draggedClip = project.Clips.Find((PlaylistClip c) => c.Id == activeClipId);
+        var draggedClip = project.Clips.Find(c => c.Id == activeClipId);
         // A press and release without a move leaves the clip as it was: the border of a partly
         // covered clip is drawn at its visible piece, not at the clip's start and length.
         if (draggedClip != null && e.GetPosition(TracksCanvas) != dragStartPoint)
@@ -542,7 +542,7 @@ public partial class MainWindow : Window
         
         if (project.Clips.Count > 0)
         {
-            contentBars = Math.Max(contentBars, project.Clips.Max((PlaylistClip c) => c.StartBar + c.LengthBars) + 8.0);
+            contentBars = Math.Max(contentBars, project.Clips.Max(c => c.StartBar + c.LengthBars) + 8.0);
         }
         
         double horizontalWidth = HeaderWidth + contentBars * BarWidth + 200.0;
@@ -554,7 +554,7 @@ public partial class MainWindow : Window
         }
         
         double timelineWidth = Math.Max(horizontalWidth, minTimelineWidth);
-        double verticalHeight = Math.Max(400.0, (double)project.Tracks.Count * TrackHeight);
+        double verticalHeight = Math.Max(400.0, project.Tracks.Count * TrackHeight);
         double viewportHeight = ((TimelineScroll != null) ? TimelineScroll.ActualHeight : 400.0);
         // ActualHeight can be zero before layout has run, so a fixed 400 is used in that case.
         if (double.IsNaN(viewportHeight) || viewportHeight <= 0.0)
@@ -581,7 +581,7 @@ public partial class MainWindow : Window
         // Row dividers are added before the headers and clips so they are drawn beneath them.
         for (int i = 0; i < project.Tracks.Count; i++)
         {
-            double y = (double)i * TrackHeight;
+            double y = i * TrackHeight;
 
             Line rowDivider = new Line
             {
@@ -599,7 +599,7 @@ public partial class MainWindow : Window
         for (int i = 0; i < project.Tracks.Count; i++)
         {
             PlaylistTrack track = project.Tracks[i];
-            double y = (double)i * TrackHeight;
+            double y = i * TrackHeight;
             bool isSelectedTrack = track.Id == selectedTrackId && !_isMasterPluginEditor;
             Color trackColor = ThemeManager.GetTrackColor(track.Color);
 
@@ -685,7 +685,7 @@ public partial class MainWindow : Window
 
             Border muteBtn = CreateTrackToggleButton("M", track.IsMuted,
                 Color.FromRgb(255, 77, 77),
-                (object s, MouseButtonEventArgs ev) =>
+                (s, ev) =>
                 {
                     PushUndo();
                     track.IsMuted = !track.IsMuted;
@@ -695,7 +695,7 @@ public partial class MainWindow : Window
 
             Border soloBtn = CreateTrackToggleButton("S", track.IsSolo,
                 Color.FromRgb(255, 215, 0),
-                (object s, MouseButtonEventArgs ev) =>
+                (s, ev) =>
                 {
                     PushUndo();
                     track.IsSolo = !track.IsSolo;
@@ -705,7 +705,7 @@ public partial class MainWindow : Window
 
             Border fxBtn = CreateTrackToggleButton("FX", false,
                 Color.FromRgb(123, 72, 255),
-                (object s, MouseButtonEventArgs ev) =>
+                (s, ev) =>
                 {
                     selectedTrackId = track.Id;
                     _showPluginEditor = true;
@@ -718,7 +718,7 @@ public partial class MainWindow : Window
                 "A",
                 track.ShowAutomation,
                 Color.FromRgb(168, 85, 247),
-                (object s, MouseButtonEventArgs ev) =>
+                (s, ev) =>
                 {
                     track.ShowAutomation = !track.ShowAutomation;
                     DrawTimeline();
