@@ -488,7 +488,7 @@ namespace EVDELOR
                     TrackId = track.Id, Name = file.Name, SourcePath = file.FilePath,
                     StartBar = startBar, LengthBars = barsLen,
                     OriginalBpm = fileBpm > 0 ? fileBpm : project.TempoBpm,
-                    Warp = fileBpm > 0 ? true : false
+                    Warp = fileBpm > 0
                 };
                 project.Clips.Add(clip);
 
