@@ -461,7 +461,7 @@ public sealed class AudioEngine : IDisposable
         return wait.Task.Result ? CountInResult.Done : CountInResult.Cancelled;
     }
 
-    public async Task<RecordResult> ArmPlaybackAsync(PlaylistProject project, bool countIn)
+    public async Task<RecordResult> ArmMidiRecordingAsync(PlaylistProject project, bool countIn)
     {
         try
         {
@@ -508,7 +508,7 @@ public sealed class AudioEngine : IDisposable
         }
     }
 
-    public RecordResult DisarmPlayback()
+    public RecordResult DisarmMidiRecording()
     {
         // A stop pressed during count-in cancels it. The pending arm call then returns Cancelled
         // instead of starting.

@@ -337,7 +337,7 @@ namespace EVDELOR
                 // Space first takes focus out of any text box so it acts as transport control
                 // instead of typing a space.
                 if (Keyboard.FocusedElement is TextBox) { Keyboard.ClearFocus(); this.Focus(); }
-                if (audioEngine.IsRecordActive || _midiTake)
+                if (audioEngine.IsRecordActive || _isMidiRecording)
                 {
                     try { StopRecordingAndReturnAsync(); }
                     catch (Exception ex) { MessageBox.Show(ex.Message, "Recording", MessageBoxButton.OK, MessageBoxImage.Warning); }

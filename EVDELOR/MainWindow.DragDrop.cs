@@ -532,7 +532,7 @@ namespace EVDELOR
             {
                 // A MIDI take or armed MIDI input takes priority: pressing record while either is
                 // active always stops MIDI recording and never touches audio.
-                if (_midiTake || audioEngine.IsMidiArmed)
+                if (_isMidiRecording || audioEngine.IsMidiArmed)
                 {
                     StopMidiRecording();
                     return;

@@ -130,7 +130,7 @@ namespace EVDELOR
             });
             headerBorder.Child = nameStack;
 
-            // Creating contect menu button (....) for folder
+            // Creating context menu button (....) for folder
             Button folderMenuBtn = new Button
             {
                 Content = "⋮",
@@ -476,10 +476,10 @@ namespace EVDELOR
                 {
                     using var reader = new NAudio.Wave.AudioFileReader(file.FilePath);
                     // The clip length in bars is the file duration divided by the seconds per bar,
-                    // rounded to 2 decimals and floored at MinZoom. A 10-second file at 120 BPM
+                    // rounded to 2 decimals and floored at a quarter bar. A 10-second file at 120 BPM
                     // gives 5 bars. If the file cannot be opened, the 4-bar default stays. A file
                     // that states its tempo is measured at that tempo, which a warped clip plays at.
-                    barsLen = Math.Max(MinZoom, Math.Round(reader.TotalTime.TotalSeconds / (fileBpm > 0 ? 240.0 / fileBpm : secPerBar), 2));
+                    barsLen = Math.Max(0.25, Math.Round(reader.TotalTime.TotalSeconds / (fileBpm > 0 ? 240.0 / fileBpm : secPerBar), 2));
                 }
                 catch { }
 
@@ -557,7 +557,7 @@ namespace EVDELOR
                         try
                         {
                             using var reader = new NAudio.Wave.AudioFileReader(_lastUsedAudioSourcePath);
-                            lengthBars = Math.Max(MinZoom, Math.Round(reader.TotalTime.TotalSeconds / secPerBar, 2));
+                            lengthBars = Math.Max(0.25, Math.Round(reader.TotalTime.TotalSeconds / secPerBar, 2));
                         }
                         catch { }
 

@@ -24,7 +24,7 @@ public partial class MainWindow : Window
 {
     private PlaylistClip? _midiRecordingClip;
     private MidiTake? _take;
-    private bool _midiTake;
+    private bool _isMidiRecording;
     private bool _quantizeMidi;
     private bool _typingKeyboard;
     private DispatcherTimer? _autosaveTimer;
@@ -295,12 +295,12 @@ public partial class MainWindow : Window
     {
         // The flag is raised before the await so a stop during the count-in clears it. The check
         // after the await then abandons the take.
-        _midiTake = true;
+        _isMidiRecording = true;
         bool countIn = audioEngine.CountInEnabled && !audioEngine.IsPlaying;
-        var result = await audioEngine.ArmPlaybackAsync(project, countIn);
-        if (!_midiTake || !result.Success) // stopped (or failed) during the count-in
+        var result = await audioEngine.ArmMidiRecordingAsync(project, countIn);
+        if (!_isMidiRecording || !result.Success) // stopped (or failed) during the count-in
         {
-            _midiTake = false;
+            _isMidiRecording = false;
             AppLog.Write($"midi record failed: {result.Error ?? "cancelled"}");
             // A cancelled start is only logged. Only a real failure shows a dialog.
             if (!result.Success && !result.Cancelled)
@@ -338,10 +338,10 @@ public partial class MainWindow : Window
 
     private void StopMidiRecording()
     {
-        _midiTake = false;
+        _isMidiRecording = false;
         // Disarming matters only if the engine is still armed or counting in.
         if (audioEngine.IsMidiArmed || audioEngine.IsCountIn)
-            audioEngine.DisarmPlayback();
+            audioEngine.DisarmMidiRecording();
 
         double secondsPerBar = 240.0 / Math.Max(1, project.TempoBpm);
         double end = _midiRecordingClip == null
